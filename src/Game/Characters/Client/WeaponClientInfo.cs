@@ -1,0 +1,39 @@
+using Synotia.JediArena.Runtime.Game.Characters.Shared;
+
+namespace Synotia.JediArena.Runtime.Game.Characters.Client
+{
+    /// <summary>
+    /// Client presentation keys for one weapon. The alt fields apply when a missile has the AltFire
+    /// flag. A null or empty missile model, effect or sound means none is used.
+    /// </summary>
+    readonly struct WeaponClientInfo
+    {
+        public readonly string flashSound;
+        public readonly string altFlashSound;
+        public readonly string chargeSound;
+        public readonly string altChargeSound;
+        public readonly string muzzleEffect;
+        public readonly string missileEffect;
+        public readonly string altMissileEffect;
+        public readonly string missileModel;
+        public readonly string altMissileModel;
+        public readonly string missileSound;
+
+        public WeaponClientInfo(string flashSound, string altFlashSound,
+            string chargeSound, string altChargeSound, string muzzleEffect,
+            string missileEffect, string altMissileEffect, string missileModel,
+            string altMissileModel, string missileSound)
+        {
+            this.flashSound = flashSound;
+            this.altFlashSound = altFlashSound;
+            this.chargeSound = chargeSound;
+            this.altChargeSound = altChargeSound;
+            this.muzzleEffect = muzzleEffect;
+            this.missileEffect = missileEffect;
+            this.altMissileEffect = altMissileEffect;
+            this.missileModel = missileModel;
+            this.altMissileModel = altMissileModel;
+            this.missileSound = missileSound;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Synotia.JediArena.Runtime.TextureManagement
+{
+    /// <summary>
+    /// System is zero, so a default TextureSource value is System.
+    /// </summary>
+    public enum TextureSource
+    {
+        System,
+
+        Custom,
+    }
+}
