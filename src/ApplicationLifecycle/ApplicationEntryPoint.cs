@@ -1,0 +1,98 @@
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Synotia.JediArena.Runtime.SoundManagement;
+
+namespace Synotia.JediArena.Runtime.ApplicationLifecycle
+{
+    /// <summary>
+    /// The game's start. Registers the services and builds, in code, what the scene holds: the
+    /// applications with their model, view and controller objects, in the order BaseApplication
+    /// needs (it takes the first of each kind among the children), and the views' documents.
+    /// </summary>
+    public class ApplicationEntryPoint : MonoBehaviour
+    {
+        const string k_UiFolder = "UI/";
+
+        public static ApplicationEntryPoint Singleton { get; private set; }
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void Launch()
+        {
+            GameObject go = new GameObject(nameof(ApplicationEntryPoint));
+            DontDestroyOnLoad(go);
+            go.AddComponent<ApplicationEntryPoint>();
+        }
+
+        void Awake()
+        {
+            Singleton = this;
+            RegisterServices();
+            BuildMetagame();
+        }
+
+        /// <summary>The application ends: the services drop their caches.</summary>
+        void OnDestroy()
+        {
+            if (Singleton != this)
+                return;
+            ServiceLocator.ClearAll();
+            Singleton = null;
+        }
+
+        static void RegisterServices()
+        {
+            ServiceLocator.Register(new SoundManager());
+        }
+
+        /// <summary>
+        /// Built inactive and switched on at the end, so every Awake sees the whole tree.
+        /// MetagameModel comes before the models below it, MetagameView before the screens.
+        /// </summary>
+        void BuildMetagame()
+        {
+            GameObject root = new GameObject(nameof(MetagameApplication));
+            root.SetActive(false);
+            root.transform.SetParent(transform, false);
+            root.AddComponent<MetagameApplication>();
+
+            MetagameModel model = AddChild<MetagameModel>(root.transform);
+            ClientConnectingModel connecting = AddChild<ClientConnectingModel>(model.transform);
+            PlayerDataModel playerData = AddChild<PlayerDataModel>(model.transform);
+            Assign(model, "m_ClientConnectingModel", connecting);
+            Assign(model, "m_PlayerDataModel", playerData);
+
+            MetagameView view = AddChild<MetagameView>(root.transform);
+            AddScreen<LoginView>(view.transform, "LoginView", true);
+
+            AddChild<MetagameController>(root.transform);
+            root.SetActive(true);
+        }
+
+        static T AddChild<T>(Transform parent) where T : Component
+        {
+            GameObject go = new GameObject(typeof(T).Name);
+            go.transform.SetParent(parent, false);
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>A screen view with its UIDocument cloned from Resources/UI/{uxml}.uxml.</summary>
+        static T AddScreen<T>(Transform parent, string uxml, bool shown) where T : Component
+        {
+            GameObject go = new GameObject(typeof(T).Name);
+            go.SetActive(false);
+            go.transform.SetParent(parent, false);
+            UIDocument document = go.AddComponent<UIDocument>();
+            document.visualTreeAsset = Resources.Load<VisualTreeAsset>(k_UiFolder + uxml);
+            T screen = go.AddComponent<T>();
+            go.SetActive(shown);
+            return screen;
+        }
+
+        /// <summary>Sets a serialized field, as the scene would.</summary>
+        static void Assign(object target, string field, object value)
+        {
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+        }
+    }
+}

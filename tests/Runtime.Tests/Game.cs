@@ -1,0 +1,33 @@
+using System;
+using System.IO;
+using Synotia.JediArena.Runtime.ApplicationLifecycle;
+using UnityEngine.StandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Runtime.Tests
+{
+    /// <summary>Starts the game in this process as the player does, with a fresh persistent data folder, and steps its frames.</summary>
+    internal static class Game
+    {
+        public const float k_FrameTime = 1f / 60f;
+
+        public static void Start()
+        {
+            Engine.Reset();
+            string data = Path.Combine(Path.GetTempPath(), "jedi-arena-tests", Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", data);
+            Engine.Boot(typeof(ApplicationEntryPoint).Assembly);
+            Frames(1);
+        }
+
+        public static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+                Engine.Frame(k_FrameTime);
+        }
+
+        public static string Screen => Device.Screen();
+    }
+}
