@@ -95,6 +95,8 @@ namespace UnityEngine.StandIn
                     return "value=\"" + (tf.isPasswordField ? new string(tf.maskChar, tf.value.Length) : tf.value) + "\"";
                 case TextElement te:
                     return string.IsNullOrEmpty(te.text) ? null : "\"" + te.text + "\"";
+                case ListView list:
+                    return list.selectedIndex >= 0 ? "selected=" + list.selectedIndex : null;
                 default:
                     var valueProp = e.GetType().GetProperty("value");
                     if (valueProp == null || valueProp.GetIndexParameters().Length > 0)
@@ -229,6 +231,11 @@ namespace UnityEngine.StandIn
         {
             if (!(FindShown(name) is ListView list))
                 return false;
+            if (list.itemsSource == null || index < 0 || index >= list.itemsSource.Count)
+            {
+                Debug.LogWarning($"[Player] '{name}' has no row {index}");
+                return false;
+            }
             if (list.enabledInHierarchy)
                 list.selectedIndex = index;
             return true;

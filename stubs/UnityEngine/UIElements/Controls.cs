@@ -156,3 +156,53 @@ namespace UnityEngine.UIElements
         }
     }
 }
+
+namespace UnityEngine.UIElements
+{
+    /// <summary>A value field kept between lowValue and highValue; a value from code or UXML is clamped into that range.</summary>
+    public abstract class BaseSlider<TValueType> : BaseField<TValueType> where TValueType : IComparable<TValueType>
+    {
+        TValueType m_LowValue;
+        TValueType m_HighValue;
+
+        protected BaseSlider(TValueType lowValue, TValueType highValue)
+        {
+            m_LowValue = lowValue;
+            m_HighValue = highValue;
+        }
+
+        public TValueType lowValue { get => m_LowValue; set { m_LowValue = value; SetValueWithoutNotify(this.value); } }
+        public TValueType highValue { get => m_HighValue; set { m_HighValue = value; SetValueWithoutNotify(this.value); } }
+
+        public override TValueType value { get => base.value; set => base.value = Clamp(value); }
+
+        public override void SetValueWithoutNotify(TValueType newValue) => base.SetValueWithoutNotify(Clamp(newValue));
+
+        TValueType Clamp(TValueType v)
+        {
+            bool inverted = m_LowValue.CompareTo(m_HighValue) > 0;
+            TValueType min = inverted ? m_HighValue : m_LowValue, max = inverted ? m_LowValue : m_HighValue;
+            return v.CompareTo(min) < 0 ? min : v.CompareTo(max) > 0 ? max : v;
+        }
+    }
+
+    public class Slider : BaseSlider<float>
+    {
+        public Slider() : base(0f, 10f) { }
+    }
+
+    public class SliderInt : BaseSlider<int>
+    {
+        public SliderInt() : base(0, 10) { }
+    }
+
+    /// <summary>Children added to a ScrollView go into its content container.</summary>
+    public class ScrollView : VisualElement
+    {
+        readonly VisualElement m_Content = new VisualElement { name = "unity-content-container" };
+
+        public ScrollView() { hierarchy.Add(m_Content); }
+
+        public override VisualElement contentContainer => m_Content;
+    }
+}

@@ -16,6 +16,19 @@ namespace UnityEngine.UIElements
     {
         public VisualElement visualTree { get; } = new VisualElement { name = "panel-root" };
         public FocusController focusController { get; } = new FocusController();
+
+        static Panel()
+        {
+            Engine.PostLateUpdate += LayOutAll;
+        }
+
+        /// <summary>The layout pass after LateUpdate, for the panels of the shown documents.</summary>
+        static void LayOutAll()
+        {
+            foreach (var doc in UIDocument.Shown().ToArray())
+                if (doc.rootVisualElement.panel is Panel p)
+                    p.visualTree.LayOut();
+        }
     }
 
     public sealed class FocusController

@@ -56,7 +56,8 @@ namespace UnityEngine.UIElements
         VisualElement Create(XElement node)
         {
             var element = UxmlTypes.Create(node.Name);
-            foreach (var attr in node.Attributes())
+            // The value comes last, so that a slider's range is known before its value is clamped into it.
+            foreach (var attr in node.Attributes().OrderBy(a => a.Name.LocalName == "value"))
                 ApplyAttribute(element, attr.Name.LocalName, attr.Value);
             foreach (var child in node.Elements())
             {

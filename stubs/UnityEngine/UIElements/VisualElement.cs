@@ -21,6 +21,7 @@ namespace UnityEngine.UIElements
         internal IPanel m_Panel;
         bool m_EnabledSelf = true;
         Scheduler m_Scheduler;
+        Rect m_Layout = new Rect(float.NaN, float.NaN, float.NaN, float.NaN);
 
         public string name { get; set; }
         public object userData { get; set; }
@@ -35,7 +36,8 @@ namespace UnityEngine.UIElements
         public int childCount => contentContainer.m_Children.Count;
         public VisualElement this[int index] => contentContainer.m_Children[index];
         public bool visible { get => style.visibility.value != Visibility.Hidden; set => style.visibility = value ? Visibility.Visible : Visibility.Hidden; }
-        public Rect layout => new Rect(0f, 0f, 1920f, 1080f);
+        /// <summary>NaN until the panel's first layout pass reaches the element, then a fixed nominal size.</summary>
+        public Rect layout => m_Layout;
         public Rect contentRect => layout;
         public Rect localBound => layout;
         public Rect worldBound => layout;
@@ -114,6 +116,28 @@ namespace UnityEngine.UIElements
                     e.target = this;
                     EventDispatch.SendDirect(this, e);
                 }
+        }
+
+        /// <summary>Gives a layout to each displayed element of the tree that has none yet, with its GeometryChangedEvent.</summary>
+        internal void LayOut()
+        {
+            if (ResolveDisplay() == DisplayStyle.None)
+                return;
+            if (float.IsNaN(m_Layout.width))
+            {
+                var old = m_Layout;
+                m_Layout = new Rect(0f, 0f, 1920f, 1080f);
+                using (var e = GeometryChangedEvent.GetPooled())
+                {
+                    e.target = this;
+                    e.oldRect = old;
+                    e.newRect = m_Layout;
+                    EventDispatch.SendDirect(this, e);
+                }
+            }
+            foreach (var c in m_Children.ToArray())
+                if (c.m_Parent == this)
+                    c.LayOut();
         }
 
         public IEnumerable<string> GetClasses() => m_ClassOrder.ToArray();
