@@ -43,7 +43,7 @@ namespace Synotia.JediArena.Runtime.Core
             hierarchy.Add(m_Next);
         }
 
-        public void SetChoices(IReadOnlyList<string> choices, int index)
+        public void SetChoices(IReadOnlyList<string> choices, int index = 0)
         {
             // The choices are copied into the control's own list, so later edits to the caller's
             // list have no effect. Null gives an empty list.

@@ -475,7 +475,7 @@ namespace Synotia.JediArena.Runtime.SettingsManagement
             // from neutral.
             m_ColorAdjustments.active = SettingsMath.IsBrightnessChanged(brightness);
             m_ColorAdjustments.postExposure.Override(SettingsMath.BrightnessToPostExposure(brightness));
-            m_Bloom.active = !isBloomEnabled;
+            m_Bloom.active = isBloomEnabled;
 
             // Vignette and tonemapping are active only when the camera did not render
             // post-processing by default. Both stay at neutral values from CreateVolume.

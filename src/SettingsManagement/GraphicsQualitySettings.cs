@@ -38,9 +38,9 @@ namespace Synotia.JediArena.Runtime.SettingsManagement
         {
             renderScale = SettingsMath.ClampRenderScale(renderScale);
             // Out-of-range values fall back to a fixed default instead of the nearest edge, e.g.
-            // shadowQuality 9 becomes High. Taa, VeryHigh and X16 are taken as the highest valid
+            // shadowQuality 9 becomes High. Msaa8x, VeryHigh and X16 are taken as the highest valid
             // values.
-            antiAliasing = ClampEnum(antiAliasing, (int) AntiAliasingMode.Taa, (int) AntiAliasingMode.Off);
+            antiAliasing = ClampEnum(antiAliasing, (int) AntiAliasingMode.Msaa8x, (int) AntiAliasingMode.Off);
             shadowQuality = ClampEnum(shadowQuality, (int) ShadowQuality.VeryHigh, (int) ShadowQuality.High);
             shadowDistance = SettingsMath.ClampShadowDistance(shadowDistance);
             anisotropicFiltering = ClampEnum(anisotropicFiltering, (int) AnisotropicMode.X16, (int) AnisotropicMode.X8);
