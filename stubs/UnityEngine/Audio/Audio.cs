@@ -6,6 +6,7 @@ using UnityEngine.Audio;
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioType { UNKNOWN, MPEG }
 
     public sealed class AudioClip : Object
     {
