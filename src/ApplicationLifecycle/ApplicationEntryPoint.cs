@@ -1,6 +1,7 @@
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Synotia.JediArena.Runtime.DataManagement;
 using Synotia.JediArena.Runtime.SoundManagement;
 
 namespace Synotia.JediArena.Runtime.ApplicationLifecycle
@@ -43,6 +44,14 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
         static void RegisterServices()
         {
             ServiceLocator.Register(new SoundManager());
+            ServiceLocator.Register(new ItemDataLoader());
+            ServiceLocator.Register(new MapDataLoader());
+            // The skins are read per model of the catalog.
+            PlayerModelCatalog modelCatalog = new PlayerModelCatalog();
+            ServiceLocator.Register(modelCatalog);
+            ServiceLocator.Register(new SkinDefinitionLoader(modelCatalog));
+            ServiceLocator.Register(new GametypeDefinitionLoader());
+            ServiceLocator.Register(new ServerConfigurationLoader());
         }
 
         /// <summary>
