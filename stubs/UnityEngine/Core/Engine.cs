@@ -18,6 +18,7 @@ namespace UnityEngine.StandIn
         static readonly List<Object> s_PendingDestroy = new List<Object>();
         static readonly List<(Object obj, float time)> s_TimedDestroy = new List<(Object, float)>();
         static readonly Dictionary<Type, int> s_ExecutionOrder = new Dictionary<Type, int>();
+        static readonly List<Action> s_NextFrame = new List<Action>();
 
         /// <summary>Input devices and the network's receive, before any Update.</summary>
         public static event Action EarlyUpdate;
@@ -59,9 +60,14 @@ namespace UnityEngine.StandIn
             _ => 4,
         };
 
-        /// <summary>One frame: input, Start, Update, UI schedule, LateUpdate, network send, end-of-frame destroys.</summary>
+        /// <summary>Runs an action in the next frame, after Update: async operations finish and awaits resume there.</summary>
+        internal static void NextFrame(Action action) => s_NextFrame.Add(action);
+
+        /// <summary>One frame: input, Start, Update, async operations and awaits, UI schedule, LateUpdate, network send, end-of-frame destroys.</summary>
         public static void Frame(float deltaTime)
         {
+            var due = s_NextFrame.ToArray();
+            s_NextFrame.Clear();
             Time.Advance(deltaTime);
             EarlyUpdate?.Invoke();
             foreach (var mb in Ordered())
@@ -73,6 +79,17 @@ namespace UnityEngine.StandIn
             foreach (var mb in Ordered())
                 if (mb.m_Started && mb.isActiveAndEnabled)
                     Lifecycle.Call(mb, "Update");
+            foreach (var action in due)
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
             PreLateUpdate?.Invoke();
             foreach (var mb in Ordered())
                 if (mb.m_Started && mb.isActiveAndEnabled)
@@ -97,6 +114,7 @@ namespace UnityEngine.StandIn
             s_Behaviours.Clear();
             s_PendingDestroy.Clear();
             s_TimedDestroy.Clear();
+            s_NextFrame.Clear();
             Resetting?.Invoke();
             Time.Reset();
             Application.ResetQuit();

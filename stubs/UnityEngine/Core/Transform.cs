@@ -131,6 +131,8 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => rotation * Vector3.Scale(lossyScale, p) + position;
 
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 local = Quaternion.Inverse(rotation) * (p - position);

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: Mathf.
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -27,6 +28,7 @@ namespace UnityEngine
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
+        public static float Max(params float[] values) => values.Length == 0 ? 0f : values.Max();
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
