@@ -6,7 +6,6 @@ using UnityEngine.Audio;
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioType { UNKNOWN, MPEG }
 
     public sealed class AudioClip : Object
     {

@@ -158,6 +158,8 @@ namespace UnityEngine
 
         public bool CompareTag(string t) => tag == t;
 
+        public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
+
         public static GameObject Find(string name) => Engine.AllGameObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 

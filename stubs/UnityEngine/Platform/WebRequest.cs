@@ -4,7 +4,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN, MPEG, OGGVORBIS, WAV }
+    public enum AudioType { MPEG }
 }
 
 namespace UnityEngine.Networking
