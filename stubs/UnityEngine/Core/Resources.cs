@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using UnityEngine.Audio;
+using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 
 namespace UnityEngine
@@ -31,6 +32,8 @@ namespace UnityEngine
                 var json = JObject.Parse(File.ReadAllText(basePath + ".mixer"));
                 asset = new AudioMixer(json["groups"].ToObject<string[]>(), json["exposedParameters"].ToObject<string[]>()) { name = Path.GetFileName(path) };
             }
+            else if (type == typeof(InputActionAsset) && File.Exists(basePath + ".inputactions"))
+                asset = InputActionAsset.FromJson(File.ReadAllText(basePath + ".inputactions"));
             if (asset != null)
                 s_Loaded[(type, path)] = asset;
             return asset;

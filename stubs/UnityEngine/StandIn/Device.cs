@@ -24,6 +24,7 @@ namespace UnityEngine.StandIn
         static Device()
         {
             Engine.Resetting += () => s_Hovered = null;
+            InputSystem.InputState.Attach();
         }
 
         static Dictionary<string, (KeyCode, char)> BuildKeys()
