@@ -2,7 +2,10 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Synotia.JediArena.Runtime.DataManagement;
+using Synotia.JediArena.Runtime.PrefabManagement;
+using Synotia.JediArena.Runtime.SettingsManagement;
 using Synotia.JediArena.Runtime.SoundManagement;
+using Synotia.JediArena.Runtime.TextureManagement;
 
 namespace Synotia.JediArena.Runtime.ApplicationLifecycle
 {
@@ -43,7 +46,10 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
 
         static void RegisterServices()
         {
-            ServiceLocator.Register(new SoundManager());
+            SoundManager soundManager = new SoundManager();
+            ServiceLocator.Register(soundManager);
+            ServiceLocator.Register(new PrefabManager());
+            ServiceLocator.Register(new TextureManager());
             ServiceLocator.Register(new ItemDataLoader());
             ServiceLocator.Register(new MapDataLoader());
             // The skins are read per model of the catalog.
@@ -52,6 +58,13 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             ServiceLocator.Register(new SkinDefinitionLoader(modelCatalog));
             ServiceLocator.Register(new GametypeDefinitionLoader());
             ServiceLocator.Register(new ServerConfigurationLoader());
+            // The settings are read from disk here; the applier takes over the engine's values
+            // first, then applies what was stored.
+            ClientSettings settings = new ClientSettings();
+            ServiceLocator.Register(settings);
+            ClientSettingsApplier applier = new ClientSettingsApplier(settings, soundManager);
+            ServiceLocator.Register(applier);
+            applier.ApplyAll();
         }
 
         /// <summary>
