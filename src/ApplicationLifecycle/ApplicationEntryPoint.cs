@@ -86,8 +86,12 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
 
             MetagameView view = AddChild<MetagameView>(root.transform);
             AddScreen<LoginView>(view.transform, "LoginView", true);
+            AddScreen<RegisterView>(view.transform, "RegisterView", false);
+            AddScreen<LogoutView>(view.transform, "LogoutView", false);
+            AddScreen<MainMenuView>(view.transform, "MainMenuView", false);
 
             AddChild<MetagameController>(root.transform);
+            AddChild<AccountController>(root.transform);
             root.SetActive(true);
         }
 

@@ -10,9 +10,10 @@ using System.Threading;
 namespace SignIn
 {
     /// <summary>
-    /// POST /register {username, password, email} and POST /login {username, password}. Answers
-    /// {message, playerId, username, token, selectedSkinName}; 200 on success, 401 for a wrong
-    /// password, 404 for an unknown user, 409 for a taken name, 400 for a malformed request.
+    /// POST /register {username, password, email}, POST /login {username, password} and POST
+    /// /logout {token}. Answers {message, playerId, username, token, selectedSkinName}; 200 on
+    /// success, 401 for a wrong password, 404 for an unknown user, 409 for a taken name, 440 for an
+    /// unknown session, 400 for a malformed request.
     /// </summary>
     public sealed class SignInService : IDisposable
     {
@@ -24,6 +25,7 @@ namespace SignIn
             public string Password;
         }
 
+        readonly ConcurrentDictionary<string, Account> m_Sessions = new ConcurrentDictionary<string, Account>();
         readonly ConcurrentDictionary<string, Account> m_Accounts = new ConcurrentDictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
         readonly HttpListener m_Listener = new HttpListener();
         readonly Thread m_Thread;
@@ -79,6 +81,7 @@ namespace SignIn
                     {
                         "/register" => Register(Field("username"), Field("password"), Field("email")),
                         "/login" => Login(Field("username"), Field("password")),
+                        "/logout" => Logout(Field("token")),
                         _ => (404, Message("Unknown endpoint.")),
                     };
             }
@@ -101,7 +104,7 @@ namespace SignIn
             if (!m_Accounts.TryAdd(account.Username, account))
                 return (409, Message($"The name '{account.Username}' is already taken."));
             Console.WriteLine($"[SignIn] registered {account.Username}");
-            return (200, Answer(account, "Account created."));
+            return (200, Reply(account, "Account created. You can sign in now."));
         }
 
         (int, object) Login(string username, string password)
@@ -113,19 +116,38 @@ namespace SignIn
             if (account.Password != password)
                 return (401, Message("Wrong password."));
             Console.WriteLine($"[SignIn] login {account.Username}");
-            return (200, Answer(account, "Signed in."));
+            var answer = Reply(account, "Signed in.");
+            m_Sessions[answer.token] = account;
+            return (200, answer);
+        }
+
+        (int, object) Logout(string token)
+        {
+            if (token == null || !m_Sessions.TryRemove(token, out var account))
+                return (440, Message("No such session."));
+            Console.WriteLine($"[SignIn] logout {account.Username}");
+            return (200, Message("Signed out."));
         }
 
         static object Message(string message) => new { message };
 
-        static object Answer(Account account, string message) => new
+        static Answer Reply(Account account, string message) => new Answer
         {
-            message,
+            message = message,
             playerId = account.PlayerId,
             username = account.Username,
             token = Guid.NewGuid().ToString("N"),
             selectedSkinName = string.Empty,
         };
+
+        sealed class Answer
+        {
+            public string message { get; set; }
+            public string playerId { get; set; }
+            public string username { get; set; }
+            public string token { get; set; }
+            public string selectedSkinName { get; set; }
+        }
 
         public void Dispose()
         {

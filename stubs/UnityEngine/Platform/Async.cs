@@ -11,10 +11,18 @@ namespace UnityEngine
     {
         Action<AsyncOperation> m_Completed;
 
-        internal AsyncOperation(Action finish)
+        internal AsyncOperation(Action finish) : this(null, finish) { }
+
+        /// <summary>Finishes on the first frame at which <paramref name="work"/> (running off the frame loop) has completed.</summary>
+        internal AsyncOperation(System.Threading.Tasks.Task work, Action finish)
         {
-            Engine.NextFrame(() =>
+            void Poll()
             {
+                if (work != null && !work.IsCompleted)
+                {
+                    Engine.NextFrame(Poll);
+                    return;
+                }
                 try
                 {
                     finish?.Invoke();
@@ -24,7 +32,8 @@ namespace UnityEngine
                     isDone = true;
                     m_Completed?.Invoke(this);
                 }
-            });
+            }
+            Engine.NextFrame(Poll);
         }
 
         public bool isDone { get; private set; }

@@ -1,6 +1,9 @@
-// Stand-in for the Unity engine: UnityWebRequest for file:// addresses, reading a local file on the next frame.
+// Stand-in for the Unity engine: UnityWebRequest for file:// addresses (a local file, read on the next frame) and http:// addresses (sent off the frame loop).
 using System;
 using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
 
 namespace UnityEngine
 {
@@ -24,8 +27,60 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
 
-        /// <summary>Reads the file the file:// address names when the operation finishes; any other scheme fails to connect.</summary>
-        public UnityWebRequestAsyncOperation SendWebRequest() => new UnityWebRequestAsyncOperation(this, () =>
+        public UnityWebRequest(string url, string method) : this(url, new DownloadHandlerBuffer())
+        {
+            this.method = method;
+        }
+
+        public string method { get; } = "GET";
+        public long responseCode { get; private set; }
+        byte[] m_Body;
+        string m_ContentType;
+
+        static readonly HttpClient s_Http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+
+        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET");
+
+        public static UnityWebRequest Post(string uri, string postData, string contentType) =>
+            new UnityWebRequest(uri, "POST") { m_Body = Encoding.UTF8.GetBytes(postData), m_ContentType = contentType };
+
+        /// <summary>A file:// address reads the file when the operation finishes; an http:// request runs off the frame loop and finishes on the frame after its answer.</summary>
+        public UnityWebRequestAsyncOperation SendWebRequest()
+        {
+            if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+            {
+                Task<(long, byte[])> send = SendHttp();
+                return new UnityWebRequestAsyncOperation(this, send, () =>
+                {
+                    if (send.IsFaulted)
+                    {
+                        Fail(Result.ConnectionError, "Cannot connect to destination host");
+                        return;
+                    }
+                    (responseCode, byte[] bytes) = send.Result;
+                    downloadHandler?.Receive(url, bytes);
+                    if (responseCode >= 400)
+                        Fail(Result.ProtocolError, "HTTP/1.1 " + responseCode);
+                    else
+                        result = Result.Success;
+                });
+            }
+            return new UnityWebRequestAsyncOperation(this, null, ReadFile);
+        }
+
+        async Task<(long, byte[])> SendHttp()
+        {
+            using var message = new HttpRequestMessage(new HttpMethod(method), url);
+            if (m_Body != null)
+            {
+                message.Content = new ByteArrayContent(m_Body);
+                message.Content.Headers.TryAddWithoutValidation("Content-Type", m_ContentType);
+            }
+            using var response = await s_Http.SendAsync(message).ConfigureAwait(false);
+            return ((long)response.StatusCode, await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false));
+        }
+
+        void ReadFile()
         {
             const string scheme = "file://";
             if (!url.StartsWith(scheme, StringComparison.OrdinalIgnoreCase))
@@ -45,7 +100,7 @@ namespace UnityEngine.Networking
             {
                 Fail(Result.ConnectionError, "Cannot connect to destination host");
             }
-        });
+        }
 
         void Fail(Result r, string message)
         {
@@ -58,15 +113,20 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request, Action finish) : base(finish) { webRequest = request; }
+        internal UnityWebRequestAsyncOperation(UnityWebRequest request, Task work, Action finish) : base(work, finish) { webRequest = request; }
 
         public UnityWebRequest webRequest { get; }
     }
 
     public class DownloadHandler
     {
-        internal virtual void Receive(string path, byte[] bytes) { }
+        public byte[] data { get; private set; }
+        public string text => data == null ? null : Encoding.UTF8.GetString(data);
+
+        internal virtual void Receive(string path, byte[] bytes) => data = bytes;
     }
+
+    public sealed class DownloadHandlerBuffer : DownloadHandler { }
 
     /// <summary>Makes an audio clip of the downloaded file; the stand-in decodes no sound, so the clip is a placeholder named after the file.</summary>
     public sealed class DownloadHandlerAudioClip : DownloadHandler
