@@ -90,7 +90,7 @@ namespace Unity.Netcode
         void OnDestroy()
         {
             ShutdownInternal();
-            if (Singleton == this || ReferenceEquals(Singleton, this))
+            if (ReferenceEquals(Singleton, this))
                 Singleton = null;
         }
 

@@ -21,7 +21,6 @@ namespace Unity.Netcode
         public ulong OwnerClientId => m_Owner;
         public bool IsSpawned => m_Spawned;
         public bool IsPlayerObject => m_PlayerObject;
-        public bool IsSceneObject => m_SceneObject;
         public bool IsOwner => m_Spawned && NetworkManager != null && m_Owner == NetworkManager.LocalClientId;
         public bool IsLocalPlayer => m_PlayerObject && IsOwner;
         public bool DestroyWithScene { get; set; }
@@ -50,10 +49,11 @@ namespace Unity.Netcode
 
         internal static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
+        /// <summary>Destroying a spawned object despawns it (on the server: on every client too).</summary>
         void OnDestroy()
         {
             if (m_Spawned && NetworkManager != null)
-                NetworkManager.DespawnObject(this, false);
+                NetworkManager.DespawnObject(this, true);
         }
     }
 }
