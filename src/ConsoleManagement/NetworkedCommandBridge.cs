@@ -3,7 +3,6 @@ using Synotia.JediArena.Runtime.ApplicationLifecycle;
 using Synotia.JediArena.Runtime.DataManagement;
 using Synotia.JediArena.Runtime.Game.Characters.Networked;
 using Unity.Netcode;
-using Unity.Netcode.Components;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 
