@@ -16,10 +16,10 @@ namespace Synotia.JediArena.Runtime
         internal static bool ForcePowerValid(int forcePower, int forcePowersKnown)
         {
             // These four never appear in the selector, even when known.
-            if (forcePower == (int)ForcePowerType.Levitation
-                || forcePower == (int)ForcePowerType.SaberOffense
-                || forcePower == (int)ForcePowerType.SaberDefense
-                || forcePower == (int)ForcePowerType.SaberThrow)
+            if (forcePower == (int)ForcePower.FP_LEVITATION
+                || forcePower == (int)ForcePower.FP_SABERATTACK
+                || forcePower == (int)ForcePower.FP_SABERDEFEND
+                || forcePower == (int)ForcePower.FP_SABERTHROW)
                 return false;
             // The range check also keeps the shift within 0..17.
             return forcePower >= 0 && forcePower < k_MaxShowPowers
@@ -75,13 +75,13 @@ namespace Synotia.JediArena.Runtime
 
         internal static bool IsDurationPower(int forcePower)
         {
-            return forcePower == (int)ForcePowerType.Heal
-                || forcePower == (int)ForcePowerType.Speed
-                || forcePower == (int)ForcePowerType.Telepathy
-                || forcePower == (int)ForcePowerType.Rage
-                || forcePower == (int)ForcePowerType.Protect
-                || forcePower == (int)ForcePowerType.Absorb
-                || forcePower == (int)ForcePowerType.See;
+            return forcePower == (int)ForcePower.FP_HEAL
+                || forcePower == (int)ForcePower.FP_SPEED
+                || forcePower == (int)ForcePower.FP_TELEPATHY
+                || forcePower == (int)ForcePower.FP_RAGE
+                || forcePower == (int)ForcePower.FP_PROTECT
+                || forcePower == (int)ForcePower.FP_ABSORB
+                || forcePower == (int)ForcePower.FP_SEE;
         }
 
         internal static int DrawActivePowers(int forcePowersActive, int[] icons)

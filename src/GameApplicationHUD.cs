@@ -88,7 +88,7 @@ namespace Synotia.JediArena.Runtime
             UpdateName(hit, isTargeted, isTeamGame, viewerHud, now);
             // The tint compares against the predicted state's team, while the name colour uses the
             // target's own team.
-            UpdateTint(hit, isTargeted && HudPresenceRules.IsCrosshairTinted(isSpectatorView), isTeamGame, (Jk2Team)predicted.persistant[(int)PersistantSlot.PERS_TEAM], viewerHud);
+            UpdateTint(hit, isTargeted && HudPresenceRules.IsCrosshairTinted(isSpectatorView), isTeamGame, (Jk2Team)predicted.persistant[(int)PersistantIndex.PERS_TEAM], viewerHud);
         }
 
         private void UpdateName(CrosshairHit hit, bool isTargeted, bool isTeamGame, PlayerHudState hudState, int now)

@@ -146,7 +146,7 @@ namespace Synotia.JediArena.Runtime
         {
             // Gametypes ordered at or after GT_TEAM count as team games; every other gametype is
             // tinted white.
-            bool isTeamGame = m_GameState.ActiveJk2Gametype >= Jk2GameType.GT_TEAM;
+            bool isTeamGame = m_GameState.ActiveJk2Gametype >= Jk2Gametype.GT_TEAM;
             Color tint = Color.white;
             if (isTeamGame && Team == Jk2Team.TEAM_RED)
             {

@@ -276,7 +276,7 @@ namespace Synotia.JediArena.Runtime.SettingsManagement
 
         private void SetServerRules(bool isTeamGame, int maxForceRank, bool isFreeSaber, int forceTeam)
         {
-            m_Gametype = isTeamGame ? Jk2Gametype.Team : Jk2Gametype.Ffa;
+            m_Gametype = isTeamGame ? Jk2Gametype.GT_TEAM : Jk2Gametype.GT_FFA;
             m_MaxForceRank = maxForceRank;
             m_IsFreeSaber = isFreeSaber;
             m_ForceTeam = forceTeam;

@@ -182,8 +182,8 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
         {
             // The toggle bit is stripped before the range check. An out-of-range anim leaves the
             // pose unchanged but the body stays shown.
-            var anim = legsAnim & ~AnimationSupport.ANIM_TOGGLEBIT;
-            if (anim < 0 || anim >= (int)Animations.MAX)
+            var anim = legsAnim & ~Jk2Constants.ANIM_TOGGLEBIT;
+            if (anim < 0 || anim >= (int)Jk2Anim.MAX_ANIMATIONS)
             {
                 return;
             }
@@ -195,13 +195,13 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             var duration = data.IsLooping ? animDuration : Mathf.Max(animDuration, k_SettleMs);
 
             body.isToggled = !body.isToggled;
-            var time = body.isToggled ? anim | AnimationSupport.ANIM_TOGGLEBIT : anim;
+            var time = body.isToggled ? anim | Jk2Constants.ANIM_TOGGLEBIT : anim;
             body.view.Advance(time, time, duration, 1f, 1f, resetFirstFrame: 0);
         }
 
         static void ApplyWeapon(Body body, int weapon)
         {
-            if (weapon == (int)Weapon.WP_SABER)
+            if (weapon == (int)Jk2Weapon.WP_SABER)
             {
                 body.hilt.ShowInHand(body.view.BladeBone);
             }

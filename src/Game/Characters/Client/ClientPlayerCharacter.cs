@@ -543,7 +543,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             Physics.SyncTransforms();
             if (IsFollowing) return;
             NetworkedGameState gameState = NetworkedGameState.Singleton;
-            Jk2Gametype gametype = gameState != null ? gameState.ActiveJk2Gametype : Jk2Gametype.Ffa;
+            Jk2Gametype gametype = gameState != null ? gameState.ActiveJk2Gametype : Jk2Gametype.GT_FFA;
             // Only the last 64 commands are still in the ring, so replay cannot start before that
             // point. Commands at or before the authoritative commandTime are already applied and
             // are skipped.

@@ -59,9 +59,9 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             var offset = muzzleOffset;
             switch (ps.weapon)
             {
-                case (int)Weapon.WP_STUN_BATON:
-                case (int)Weapon.WP_DISRUPTOR:
-                case (int)Weapon.WP_SABER:
+                case (int)Jk2Weapon.WP_STUN_BATON:
+                case (int)Jk2Weapon.WP_DISRUPTOR:
+                case (int)Jk2Weapon.WP_SABER:
                     offset = Vector3.zero;
                     break;
             }
@@ -115,7 +115,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             }
 
             // The weapon's muzzle offset applied on the forward/right axes.
-            var muzzleOffset = viewer.weapon > (int)Weapon.WP_NONE && viewer.weapon < (int)Weapon.WP_NUM_WEAPONS
+            var muzzleOffset = viewer.weapon > (int)Jk2Weapon.WP_NONE && viewer.weapon < (int)Jk2Weapon.WP_NUM_WEAPONS
                 ? m_Weapons[viewer.weapon].muzzlePoint
                 : Vector3.zero;
 

@@ -196,7 +196,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             }
 
             if (hasDirection
-                && state.weapon == (byte)Jk2Weapon.TripMine
+                && state.weapon == (byte)Jk2Weapon.WP_TRIP_MINE
                 && state.Has(MissileStateFlags.Beam)
                 && state.Has(MissileStateFlags.Firing)
                 && m_EffectFactory != null)
@@ -213,7 +213,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             string effectKey = alt ? info.altMissileEffect : info.missileEffect;
             if (string.IsNullOrEmpty(effectKey))
                 return;
-            if (alt && state.weapon == (byte)Jk2Weapon.Bryar)
+            if (alt && state.weapon == (byte)Jk2Weapon.WP_BRYAR_PISTOL)
             {
                 // Plays generic1 minus one crackles, so 3 gives two; a value of 1 or less gives
                 // none.
@@ -226,9 +226,9 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
         static bool IsTumbling(in MissileState state)
         {
             return state.pos.trType == TrajectoryType.TR_GRAVITY
-                && (state.weapon == (byte)Jk2Weapon.Thermal
-                    || state.weapon == (byte)Jk2Weapon.TripMine
-                    || state.weapon == (byte)Jk2Weapon.Detpack);
+                && (state.weapon == (byte)Jk2Weapon.WP_THERMAL
+                    || state.weapon == (byte)Jk2Weapon.WP_TRIP_MINE
+                    || state.weapon == (byte)Jk2Weapon.WP_DET_PACK);
         }
     }
 }

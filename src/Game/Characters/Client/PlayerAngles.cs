@@ -80,7 +80,7 @@ public sealed class PlayerAngles
         var torsoAngles = Vector3.zero;
         // Both swings are forced on every frame, except when walking backward in the weapon-ready
         // torso pose. In that pose they start only once the angle leaves its swing tolerance.
-        if (input.legsAnim != (int)Animations.WALKBACKWARD ||
+        if (input.legsAnim != (int)Jk2Anim.BOTH_WALKBACK1 ||
             input.torsoAnim != PlayerMovement.WeaponReadyAnim(input.weapon))
         {
             m_IsTorsoPitching = true;
@@ -289,10 +289,10 @@ public sealed class PlayerAngles
     static bool IsRollAnim(int legsAnim)
     {
         return
-            legsAnim == (int)Animations.ROLL_STAB ||
-            legsAnim == (int)Animations.ROLL_SLASH ||
-            legsAnim == (int)Animations.ROLL_FORCE ||
-            legsAnim == (int)Animations.ROLL_SLASH_REVERSE;
+            legsAnim == (int)Jk2Anim.BOTH_ROLL_STAB ||
+            legsAnim == (int)Jk2Anim.BOTH_ROLL_SLASH ||
+            legsAnim == (int)Jk2Anim.BOTH_ROLL_FORCE ||
+            legsAnim == (int)Jk2Anim.BOTH_ROLL_SLASH_REVERSE;
     }
 
     /// <summary>

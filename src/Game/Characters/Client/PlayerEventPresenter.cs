@@ -333,7 +333,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             var state = m_IsLocal ? LocalViewer.State : null;
             int weapon = state != null ? state.weapon : m_Networked.RemoteState.weapon;
             // Weapon 0 and values at or above NUM_WEAPONS are rejected before the table lookup.
-            if (weapon <= 0 || weapon >= (int)Weapon.NUM_WEAPONS)
+            if (weapon <= 0 || weapon >= (int)Jk2Weapon.WP_NUM_WEAPONS)
                 return;
 
             WeaponClientInfo info = WeaponClientTable.Get(weapon);

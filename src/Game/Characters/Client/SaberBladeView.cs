@@ -404,7 +404,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
         {
             NetworkedGameState shared = NetworkedGameState.Singleton;
             // Without shared game state the color resolves as in FFA.
-            Jk2Gametype gametype = shared != null ? shared.ActiveJk2Gametype : Jk2Gametype.FFA;
+            Jk2Gametype gametype = shared != null ? shared.ActiveJk2Gametype : Jk2Gametype.GT_FFA;
             SaberColor color = SaberColors.Resolve(
                 m_Networked.CharacterState.SaberColor,
                 gametype,

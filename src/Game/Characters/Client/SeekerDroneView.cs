@@ -47,7 +47,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
 		public void Tick(in PlayerViewFrame frame)
 		{
 			// Hiding only deactivates; the instance is kept for reuse.
-			if ((frame.state.eFlags & JediEntityFlags.EF_SEEKERDRONE) == 0u || frame.isHidden)
+			if ((frame.state.eFlags & EntityFlags.EF_SEEKERDRONE) == 0u || frame.isHidden)
 			{
 				Hide();
 				return;

@@ -51,7 +51,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
 
             // HOLDABLE is a bitmask with bit i set for each held slot. Shift binds tighter than &,
             // so this tests stats & (1 << i).
-            return (ps.stats[(int)EStat.HOLDABLE] & 1 << i) != 0;
+            return (ps.stats[(int)StatIndex.STAT_HOLDABLE_ITEMS] & 1 << i) != 0;
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             int direction)
         {
             // While weapons are disabled or an emplacement is in use, the selection never changes.
-            if ((ps.pm_flags & (int)PlayerMoveFlags.PMF_NOWEAPON) != 0 || ps.emplacedIndex != 0)
+            if ((ps.pm_flags & PmFlags.PMF_NOWEAPON) != 0 || ps.emplacedIndex != 0)
             {
                 return weaponSelect;
             }
@@ -106,7 +106,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             out bool isSaberSwitch)
         {
             isSaberSwitch = false;
-            if ((ps.pm_flags & (int)PlayerMoveFlags.PMF_NOWEAPON) != 0 || ps.emplacedIndex != 0)
+            if ((ps.pm_flags & PmFlags.PMF_NOWEAPON) != 0 || ps.emplacedIndex != 0)
             {
                 return k_NoSelection;
             }
@@ -132,7 +132,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             }
             else
             {
-                num = (ps.stats[(int)EStat.HOLDABLE] & 1 << 2) != 0 ? 2 : 1;
+                num = (ps.stats[(int)StatIndex.STAT_HOLDABLE_ITEMS] & 1 << 2) != 0 ? 2 : 1;
             }
 
             // Keys 14 and 15 land past slot 14 and are rejected here.

@@ -233,9 +233,9 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Networked
 
             // Values outside the Black..DualKyber range are stored as Unknown, not rejected. This
             // relies on those enum members being numbered without gaps between them.
-            var clampedColor = saberColor >= (int)SaberColor.Black && saberColor <= (int)SaberColor.DualKyber
+            var clampedColor = saberColor >= (int)SaberColor.SABER_RED && saberColor <= (int)SaberColor.SABER_PURPLE
                 ? saberColor
-                : (int)SaberColor.Unknown;
+                : (int)SaberColor.NUM_SABER_COLORS;
             
             m_SaberColor.Value = (byte)clampedColor;
         }
@@ -349,7 +349,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Networked
         /// <summary>
         /// The colour travels as a byte and starts as Unknown until the server sets one.
         /// </summary>
-        readonly NetworkVariable<byte> m_SaberColor = new((byte) SaberColor.Unknown);
+        readonly NetworkVariable<byte> m_SaberColor = new((byte) SaberColor.NUM_SABER_COLORS);
         readonly NetworkVariable<byte> m_SaberHilt = new(0);
         readonly NetworkVariable<int> m_SpectatorClient = new(-1);
         readonly NetworkVariable<int> m_Wins = new(0);

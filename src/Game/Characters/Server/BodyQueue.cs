@@ -35,9 +35,9 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
             this.m_BodyQueIndex = (this.m_BodyQueIndex + 1) % this.m_BodyQue.Length;
             int weaponState = ps.weapon;
             // A corpse whose saber is in flight is recorded as holding the blaster.
-            if (weaponState == (int)WeaponNumber.WP_SABER && ps.saberInFlight)
+            if (weaponState == (int)Jk2Weapon.WP_SABER && ps.saberInFlight)
             {
-                weaponState = (int)WeaponNumber.WP_BLASTER;
+                weaponState = (int)Jk2Weapon.WP_BLASTER;
             }
 
             this.m_BodyQue[originalIndex] = new BodyQueueEntry

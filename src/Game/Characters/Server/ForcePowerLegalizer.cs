@@ -67,9 +67,9 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
             // The incoming rank is skipped; the output carries maxRank instead.
             ReadField(config, ref position);
             int side = Atoi(ReadField(config, ref position));
-            if (side != (int)ForceSide.Light && side != (int)ForceSide.Dark)
+            if (side != Jk2Constants.FORCE_LIGHTSIDE && side != Jk2Constants.FORCE_DARKSIDE)
             {
-                side = (int)ForceSide.Dark;
+                side = Jk2Constants.FORCE_DARKSIDE;
                 isLegal = false;
             }
             if (teamForce != 0 && side != teamForce) side = teamForce;
@@ -160,7 +160,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
                 bool disabled = (fpDisabled & (1 << index)) != 0;
                 if (wrongSide || disabled) finalPowers[index] = 0;
             }
-            if (gametype < Jk2Gametype.Team)
+            if (gametype < Jk2Gametype.GT_TEAM)
             {
                 finalPowers[(int)ForcePower.FP_TEAM_HEAL] = 0;
                 finalPowers[(int)ForcePower.FP_TEAM_FORCE] = 0;

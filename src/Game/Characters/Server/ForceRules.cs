@@ -45,12 +45,12 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         {
             // Valid ranks run from 0 to MASTERY_JEDI_MASTER inclusive; anything else throws
             // instead of being clamped.
-            if (maxForceRank < 0 || maxForceRank > (int)ForceMastery.MASTERY_JEDI_MASTER)
+            if (maxForceRank < 0 || maxForceRank > Jk2Constants.MAX_FORCE_RANK)
             {
                 throw new ArgumentOutOfRangeException(
                     nameof(maxForceRank),
                     maxForceRank,
-                    $"g_maxForceRank muss in 0..{(int)ForceMastery.MASTERY_JEDI_MASTER} liegen.");
+                    $"g_maxForceRank muss in 0..{Jk2Constants.MAX_FORCE_RANK} liegen.");
             }
 
             // Zero is accepted; only negative regen times are rejected.

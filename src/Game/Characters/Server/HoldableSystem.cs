@@ -140,7 +140,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
                 return;
             }
 
-            if (state.weapon == (int)WeaponNumber.WP_SABER)
+            if (state.weapon == (int)Jk2Weapon.WP_SABER)
             {
                 // "sorry, no sniping with the saber!"
                 return;

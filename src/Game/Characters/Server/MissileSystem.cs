@@ -291,7 +291,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
             Vector3 dest = targ.currentOrigin + (targ.mins + targ.maxs) * 0.5f;
             Vector3 zero = Vector3.zero;
             PmoveTrace tr = Trace(origin, zero, zero, dest,
-                k_EntityNumNone, PmoveTrace.k_ContentSolid);
+                k_EntityNumNone, ContentFlags.CONTENTS_SOLID);
             // The target is in view if the line to its center is clear or stops on the target
             // itself.
             if (tr.fraction == 1f || tr.entityNum == targ.EntityNumber) return true;
@@ -300,7 +300,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
             // with a fully clear line.
             for (int i = 0; i < s_CanDamageOffsets.Length; i++) {
                 tr = Trace(origin, zero, zero, dest + s_CanDamageOffsets[i],
-                    k_EntityNumNone, PmoveTrace.k_ContentSolid);
+                    k_EntityNumNone, ContentFlags.CONTENTS_SOLID);
                 if (tr.fraction == 1f) return true;
             }
             return false;
@@ -368,7 +368,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
             missile.eType = EntityType.ET_MISSILE;
             missile.parent = owner;
             missile.ownerNum = owner != null ? owner.EntityNumber : k_EntityNumNone;
-            if (altFire) missile.eFlags |= Jk2MissileFlags.SO_EF_ALTFIRE;
+            if (altFire) missile.eFlags |= EntityFlags.EF_ALT_FIRING;
             missile.pos.trType = TrajectoryType.TR_LINEAR;
             missile.pos.trTime = Time;
             missile.pos.trBase = org;
@@ -430,7 +430,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
             // Shrapnel keeps a quarter of its speed and falls under gravity. It comes to rest on a
             // floor-like plane (normal y > 0.7) once its upward speed is below k_BounceStopSpeed,
             // and it thinks again in 100 ms.
-            if ((ent.eFlags & Jk2MissileFlags.EF_BOUNCE_SHRAPNEL) != 0) {
+            if ((ent.eFlags & EntityFlags.EF_BOUNCE_SHRAPNEL) != 0) {
                 ent.pos.trDelta *= k_ShrapnelBounceScale;
                 ent.pos.trType = TrajectoryType.TR_GRAVITY;
 
@@ -440,7 +440,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
                     ent.nextthink = Time + k_ShrapnelStopThinkDelay;
                     return;
                 }
-            } else if ((ent.eFlags & Jk2MissileFlags.EF_BOUNCE_HALF) != 0) {
+            } else if ((ent.eFlags & EntityFlags.EF_BOUNCE_HALF) != 0) {
                 ent.pos.trDelta *= k_HalfBounceScale;
                 if (trace.planeNormal.y > k_HalfBounceStopNormalUp &&
                     ent.pos.trDelta.magnitude < k_BounceStopSpeed) {
@@ -449,7 +449,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
                 }
             }
 
-            if (ent.weapon == (int)Weapon.WP_THERMAL) {
+            if (ent.weapon == (int)Jk2Weapon.WP_THERMAL) {
                 Sound(ent, string.Format(k_ThermalBounceSoundFormat, Irand(1, k_ThermalBounceSoundCount)));
             }
 
@@ -488,8 +488,8 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
                 // A stationary missile is affected only if it is a thermal that is not stuck. Even
                 // then it is never reflected below, because only moving missiles are.
                 bool stationary = missile.pos.trType == TrajectoryType.TR_STATIONARY;
-                if (stationary && ((missile.eFlags & Jk2MissileFlags.EF_MISSILE_STICK) != 0 ||
-                                   missile.weapon != (int)Weapon.WP_THERMAL)) {
+                if (stationary && ((missile.eFlags & EntityFlags.EF_MISSILE_STICK) != 0 ||
+                                   missile.weapon != (int)Jk2Weapon.WP_THERMAL)) {
                     continue;
                 }
 
@@ -542,7 +542,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
             if (ent.passThroughNum != 0 && tr.entityNum == ent.passThroughNum - 1) {
                 ent.currentOrigin = origin;
             } else if (tr.fraction != 1f) {
-                if ((tr.surfaceFlags & PmoveTrace.SURF_NOIMPACT) != 0) {
+                if ((tr.surfaceFlags & ContentFlags.SURF_NOIMPACT) != 0) {
                     FreeEntity(ent);
                     return;
                 }
@@ -566,18 +566,18 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
             // unlimited.
             bool canBounce = ent.bounceCount > 0 || ent.bounceCount == k_IndefiniteBounces;
             if (!takesDamage && canBounce &&
-                (ent.eFlags & (Jk2MissileFlags.EF_BOUNCE | Jk2MissileFlags.EF_BOUNCE_HALF)) != 0) {
+                (ent.eFlags & (EntityFlags.EF_BOUNCE | EntityFlags.EF_BOUNCE_HALF)) != 0) {
                 BounceMissile(ent, trace);
                 AddEvent(ent, EntityEvent.EV_GRENADE_BOUNCE, Vector3.zero, k_EntityNumNone);
                 return;
             }
 
             bool bounceShrapnel =
-                !takesDamage && canBounce && (ent.eFlags & Jk2MissileFlags.EF_BOUNCE_SHRAPNEL) != 0;
+                !takesDamage && canBounce && (ent.eFlags & EntityFlags.EF_BOUNCE_SHRAPNEL) != 0;
 
             // Force fields bounce only missiles that have no splash.
             bool forceFieldBounce =
-                (trace.surfaceFlags & PmoveTrace.SURF_FORCEFIELD) != 0 &&
+                (trace.surfaceFlags & ContentFlags.SURF_FORCEFIELD) != 0 &&
                 ent.splashDamage == 0 && ent.splashRadius == 0f && canBounce;
 
             if (bounceShrapnel || forceFieldBounce) {
@@ -585,7 +585,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
                 // Once the bounces run out, the shrapnel flag is cleared, so the next impact kills
                 // the projectile.
                 if (ent.bounceCount < 1) {
-                    ent.eFlags &= ~Jk2MissileFlags.EF_BOUNCE_SHRAPNEL;
+                    ent.eFlags &= ~EntityFlags.EF_BOUNCE_SHRAPNEL;
                 }
                 return;
             }
@@ -609,7 +609,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
                 } else {
                     // Sticking missiles attach to surfaces that take no damage. They stay missiles
                     // and are not killed.
-                    if (!takesDamage && (ent.eFlags & Jk2MissileFlags.EF_MISSILE_STICK) != 0) {
+                    if (!takesDamage && (ent.eFlags & EntityFlags.EF_MISSILE_STICK) != 0) {
                         Callbacks?.Touch(ent, other, trace);
                         AddEvent(ent, EntityEvent.EV_MISSILE_STICK, Vector3.zero, k_EntityNumNone);
                         return;
@@ -653,7 +653,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
                 EntityEvent.EV_SABER_BLOCK, ent.currentOrigin, normal, 0);
 
             PlayerState ps = blocker.ps;
-            int reflectLevel = ps.fd.forcePowerLevel[(int)ForcePowers.FP_SABERDEFEND];
+            int reflectLevel = ps.fd.forcePowerLevel[(int)ForcePower.FP_SABERDEFEND];
             // Rising (positive y velocity) or moving backward lowers the defend level by one, but
             // never below 0. Level 1 destroys the missile, level 2 deflects it along the blocker's
             // view, and any other level reflects it.
@@ -681,10 +681,10 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
 
         private static bool IsBlockable(MissileEntity ent) {
             return ent.weapon != k_LightMass &&
-                   ent.weapon != (int)Weapon.WP_THERMAL &&
-                   ent.weapon != (int)Weapon.WP_TRIP_MINE &&
-                   ent.weapon != (int)Weapon.WP_DET_PACK &&
-                   ent.weapon != (int)Weapon.WP_DEMP2 &&
+                   ent.weapon != (int)Jk2Weapon.WP_THERMAL &&
+                   ent.weapon != (int)Jk2Weapon.WP_TRIP_MINE &&
+                   ent.weapon != (int)Jk2Weapon.WP_DET_PACK &&
+                   ent.weapon != (int)Jk2Weapon.WP_DEMP2 &&
                    ent.methodOfDeath != MeansOfDeath.MOD_REPEATER_ALT &&
                    ent.methodOfDeath != MeansOfDeath.MOD_FLECHETTE_ALT_SPLASH;
         }
@@ -698,14 +698,14 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
             // Most weapons deal plain direct damage. Flechette alt-fire runs the Think callback
             // instead of dealing damage. The others in this check deal damage with
             // k_DamageHalfAbsorb.
-            if (ent.weapon != (int)Weapon.WP_BOWCASTER &&
-                ent.weapon != (int)Weapon.WP_FLECHETTE &&
+            if (ent.weapon != (int)Jk2Weapon.WP_BOWCASTER &&
+                ent.weapon != (int)Jk2Weapon.WP_FLECHETTE &&
                 ent.weapon != k_LightMass) {
                 Damage(other, owner, velocity, ent.currentOrigin, ent.damage, 0, ent.methodOfDeath);
                 return;
             }
-            if (ent.weapon == (int)Weapon.WP_FLECHETTE &&
-                (ent.eFlags & Jk2MissileFlags.SO_EF_ALTFIRE) != 0) {
+            if (ent.weapon == (int)Jk2Weapon.WP_FLECHETTE &&
+                (ent.eFlags & EntityFlags.EF_ALT_FIRING) != 0) {
                 Callbacks?.Think(ent);
                 return;
             }
@@ -724,7 +724,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
             // miss, with a metal variant for metal-step surfaces.
             if (otherTakesDamage && other.client != null) {
                 AddEvent(ent, EntityEvent.EV_MISSILE_HIT, trace.planeNormal, other.number);
-            } else if ((trace.surfaceFlags & PmoveTrace.SURF_METALSTEPS) != 0) {
+            } else if ((trace.surfaceFlags & ContentFlags.SURF_METALSTEPS) != 0) {
                 AddEvent(ent, EntityEvent.EV_MISSILE_MISS_METAL, trace.planeNormal, k_EntityNumNone);
             } else {
                 AddEvent(ent, EntityEvent.EV_MISSILE_MISS, trace.planeNormal, k_EntityNumNone);
@@ -836,7 +836,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
                 // Walls, ceilings, and any plane under zero or negative gravity bounce it, if it
                 // has a bounce flag.
                 if (gravity <= 0f || tr.planeNormal.y < k_FloorNormalUp) {
-                    if ((ent.eFlags & (Jk2MissileFlags.EF_BOUNCE | Jk2MissileFlags.EF_BOUNCE_HALF)) != 0) {
+                    if ((ent.eFlags & (EntityFlags.EF_BOUNCE | EntityFlags.EF_BOUNCE_HALF)) != 0) {
                         // A bouncing object with no room to move is parked at the contact point,
                         // with zero velocity.
                         if (tr.fraction <= 0f) {
@@ -864,7 +864,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
             float dot = Vector3.Dot(velocity, trace.planeNormal);
             ent.pos.trDelta = velocity - 2f * dot * trace.planeNormal;
 
-            if ((ent.eFlags & Jk2MissileFlags.EF_BOUNCE_HALF) != 0) {
+            if ((ent.eFlags & EntityFlags.EF_BOUNCE_HALF) != 0) {
                 ent.pos.trDelta *= k_ObjectBounceScale;
                 // With negative gravity the checks are mirrored: a ceiling acts as the floor, and
                 // the speed limit applies downward.
@@ -990,7 +990,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
 
             // A general det pack physics object only fires its touch callback here. Its trajectory
             // is not restarted.
-            if (ent.weapon == (int)Weapon.WP_DET_PACK && ent.eType == EntityType.ET_GENERAL && ent.physicsObject) {
+            if (ent.weapon == (int)Jk2Weapon.WP_DET_PACK && ent.eType == EntityType.ET_GENERAL && ent.physicsObject) {
                 if (ent.touch != MissileTouch.None) {
                     Callbacks?.Touch(ent, ResolveEntity(trace.entityNum), trace);
                 }
@@ -1127,7 +1127,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
                 origin = ent.currentOrigin,
                 direction = direction,
                 weapon = (byte)ent.weapon,
-                flags = (ent.eFlags & Jk2MissileFlags.SO_EF_ALTFIRE) != 0 ? WeaponEventFlags.AltFire : WeaponEventFlags.None,
+                flags = (ent.eFlags & EntityFlags.EF_ALT_FIRING) != 0 ? WeaponEventFlags.AltFire : WeaponEventFlags.None,
                 otherEntityNum = (ushort)otherEntityNum,
                 parameter = ent.generic1,
             });
@@ -1229,7 +1229,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
 
         private static MissileState BuildState(MissileEntity ent) {
             MissileStateFlags flags = MissileStateFlags.None;
-            if ((ent.eFlags & Jk2MissileFlags.SO_EF_ALTFIRE) != 0) {
+            if ((ent.eFlags & EntityFlags.EF_ALT_FIRING) != 0) {
                 flags |= MissileStateFlags.AltFire;
             }
             if (ent.eType == EntityType.ET_MISSILE) {
@@ -1247,7 +1247,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
 
             // A det pack publishes pos2 only when its count is -1. Other weapons publish pos1. A
             // direction is sent only for resting missiles.
-            Vector3 direction = ent.weapon == (int)Weapon.WP_DET_PACK
+            Vector3 direction = ent.weapon == (int)Jk2Weapon.WP_DET_PACK
                 ? (ent.count == -1 ? ent.pos2 : Vector3.zero)
                 : ent.pos1;
             bool hasDirection = ent.pos.trType == TrajectoryType.TR_STATIONARY && direction != Vector3.zero;

@@ -33,11 +33,11 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         }
 
         /// <summary>
-        /// Every value other than TeamId.One yields the team two list.
+        /// Every value other than TeamId.TeamOne yields the team two list.
         /// </summary>
         public IReadOnlyList<SpawnPointData> GetTeamSpots(TeamId team)
         {
-            return team == TeamId.One ? m_TeamOneSpots : m_TeamTwoSpots;
+            return team == TeamId.TeamOne ? m_TeamOneSpots : m_TeamTwoSpots;
         }
 
         public void SetSpawnPoints(SpawnPointData[] freePoints, SpawnPointData[] teamOnePoints, SpawnPointData[] teamTwoPoints)

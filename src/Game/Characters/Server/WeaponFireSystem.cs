@@ -780,7 +780,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         private bool IsShotBlockedBySaber(in MissileSystem.TraceEntity traceEnt, in PmoveTrace tr, MeansOfDeath mod)
         {
             return traceEnt.client is ICombatEntity target
-                   && target.ps.fd.forcePowerLevel[(int)ForcePowers.Saberdefend] >= 3
+                   && target.ps.fd.forcePowerLevel[(int)ForcePower.FP_SABERDEFEND] >= 3
                    && m_Host.SaberCanBlock(target, tr.endpos, 0, mod, thrownMissile: true);
         }
 
@@ -846,8 +846,8 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
             SetBox(missile, k_RocketSize);
             missile.damage = k_RocketDamage;
             missile.dflags = 128;
-            missile.methodOfDeath = altFire ? MeansOfDeath.MOD_ROCKET_ALT : MeansOfDeath.MOD_ROCKET;
-            missile.splashMethodOfDeath = altFire ? MeansOfDeath.MOD_ROCKET_SPLASH_ALT : MeansOfDeath.MOD_ROCKET_SPLASH;
+            missile.methodOfDeath = altFire ? MeansOfDeath.MOD_ROCKET_HOMING : MeansOfDeath.MOD_ROCKET;
+            missile.splashMethodOfDeath = altFire ? MeansOfDeath.MOD_ROCKET_HOMING_SPLASH : MeansOfDeath.MOD_ROCKET_SPLASH;
             missile.clipmask = k_ShotMask;
             missile.splashDamage = k_RocketSplashDamage;
             missile.splashRadius = k_RocketSplashRadius;

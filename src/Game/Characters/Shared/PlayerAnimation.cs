@@ -1,4 +1,5 @@
 using UnityEngine;
+using Anim = Synotia.JediArena.Runtime.Game.Characters.Shared.SetAnim;
 
 namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 {
@@ -245,7 +246,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 
         public static bool SaberInParry(int move)
         {
-            return move >= (int)SaberMove.LS_PARRY_UP && move <= (int)SaberMove.LS_PARRY_BL;
+            return move >= (int)SaberMove.LS_PARRY_UP && move <= (int)SaberMove.LS_PARRY_LL;
         }
 
         public static bool SaberInReflect(int move)
@@ -618,7 +619,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             // The torso uses the full frame count even for holdless timing, while the legs pass
             // one frame fewer.
             ps.torsoTimer = HoldTime(data, data.numFrames, setAnimFlags);
-            if ((ps.fd.forcePowersActive & (1 << (int)Force.RAGE)) != 0)
+            if ((ps.fd.forcePowersActive & (1 << (int)ForcePower.FP_RAGE)) != 0)
             {
                 // With Rage active, 1000 becomes 588.
                 ps.torsoTimer = (int)(ps.torsoTimer / k_RageTorsoTimerDivisor);
@@ -649,13 +650,13 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             AnimationData data = pm.animations[anim];
             int numFrames = data.numFrames - 1;
             ps.legsTimer = HoldTime(data, numFrames, setAnimFlags);
-            if ((ps.fd.forcePowersActive & (1 << (int)Force.RAGE)) != 0)
+            if ((ps.fd.forcePowersActive & (1 << (int)ForcePower.FP_RAGE)) != 0)
             {
                 // Rage takes precedence over Speed: 1000 becomes 769 under Rage, or 588 under
                 // Speed alone.
                 ps.legsTimer = (int)(ps.legsTimer / k_RageLegsTimerDivisor);
             }
-            else if ((ps.fd.forcePowersActive & (1 << (int)Force.SPEED)) != 0)
+            else if ((ps.fd.forcePowersActive & (1 << (int)ForcePower.FP_SPEED)) != 0)
             {
                 ps.legsTimer = (int)(ps.legsTimer / k_SpeedLegsTimerDivisor);
             }
@@ -712,7 +713,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         /// </summary>
         private static int ReplaceSaberStandForDualBlade(PlayerState ps, int anim)
         {
-            if (InSaberStandAnim(anim) && ps.weapon == (int)Weapon.SABER && ps.dualBlade)
+            if (InSaberStandAnim(anim) && ps.weapon == (int)Jk2Weapon.WP_SABER && ps.dualBlade)
             {
                 return (int)Jk2Anim.BOTH_BUTTON_HOLD;
             }

@@ -18,6 +18,10 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         public const int PMF_UPDATE_ANIM = 2048;
         public const int PMF_FOLLOW = 4096;
         public const int PMF_SCOREBOARD = 8192;
+        /// <summary>
+        /// Set while the player may not select or use weapons.
+        /// </summary>
+        public const int PMF_NOWEAPON = 16384;
         
         /// <summary>
         /// Worked: 32 + 64 + 256 = 352, the union of PMF_TIME_LAND, PMF_TIME_KNOCKBACK and

@@ -1,5 +1,3 @@
-using Synotia.JediArena.Runtime.Game.Weapons;
-
 namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 {
     // Treibt PlayerMovement.Pmove mit einem wiederverwendeten PmoveContext.

@@ -88,7 +88,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             // Without attack held, only starts, basic attacks, transitions and bounces go on to a
             // follow-up. Anything else, parries included, drops to ready and stops here, so the
             // parry counter below is only reached with attack held.
-            if ((pm.cmd.buttons & HoldButtons.Attack) == 0)
+            if ((pm.cmd.buttons & CommandButtons.BUTTON_ATTACK) == 0)
             {
                 UpdateWeaponStateWithoutAttack(ps);
                 if (!TryGetFollowUpMove(pm, curmove, out newmove))
@@ -102,7 +102,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             // made again on a later frame.
             if (ps.weaponTime > 0)
             {
-                ps.weaponstate = (int)GameWeaponState.FIRING;
+                ps.weaponstate = (int)WeaponState.WEAPON_FIRING;
                 return false;
             }
 
@@ -148,8 +148,8 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             if (directAnim)
             {
                 PlayerAnimation.SetAnim(
-                    pm, (int)SetAnimParts.Legs, (int)pm.saberMoves[newmove].animToUse,
-                    (int)AnimFlag.OverrideLegs | (int)AnimFlag.Hold, k_DirectAnimBlendTime);
+                    pm, (int)SetAnim.SETANIM_LEGS, (int)pm.saberMoves[newmove].animToUse,
+                    (int)SetAnim.SETANIM_FLAG_OVERRIDE | (int)SetAnim.SETANIM_FLAG_HOLD, k_DirectAnimBlendTime);
             }
 
             // After the new move is set, the weapon stays busy for as long as the torso timer.
@@ -163,11 +163,11 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         {
             if (ps.weaponTime != 0)
             {
-                ps.weaponstate = (int)GameWeaponState.FIRING;
+                ps.weaponstate = (int)WeaponState.WEAPON_FIRING;
             }
-            else if (ps.weaponstate != (int)GameWeaponState.READY)
+            else if (ps.weaponstate != (int)WeaponState.WEAPON_READY)
             {
-                ps.weaponstate = (int)GameWeaponState.IDLE;
+                ps.weaponstate = (int)WeaponState.WEAPON_IDLE;
             }
         }
 
@@ -295,7 +295,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             // parry leaves the weapon state as it was.
             if (!firstParry)
             {
-                ps.weaponstate = (int)GameWeaponState.READY;
+                ps.weaponstate = (int)WeaponState.WEAPON_READY;
             }
         }
 
@@ -328,7 +328,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             }
 
             SaberQuadrant startQuad = pm.saberMoves[ps.saberMove].startQuad;
-            int bounceMove = (pm.cmd.buttons & HoldButtons.Attack) != 0
+            int bounceMove = (pm.cmd.buttons & CommandButtons.BUTTON_ATTACK) != 0
                 ? BounceIntoNewAttack(pm, startQuad)
                 : ReturnMoveForStartQuad(startQuad);
             SetSaberMove(pm, bounceMove);
@@ -389,8 +389,8 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             bool winningAtEnd = victory && IsSaberLockAnim(ps.torsoAnim);
             int referenceAnim = ApplyLockBreakMoves(ps, genemy, victory);
 
-            PlayerAnimation.SetAnim(pm, (int)SetAnimParts.Both, referenceAnim,
-                (int)AnimFlag.OverrideLegs | (int)AnimFlag.Hold, -1);
+            PlayerAnimation.SetAnim(pm, (int)SetAnim.SETANIM_BOTH, referenceAnim,
+                (int)SetAnim.SETANIM_FLAG_OVERRIDE | (int)SetAnim.SETANIM_FLAG_HOLD, -1);
 
             // A win knocks the loser down; any other break pushes both players apart.
             if (winningAtEnd)
@@ -414,7 +414,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             ps.saberLockEnemy = 0;
             genemy.saberLockEnemy = 0;
 
-            ps.forceHandExtend = (int)HandExtend.WEAPONREADY;
+            ps.forceHandExtend = (int)HandExtend.HANDEXTEND_WEAPONREADY;
             // The breaker always gets a jump event, and on a draw the enemy does too. On a win the
             // loser gets one, with a random parameter from 0 to 75, only on a nonzero roll.
             pm.AddEvent(EntityEvent.EV_JUMP, 0);
@@ -547,7 +547,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 
         static void KnockDownLockLoser(PmoveContext pm, PlayerState genemy)
         {
-            genemy.forceHandExtend = (int)HandExtend.KNOCKDOWN;
+            genemy.forceHandExtend = (int)HandExtend.HANDEXTEND_KNOCKDOWN;
             // Times are ms past the command serverTime: knockdown lasts 1100, kill credit to the
             // winner 5000, and the debounce 100.
             genemy.forceHandExtendTime = pm.cmd.serverTime + k_LockLoserKnockdownTime;
@@ -562,7 +562,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         {
             genemy.velocity = LockBreakVelocity(ps.origin, genemy.origin, 4, k_LockBreakDrawUpSpeed);
             ps.velocity = LockBreakVelocity(genemy.origin, ps.origin, 4, k_LockBreakDrawUpSpeed);
-            genemy.forceHandExtend = (int)HandExtend.WEAPONREADY;
+            genemy.forceHandExtend = (int)HandExtend.HANDEXTEND_WEAPONREADY;
         }
 
         static Vector3 LockBreakVelocity(Vector3 from, Vector3 to, int strength, float upSpeed)
@@ -582,7 +582,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             AnimationData anim = pm.animations[TorsoAnim(ps)];
             // Saber offense level plus one is the number of frames moved per advance, so level 0
             // still moves one frame and level 2 moves three.
-            int forcePowerLevel = ps.fd.forcePowerLevel[(int)ForcePower.FP_SABER_OFFENSE] + 1;
+            int forcePowerLevel = ps.fd.forcePowerLevel[(int)ForcePower.FP_SABERATTACK] + 1;
             // One past the last frame of the clip.
             int lastFrame = anim.firstFrame + anim.numFrames;
             int frame;
@@ -662,10 +662,10 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             // replays it. Moves 0 to 3 do not restart.
             if ((int)pm.saberMoves[ps.saberMove].animToUse == newAnim && newMove > 3)
             {
-                setAnimFlags |= (int)AnimFlag.RestartSame;
+                setAnimFlags |= (int)SetAnim.SETANIM_FLAG_RESTART;
             }
 
-            setAnimFlags |= (int)AnimFlag.OverrideLegs;
+            setAnimFlags |= (int)SetAnim.SETANIM_FLAG_OVERRIDE;
 
             // Saber stand animations are swapped for a torso animation matched to the legs.
             if (PlayerAnimation.InSaberStandAnim(newAnim) || newAnim == (int)Jk2Anim.BOTH_STAND1)
@@ -676,9 +676,9 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             // Full-body specials and spinning animations drive the legs as well; everything else
             // plays on the torso only.
             int parts = IsFullBodyMove(newMove) || PlayerAnimation.SpinningSaberAnim(newAnim)
-                ? (int)SetAnimParts.Both
-                : (int)SetAnimParts.Torso;
-            PlayerAnimation.SetAnim(pm, parts, newAnim, setAnimFlags | (int)AnimFlag.Hold, move.blendTime);
+                ? (int)SetAnim.SETANIM_BOTH
+                : (int)SetAnim.SETANIM_TORSO;
+            PlayerAnimation.SetAnim(pm, parts, newAnim, setAnimFlags | (int)SetAnim.SETANIM_FLAG_HOLD, move.blendTime);
 
             // If the torso is not on newAnim after SetAnim, saberMove, saberBlocking and torsoAnim
             // keep their old values and no attack event fires.
@@ -727,7 +727,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 
         static int StanceAnimOffset(PlayerState ps, int newMove)
         {
-            bool firstSaberLevel = ps.fd.saberAnimLevel <= (int)SaberLevel.FORCE_LEVEL_1;
+            bool firstSaberLevel = ps.fd.saberAnimLevel <= Jk2Constants.FORCE_LEVEL_1;
             bool hasPreciseSaberMove =
                 PlayerAnimation.SaberInIdle(newMove)
                 || PlayerAnimation.SaberInParry(newMove)
@@ -745,7 +745,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             int legsAnim = LegsAnim(pm.ps);
             bool standingAnim = (legsAnim >= (int)Jk2Anim.BOTH_STAND1 && legsAnim <= (int)Jk2Anim.BOTH_STAND4TOATTACK2)
                 || (legsAnim >= (int)Jk2Anim.TORSO_DROPWEAP1 && legsAnim <= (int)Jk2Anim.TORSO_WEAPONIDLE12);
-            bool ducked = (pm.ps.pm_flags & (int)PmFlags.Ducked) != 0;
+            bool ducked = (pm.ps.pm_flags & PmFlags.PMF_DUCKED) != 0;
             bool walkingBack = legsAnim == (int)Jk2Anim.BOTH_WALKBACK1 || legsAnim == (int)Jk2Anim.BOTH_WALKBACK2;
             // Other leg animations drive the torso too. Standing, ducked or walking back uses the
             // saber stance instead.
@@ -846,7 +846,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         {
             Vector3 start = pm.ps.origin;
             Vector3 end = start + (Vector3.down * Jk2Units.ToMeters(k_GroundTraceLength));
-            PmoveTrace tr = pm.world.Trace(start, pm.mins, pm.maxs, end, pm.ps.clientNum, (int)Contents.Solid);
+            PmoveTrace tr = pm.world.Trace(start, pm.mins, pm.maxs, end, pm.ps.clientNum, ContentFlags.CONTENTS_SOLID);
             return (start - tr.endpos).magnitude;
         }
 
@@ -897,7 +897,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             PlayerState ps = pm.ps;
             // A flip needs level 2, a rise faster than 100 units, less than 32 units above ground,
             // and no special jump already running.
-            if (ps.fd.saberAnimLevel == (int)SaberLevel.FORCE_LEVEL_2
+            if (ps.fd.saberAnimLevel == Jk2Constants.FORCE_LEVEL_2
                 && ps.velocity.y > Jk2Units.ToMeters(k_FlipMinRiseSpeed)
                 && GroundDistance(pm) < Jk2Units.ToMeters(k_SpecialJumpMaxGroundDistance)
                 && !PlayerAnimation.InSpecialJump(ps.legsAnim))
@@ -911,8 +911,8 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             }
 
             // A lunge needs level 1, ducking, and a free weapon.
-            if (ps.fd.saberAnimLevel == (int)SaberLevel.FORCE_LEVEL_1
-                && (ps.pm_flags & (int)PmFlags.Ducked) != 0
+            if (ps.fd.saberAnimLevel == Jk2Constants.FORCE_LEVEL_1
+                && (ps.pm_flags & PmFlags.PMF_DUCKED) != 0
                 && ps.weaponTime <= 0)
             {
                 return SaberLungeAttackMove(pm);
@@ -929,13 +929,13 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             }
 
             // Below level 2 only the standing backstab is available.
-            if (pm.ps.fd.saberAnimLevel < (int)SaberLevel.FORCE_LEVEL_2)
+            if (pm.ps.fd.saberAnimLevel < Jk2Constants.FORCE_LEVEL_2)
             {
                 return (int)SaberMove.LS_A_BACKSTAB;
             }
 
             // Ducking or pressing down picks the crouched back attack.
-            return (pm.ps.pm_flags & (int)PmFlags.Ducked) != 0 || pm.cmd.upmove < 0
+            return (pm.ps.pm_flags & PmFlags.PMF_DUCKED) != 0 || pm.cmd.upmove < 0
                 ? (int)SaberMove.LS_A_BACK_CR
                 : (int)SaberMove.LS_A_BACK;
         }
@@ -948,7 +948,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             PlayerState ps = pm.ps;
             Vector3 end = ps.origin + (FlatViewForward(ps) * Jk2Units.ToMeters(distance));
             tr = pm.world.Trace(ps.origin, -s_ProbeMaxs, s_ProbeMaxs, end, ps.clientNum,
-                (int)Contents.Solid | (int)Contents.PlayerClip | (int)Contents.Body);
+                ContentFlags.CONTENTS_SOLID | ContentFlags.CONTENTS_PLAYERCLIP | ContentFlags.CONTENTS_BODY);
             // A hit counts only when the trace stopped short and hit a client index from 0 to 31.
             return tr.fraction != 1f && tr.entityNum >= 0 && tr.entityNum < k_MaxClients;
         }
@@ -962,7 +962,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             ps.velocity.y = upSpeedMeters;
             ps.fd.forceJumpZStart = ps.origin.y;
             pm.AddEvent(EntityEvent.EV_JUMP, 0);
-            ps.fd.forceJumpSound = (int)ForceJumpSound.Level1;
+            ps.fd.forceJumpSound = Jk2Constants.FORCE_LEVEL_1;
             // Clears upmove in the command, so later steps of this command see no jump or crouch
             // input.
             pm.cmd.upmove = 0;
@@ -1045,7 +1045,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             }
 
             ps.torsoTimer = 0;
-            SetTorsoAnim(pm, (int)Jk2Anim.BOTH_STAND1, (int)AnimFlag.OverrideLegs);
+            SetTorsoAnim(pm, (int)Jk2Anim.BOTH_STAND1, (int)SetAnim.SETANIM_FLAG_OVERRIDE);
             ps.saberLockFrame = 0;
             return false;
         }
@@ -1053,7 +1053,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         static void UpdateHolsteredSaber(PmoveContext pm)
         {
             PlayerState ps = pm.ps;
-            const int unholsterButtons = HoldButtons.Attack | HoldButtons.ForceAffect;
+            const int unholsterButtons = CommandButtons.BUTTON_ATTACK | CommandButtons.BUTTON_ALT_ATTACK;
 
             if (ps.saberMove != (int)SaberMove.LS_READY)
             {
@@ -1062,12 +1062,12 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 
             if (LegsAnim(ps) != TorsoAnim(ps))
             {
-                SetTorsoAnim(pm, LegsAnim(ps), (int)AnimFlag.OverrideLegs);
+                SetTorsoAnim(pm, LegsAnim(ps), (int)SetAnim.SETANIM_FLAG_OVERRIDE);
             }
 
             if (PlayerAnimation.InSaberStandAnim(ps.torsoAnim))
             {
-                SetTorsoAnim(pm, (int)Jk2Anim.BOTH_STAND1, (int)AnimFlag.OverrideLegs);
+                SetTorsoAnim(pm, (int)Jk2Anim.BOTH_STAND1, (int)SetAnim.SETANIM_FLAG_OVERRIDE);
             }
 
             bool wantsToUnholster = (pm.cmd.buttons & unholsterButtons) != 0;
@@ -1098,13 +1098,13 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             {
                 // While the saber is in flight the torso holds a grip pose with the timer kept at
                 // 1, and no swing logic runs.
-                SetTorsoAnim(pm, (int)Jk2Anim.BOTH_FORCEGRIP3, (int)AnimFlag.OverrideLegs | (int)AnimFlag.Hold);
+                SetTorsoAnim(pm, (int)Jk2Anim.BOTH_FORCEGRIP3, (int)SetAnim.SETANIM_FLAG_OVERRIDE | (int)SetAnim.SETANIM_FLAG_HOLD);
                 ps.torsoTimer = 1;
                 return false;
             }
 
             // Rolling or dead players skip the rest of the saber frame.
-            if ((ps.pm_flags & (int)PmFlags.Rolling) != 0 || ps.stats[StatIndex.Health] <= 0)
+            if ((ps.pm_flags & PmFlags.PMF_ROLLING) != 0 || ps.stats[(int)StatIndex.STAT_HEALTH] <= 0)
             {
                 return false;
             }
@@ -1133,7 +1133,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             PlayerState ps = pm.ps;
             int needed = ForcePowerCosts.GetNeeded(ps, ForcePower.FP_SABERTHROW);
             bool canThrow =
-                (pm.cmd.buttons & HoldButtons.ForceAffect) != 0
+                (pm.cmd.buttons & CommandButtons.BUTTON_ALT_ATTACK) != 0
                 && ps.weaponTime < 1
                 && ps.saberCanThrow
                 && ps.fd.forcePower >= needed
@@ -1160,7 +1160,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 
             // Returns to ready only when the weapon is READY or IDLE, the timer has run out, and
             // no block is pending.
-            if ((ps.weaponstate == (int)GameWeaponState.READY || ps.weaponstate == (int)GameWeaponState.IDLE)
+            if ((ps.weaponstate == (int)WeaponState.WEAPON_READY || ps.weaponstate == (int)WeaponState.WEAPON_IDLE)
                 && ps.saberMove != (int)SaberMove.LS_READY
                 && ps.weaponTime <= 0
                 && ps.saberBlocked == (int)SaberBlockedType.BLOCKED_NONE)
@@ -1174,7 +1174,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             if ((newTorsoAnim == (int)Jk2Anim.BOTH_R_S1_START || newTorsoAnim == (int)Jk2Anim.BOTH_R_S1_STOP)
                 && newTorsoAnim != LegsAnim(ps))
             {
-                SetTorsoAnim(pm, LegsAnim(ps), (int)AnimFlag.OverrideLegs);
+                SetTorsoAnim(pm, LegsAnim(ps), (int)SetAnim.SETANIM_FLAG_OVERRIDE);
             }
         }
 
@@ -1186,7 +1186,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             PlayerState ps = pm.ps;
             if (ps.weaponTime <= 0)
             {
-                ps.weaponstate = (int)GameWeaponState.READY;
+                ps.weaponstate = (int)WeaponState.WEAPON_READY;
                 return true;
             }
 
@@ -1200,8 +1200,8 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
                 return true;
             }
 
-            PlayerAnimation.SetAnim(pm, (int)SetAnimParts.Torso, (int)move.animToUse,
-                move.animSetFlags | (int)AnimFlag.Hold, move.blendTime);
+            PlayerAnimation.SetAnim(pm, (int)SetAnim.SETANIM_TORSO, (int)move.animToUse,
+                move.animSetFlags | (int)SetAnim.SETANIM_FLAG_HOLD, move.blendTime);
             return false;
         }
 
@@ -1213,7 +1213,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         {
             PlayerState ps = pm.ps;
             // A weapon switch starts only when the weapon is not mid-fire.
-            if ((ps.weaponTime <= 0 || ps.weaponstate != (int)GameWeaponState.FIRING)
+            if ((ps.weaponTime <= 0 || ps.weaponstate != (int)WeaponState.WEAPON_FIRING)
                 && ps.weapon != pm.cmd.weapon)
             {
                 PlayerMovement.BeginWeaponChange(pm, pm.cmd.weapon);
@@ -1226,15 +1226,15 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 
             // A finished drop completes the switch and ends the frame; a finished raise becomes
             // IDLE and goes on.
-            if (ps.weaponstate == (int)GameWeaponState.DROPPING)
+            if (ps.weaponstate == (int)WeaponState.WEAPON_DROPPING)
             {
                 PlayerMovement.FinishWeaponChange(pm);
                 return false;
             }
 
-            if (ps.weaponstate == (int)GameWeaponState.RAISING)
+            if (ps.weaponstate == (int)WeaponState.WEAPON_RAISING)
             {
-                ps.weaponstate = (int)GameWeaponState.IDLE;
+                ps.weaponstate = (int)WeaponState.WEAPON_IDLE;
                 SetTorsoAnim(pm, MovingTorsoAnimForLegs(pm), 0);
             }
 
@@ -1246,7 +1246,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         /// </summary>
         static void EnterFiringState(PlayerState ps)
         {
-            ps.weaponstate = (int)GameWeaponState.FIRING;
+            ps.weaponstate = (int)WeaponState.WEAPON_FIRING;
             ps.saberAttackSequence = ps.torsoAnim;
             // A move that left the timer at zero still gets 100 ms of firing.
             if (ps.weaponTime == 0)
@@ -1274,7 +1274,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 
         static void SetTorsoAnim(PmoveContext pm, int anim, int setAnimFlags)
         {
-            PlayerAnimation.SetAnim(pm, (int)SetAnimParts.Torso, anim, setAnimFlags, k_DirectAnimBlendTime);
+            PlayerAnimation.SetAnim(pm, (int)SetAnim.SETANIM_TORSO, anim, setAnimFlags, k_DirectAnimBlendTime);
         }
 
         #endregion
@@ -1414,10 +1414,10 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
             // Level 3 and up ends the kata after more than 0 or 1 chained attacks, and level 2
             // after more than 2 to 5. Level 1 never ends it. The threshold is rolled again on each
             // call.
-            return (ps.fd.saberAnimLevel >= (int)SaberLevel.FORCE_LEVEL_3
+            return (ps.fd.saberAnimLevel >= Jk2Constants.FORCE_LEVEL_3
                     && ps.saberAttackChainCount > TimeSyncRandom.irand_timesync(
                         pm, k_StrongChainMin, k_StrongChainMax))
-                || (ps.fd.saberAnimLevel == (int)SaberLevel.FORCE_LEVEL_2
+                || (ps.fd.saberAnimLevel == Jk2Constants.FORCE_LEVEL_2
                     && ps.saberAttackChainCount > TimeSyncRandom.irand_timesync(
                         pm, k_MediumChainMin, k_MediumChainMax));
         }

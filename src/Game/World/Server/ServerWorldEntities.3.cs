@@ -53,9 +53,9 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             powerups[t] += ItemQuantity(ent) * (int)k_MillisecondsPerSecond;
 
             // Ysalamiri cancels Boon and both Enlightenment timers.
-            if (t == (int)PowerupId.PW_YSALAMIRI)
-                powerups[(int)PowerupId.PW_FORCE_BOON] = powerups[(int)PowerupId.PW_FORCE_ENLIGHTENED_LIGHT] =
-                    powerups[(int)PowerupId.PW_FORCE_ENLIGHTENED_DARK] = 0;
+            if (t == (int)Powerup.PW_YSALAMIRI)
+                powerups[(int)Powerup.PW_FORCE_BOON] = powerups[(int)Powerup.PW_FORCE_ENLIGHTENED_LIGHT] =
+                    powerups[(int)Powerup.PW_FORCE_ENLIGHTENED_DARK] = 0;
 
             // Powerups always respawn after a fixed 120 s, with no player-count scaling.
             return 120;
@@ -158,11 +158,11 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 for (int i = 0; i < choice; i++) ent = ent.teamchain;
             }
 
-            ent.contents = (int)Contents.Trigger;
+            ent.contents = ContentFlags.CONTENTS_TRIGGER;
             // Clearing these flags matters because TouchItem ignores any item that still has
             // NoDraw or NotFree.
-            ent.eFlags &= ~(EFlags.NoDraw | EFlags.NotFree);
-            ent.svFlags &= ~WorldSvFlags.NoClient;
+            ent.eFlags &= ~(EntityFlags.EF_NODRAW | EntityFlags.EF_ITEMPLACEHOLDER);
+            ent.svFlags &= ~ServerFlags.SVF_NOCLIENT;
             LinkEntity(ent);
 
             if (m_Items[ent.item].giType == ItemType.IT_POWERUP)
@@ -181,7 +181,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
 
         void TouchItem(WorldEntity ent, EntityRef other)
         {
-            if ((ent.eFlags & (EFlags.NoDraw | EFlags.NotFree)) != 0)
+            if ((ent.eFlags & (EntityFlags.EF_NODRAW | EntityFlags.EF_ITEMPLACEHOLDER)) != 0)
                 return;
 
             ItemData item = m_Items[ent.item];
@@ -203,8 +203,8 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             {
                 // Enlightenment can only be taken by the matching force side: 1 for light, 2 for
                 // dark.
-                if (item.giTag == (int)PowerupId.PW_FORCE_ENLIGHTENED_LIGHT && ps.fd.forceSide != 1) return;
-                if (item.giTag == (int)PowerupId.PW_FORCE_ENLIGHTENED_DARK && ps.fd.forceSide != 2) return;
+                if (item.giTag == (int)Powerup.PW_FORCE_ENLIGHTENED_LIGHT && ps.fd.forceSide != 1) return;
+                if (item.giTag == (int)Powerup.PW_FORCE_ENLIGHTENED_DARK && ps.fd.forceSide != 2) return;
             }
 
             var state = new ItemEntityState(ent.item, (ent.flags & 4096) != 0 ? 1 : 0,
@@ -236,8 +236,8 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             // respawns.
             if (ent.wait == -1)
             {
-                ent.svFlags |= WorldSvFlags.NoClient;
-                ent.eFlags |= EFlags.ModelOffset;
+                ent.svFlags |= ServerFlags.SVF_NOCLIENT;
+                ent.eFlags |= EntityFlags.EF_NODRAW;
                 ent.contents = 0;
                 UnlinkEntity(ent);
                 return;
@@ -259,14 +259,14 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             // ModelOffset and NoClient.
             if (!dropped && (item.giType == ItemType.IT_WEAPON || item.giType == ItemType.IT_POWERUP))
             {
-                ent.eFlags |= EFlags.NotFree;
-                ent.eFlags &= ~EFlags.ModelOffset;
+                ent.eFlags |= EntityFlags.EF_ITEMPLACEHOLDER;
+                ent.eFlags &= ~EntityFlags.EF_NODRAW;
             }
             else
             {
                 // g_items.cpp:422 segment setup only applies to preplaced items (NotFree); dropped items FreeEntity immediately
-                ent.eFlags |= EFlags.ModelOffset;
-                ent.svFlags |= WorldSvFlags.NoClient;
+                ent.eFlags |= EntityFlags.EF_NODRAW;
+                ent.svFlags |= ServerFlags.SVF_NOCLIENT;
             }
 
             ent.contents = 0;
@@ -328,7 +328,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
 
             ent.eType = EntityType.ET_ITEM;
             ent.isReplicated = true;
-            ent.contents = (int)Contents.Trigger;
+            ent.contents = ContentFlags.CONTENTS_TRIGGER;
             ent.touch = EntityTouch.Touch_Item;
             ent.use = EntityUse.Use_Item;
 
@@ -348,7 +348,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             {
                 // Team slaves and targeted items start hidden and untouchable. They appear only
                 // through RespawnItem, from a team master's pick or from Use_Item.
-                ent.eFlags |= EFlags.ModelOffset;
+                ent.eFlags |= EntityFlags.EF_NODRAW;
                 ent.contents = 0;
             }
             else if (m_Items[ent.item].giType == ItemType.IT_POWERUP)
@@ -356,7 +356,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 // Placed powerups first appear 45 s after spawn, offset by CRandom()*15 s.
                 float respawn = 45f + CRandom() * 15f;
 
-                ent.eFlags |= EFlags.ModelOffset;
+                ent.eFlags |= EntityFlags.EF_NODRAW;
                 ent.contents = 0;
                 ent.nextthink = Time + (int)(respawn * k_MillisecondsPerSecond);
                 ent.think = EntityThink.RespawnItem;
@@ -371,10 +371,10 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
         {
             Jk2Gametype gametype = m_World.Gametype;
             ItemType giType = item.giType;
-            var powerup = (PowerupId)item.giTag;
+            var powerup = (Powerup)item.giTag;
 
             bool enlightenment = giType == ItemType.IT_POWERUP &&
-                (powerup == PowerupId.PW_FORCE_ENLIGHTENED_LIGHT || powerup == PowerupId.PW_FORCE_ENLIGHTENED_DARK);
+                (powerup == Powerup.PW_FORCE_ENLIGHTENED_LIGHT || powerup == Powerup.PW_FORCE_ENLIGHTENED_DARK);
 
             int weaponDisable = gametype == Jk2Gametype.GT_TOURNAMENT
                 ? m_Rules.DuelWeaponDisable
@@ -396,29 +396,29 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 // ref items/g_items.cpp:559 saber-only excludes ammo and some holdables
                 if (giType == ItemType.IT_AMMO) return true;
                 if (giType == ItemType.IT_HOLDABLE &&
-                    (item.giTag == (int)HoldableId.HI_JETPACK || item.giTag == (int)HoldableId.HI_BINOCULARS
-                                                              || item.giTag == (int)HoldableId.HI_SENTRY_GUN))
+                    (item.giTag == (int)Holdable.HI_SEEKER || item.giTag == (int)Holdable.HI_BINOCULARS
+                                                              || item.giTag == (int)Holdable.HI_SENTRY_GUN))
                     return true;
             }
 
             if (gametype == Jk2Gametype.GT_HOLOCRON && enlightenment) return true;
 
-            if (giType == ItemType.IT_TEAM && (item.giTag == (int)TeamItemId.PW_REDFLAG ||
-                    item.giTag == (int)TeamItemId.PW_BLUEFLAG || item.giTag == (int)TeamItemId.PW_NEUTRALFLAG) &&
+            if (giType == ItemType.IT_TEAM && (item.giTag == (int)Powerup.PW_REDFLAG ||
+                    item.giTag == (int)Powerup.PW_BLUEFLAG || item.giTag == (int)Powerup.PW_NEUTRALFLAG) &&
                 gametype != Jk2Gametype.GT_CTF && gametype != Jk2Gametype.GT_CTY) return true;
 
             // ref items/g_items.cpp:515 disable all force powers (includes Enlightenment/Boon)
             if (m_Rules.ForcePowerDisable != 0)
             {
                 if (enlightenment ||
-                    (giType == ItemType.IT_POWERUP && item.giTag == (int)PowerupId.PW_FORCE_BOON)) return true;
+                    (giType == ItemType.IT_POWERUP && item.giTag == (int)Powerup.PW_FORCE_BOON)) return true;
             }
 
             // ref items/g_items.cpp:557 GT_TOURNAMENT weapons/force only
             if (gametype == Jk2Gametype.GT_TOURNAMENT)
             {
                 if (giType == ItemType.IT_ARMOR || giType == ItemType.IT_HEALTH ||
-                    (giType == ItemType.IT_HOLDABLE && item.giTag == (int)HoldableId.HI_MEDPAK))
+                    (giType == ItemType.IT_HOLDABLE && item.giTag == (int)Holdable.HI_MEDPAC))
                     return true;
             }
 
@@ -498,7 +498,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             }
 
             Vector3 origin = ent.pos.EvaluateTrajectory(Time);
-            int mask = ent.clipmask != 0 ? ent.clipmask : (int)(Contents.Solid | Contents.Player);
+            int mask = ent.clipmask != 0 ? ent.clipmask : (ContentFlags.CONTENTS_SOLID | ContentFlags.CONTENTS_PLAYERCLIP);
             PmoveTrace trace = m_World.Trace(ent.currentOrigin, ent.mins, ent.maxs, origin, ent.number, mask);
 
             ent.currentOrigin = trace.endpos;
@@ -530,7 +530,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             }
 
             ent.enemy = EntityRef.None;
-            ent.eFlags = EFlags.Bounce;
+            ent.eFlags = EntityFlags.EF_BOUNCE;
             ent.modelindex = 1; // ref g_items.cpp:93 playerSaber holdable
             ent.eType = EntityType.ET_MISSILE;
             ent.pos.trType = TrajectoryType.TR_GRAVITY;
@@ -540,7 +540,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             ent.maxs = new Vector3(radius, radius, radius);
             ent.mins = -ent.maxs;
             // ref g_items.cpp:98 CONTENTS_TRIGGER
-            ent.contents = (int)Contents.Trigger;
+            ent.contents = ContentFlags.CONTENTS_TRIGGER;
             ent.clipmask = 1;
             ent.bounceCount = -5;
             ent.isReplicated = true; // saber is a playerState saberIndex; q3 model render ref not applied
@@ -774,7 +774,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
         static void JMSaberAppear(WorldEntity ent)
         {
             ent.modelindex = 1;
-            ent.eFlags &= ~EFlags.ModelOffset;
+            ent.eFlags &= ~EntityFlags.EF_NODRAW;
             ent.eType = EntityType.ET_MISSILE;
             ent.enemy = EntityRef.None;
         }
@@ -813,7 +813,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
 
             Vector3 point = ent.ps.origin;
             PmoveTrace trace = m_World.Trace(point, mins, maxs, point, ent.EntityNumber,
-                (int)Contents.Solid | (int)Contents.Player | (int)Contents.Body);
+                ContentFlags.CONTENTS_SOLID | ContentFlags.CONTENTS_PLAYERCLIP | ContentFlags.CONTENTS_BODY);
 
             // True means the client overlaps something at its current origin.
             return trace.startsolid;
@@ -849,7 +849,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             PlayerState ps = check.ps;
 
             // ref g_mover.c:808 RESPAWNING clients (origin at spawn, invisible upstream)
-            if ((pusher.eFlags & EFlags.TeleportBit) != 0 && ps.groundEntityNum != pusher.number)
+            if ((pusher.eFlags & EntityFlags.EF_TELEPORT_BIT) != 0 && ps.groundEntityNum != pusher.number)
                 return false;
 
             // ref g_mover.c:820 save so pusher scan continues on failure

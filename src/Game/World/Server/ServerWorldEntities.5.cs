@@ -341,7 +341,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 ItemData data = m_Items[item];
                 // These items are counted as skipped. A team item only spawns when its giTag is
                 // non-zero.
-                if (data.giType == ItemType.IT_PERSISTANT_POWERUP || data.giType == ItemType.IT_NULL
+                if (data.giType == ItemType.IT_PERSISTANT_POWERUP || data.giType == ItemType.IT_BAD
                     || (data.giType == ItemType.IT_TEAM && data.giTag == 0))
                 {
                     CountSkipped(ent.classname);
@@ -519,7 +519,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                     to.teamchain = from.teamchain;
                     from.teamchain = to;
                     to.teammaster = from;
-                    to.flags |= FL_TEAMSLAVE;
+                    to.flags |= GameEntityFlags.FL_TEAMSLAVE;
 
                     // Make sure that targets only point at the master.
                     if (to.targetname != null)
@@ -1090,7 +1090,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             {
                 return 0;
             }
-            bool isDroppedFlag = (ent.flags & FL_DROPPED_ITEM) != 0;
+            bool isDroppedFlag = (ent.flags & GameEntityFlags.FL_DROPPED_ITEM) != 0;
             return host.PickupTeam(new FlagEntityInfo(isDroppedFlag, ent.currentOrigin, ent.pos.trBase), other, team);
         }
 
@@ -1125,7 +1125,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 }
                 // Every dropped copy is freed and every base copy respawned. origin is the base
                 // position of the last copy found, and false means no base flag exists.
-                if ((ent.flags & FL_DROPPED_ITEM) != 0)
+                if ((ent.flags & GameEntityFlags.FL_DROPPED_ITEM) != 0)
                 {
                     FreeEntity(ent);
                 }

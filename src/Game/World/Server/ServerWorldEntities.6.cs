@@ -47,7 +47,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             {
                 // Dropped flags share the classname, so they are skipped to report the flag's base
                 // position.
-                if ((ent.flags & WorldEntityState.FL_DROPPED_ITEM) == 0)
+                if ((ent.flags & GameEntityFlags.FL_DROPPED_ITEM) == 0)
                 {
                     origin = ent.currentOrigin;
                     return true;
@@ -181,7 +181,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
         public void TouchTriggers(ICombatEntity ent)
         {
             PlayerState state = ent.ps;
-            if (state.stats[PlayerStats.STAT_HEALTH] <= 0)
+            if (state.stats[(int)StatIndex.STAT_HEALTH] <= 0)
             {
                 return;
             }
@@ -196,7 +196,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             for (int i = 0; i < m_Entities.Count; i++)
             {
                 WorldEntity hit = m_Entities[i];
-                if (hit == null || !hit.inuse || !hit.linked || hit.touch == EntityTouch.None || (hit.contents & CtfMetadata.Contents.Trigger) == 0)
+                if (hit == null || !hit.inuse || !hit.linked || hit.touch == EntityTouch.None || (hit.contents & ContentFlags.CONTENTS_TRIGGER) == 0)
                 {
                     continue;
                 }
@@ -300,8 +300,8 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             }
 
             SetBrushModel(self);
-            self.contents = CtfMetadata.Contents.Trigger;
-            self.svFlags = CtfMetadata.SvFlags.NoClient;
+            self.contents = ContentFlags.CONTENTS_TRIGGER;
+            self.svFlags = ServerFlags.SVF_NOCLIENT;
             self.isReplicated = true;
         }
 
@@ -450,7 +450,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
         {
             InitTrigger(self);
             // Push triggers are sent to clients, unlike other triggers, which InitTrigger hides.
-            self.svFlags &= ~CtfMetadata.SvFlags.NoClient;
+            self.svFlags &= ~ServerFlags.SVF_NOCLIENT;
             self.eType = EntityType.ET_PUSH_TRIGGER;
             self.touch = EntityTouch.trigger_push_touch;
             self.think = EntityThink.AimAtTarget;
@@ -539,11 +539,11 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             InitTrigger(self);
             if ((self.spawnflags & 1) != 0)
             {
-                self.svFlags |= CtfMetadata.SvFlags.NoClient;
+                self.svFlags |= ServerFlags.SVF_NOCLIENT;
             }
             else
             {
-                self.svFlags &= ~CtfMetadata.SvFlags.NoClient;
+                self.svFlags &= ~ServerFlags.SVF_NOCLIENT;
             }
 
             self.eType = EntityType.ET_TELEPORT_TRIGGER;
@@ -566,7 +566,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             state.origin = origin + (Vector3.up * WorldMath.Units(1f));
             state.velocity = WorldMath.Forward(angles) * WorldMath.Units(k_TeleportSpeedUnits);
             state.pm_time = k_TeleportHoldTimeMs;
-            state.pm_flags |= Jk2PmFlags.PMF_TIME_KNOCKBACK;
+            state.pm_flags |= PmFlags.PMF_TIME_KNOCKBACK;
             // Toggling rather than setting the bit lets every teleport, including back-to-back
             // ones, be told apart from the last.
             state.eFlags ^= EntityFlags.EF_TELEPORT_BIT;
@@ -649,7 +649,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 return;
             }
 
-            const int dflags = CtfMetadata.DamageFlags.NO_PROTECTION;
+            const int dflags = DamageFlags.DAMAGE_NO_PROTECTION;
             bool activatorInUse = self.activator.client != null && self.activator.client.IsInUse;
             // Damage is credited to the player who switched the hurt trigger on, if that player is
             // still in use; otherwise the trigger itself takes credit.
@@ -667,7 +667,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 self.damage = 5;
             }
 
-            self.contents = CtfMetadata.Contents.Trigger;
+            self.contents = ContentFlags.CONTENTS_TRIGGER;
             if ((self.spawnflags & 2) != 0)
             {
                 self.use = EntityUse.hurt_use;
@@ -729,7 +729,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 self.activator = (EntityRef)self;
             }
 
-            self.svFlags = CtfMetadata.SvFlags.NoClient;
+            self.svFlags = ServerFlags.SVF_NOCLIENT;
         }
 
         internal WorldEntity Find(WorldEntity from, string match)
@@ -873,7 +873,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                     target = hit,
                     attacker = ent,
                     damage = 100000,
-                    dflags = CtfMetadata.DamageFlags.NO_PROTECTION,
+                    dflags = DamageFlags.DAMAGE_NO_PROTECTION,
                     mod = MeansOfDeath.MOD_TELEFRAG
                 });
             }
@@ -902,7 +902,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             WorldEntity traceEnt = GetEntity(tr.entityNum);
             // Only entities flagged player-usable and having a use handler react. Other hits are
             // ignored.
-            if (traceEnt != null && traceEnt.use != EntityUse.None && (traceEnt.svFlags & CtfMetadata.SvFlags.PlayerUsable) != 0)
+            if (traceEnt != null && traceEnt.use != EntityUse.None && (traceEnt.svFlags & ServerFlags.SVF_PLAYER_USABLE) != 0)
             {
                 Use(traceEnt, EntityRef.Client(ent), EntityRef.Client(ent));
             }

@@ -1,6 +1,4 @@
 using System;
-using Synotia.JediArena.Runtime.Framework;
-using Synotia.JediArena.Runtime.Game.Animation.Shared;
 using Synotia.JediArena.Runtime.Game.Characters.Server;
 using Synotia.JediArena.Runtime.Game.Characters.Shared;
 using Synotia.JediArena.Runtime.Game.World.Shared;

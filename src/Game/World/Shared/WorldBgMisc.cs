@@ -121,7 +121,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Shared
         public static void TouchJumpPad(PlayerState ps, int jumppadNumber, Vector3 origin2)
         {
             // In other movement types the pad is not recorded and the velocity stays unchanged.
-            if (ps.pm_type != PmoveType.PM_NORMAL && ps.pm_type != PmoveType.PM_FLOAT)
+            if (ps.pm_type != (int)PlayerMoveType.PM_NORMAL && ps.pm_type != (int)PlayerMoveType.PM_FLOAT)
             {
                 return;
             }
@@ -158,7 +158,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Shared
                 return false;
             }
 
-            int team = ps.persistant[(int)PersistantStat.PERS_TEAM];
+            int team = ps.persistant[(int)PersistantIndex.PERS_TEAM];
             if (team == (int)Jk2Team.TEAM_RED)
             {
                 // gegnerische Flagge, eigene fallengelassene oder Rückkehr mit gegnerischer

@@ -80,7 +80,7 @@ public struct WorldEntityState : INetworkSerializable, IEquatable<WorldEntitySta
 
         // Stationary trajectories send only type and base. The reader zeroes time, duration and
         // delta so values from an earlier state don't carry over.
-        if (trajectory.trType == TrajectoryType.Stationary)
+        if (trajectory.trType == TrajectoryType.TR_STATIONARY)
         {
             if (serializer.IsReader)
             {
