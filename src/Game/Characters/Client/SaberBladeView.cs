@@ -115,7 +115,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
         void LateUpdate()
         {
             RemotePlayerState state = m_Networked.RemoteState;
-            bool isWeaponSelected = state.weapon == CharacterTables.Weapon_Saber;
+            bool isWeaponSelected = state.weapon == (byte)Jk2Weapon.WP_SABER;
             bool hasSaber = isWeaponSelected && !state.IsSaberHolstered;
             bool isHidden = IsHiddenByMindTrick();
             // Short-circuit: the thrown view is updated only while the saber is out and in flight,
@@ -201,7 +201,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             m_HasColor = false;
             // With no previous weapon, spawning with the saber selected plays the ignition sound
             // on the first frame.
-            m_Weapon = CharacterTables.Weapon_None;
+            m_Weapon = (byte)Jk2Weapon.WP_NONE;
             enabled = true;
         }
 
@@ -379,7 +379,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
                 return;
             // Switching away from the saber plays the off sound only if the blade was not
             // holstered.
-            if (m_Weapon == CharacterTables.Weapon_Saber && !state.IsSaberHolstered)
+            if (m_Weapon == (byte)Jk2Weapon.WP_SABER && !state.IsSaberHolstered)
             {
                 m_SoundPlayer.PlayOnEntity(
                     k_OffSound,
@@ -388,7 +388,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
                     SoundChannel.Auto,
                     SoundCategory.General);
             }
-            else if (state.weapon == CharacterTables.Weapon_Saber)
+            else if (state.weapon == (byte)Jk2Weapon.WP_SABER)
             {
                 m_SoundPlayer.PlayOnEntity(
                     k_OnSound,
