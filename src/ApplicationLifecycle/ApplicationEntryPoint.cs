@@ -88,10 +88,17 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             AddScreen<LoginView>(view.transform, "LoginView", true);
             AddScreen<RegisterView>(view.transform, "RegisterView", false);
             AddScreen<LogoutView>(view.transform, "LogoutView", false);
-            AddScreen<MainMenuView>(view.transform, "MainMenuView", false);
+            MainMenuView mainMenu = AddScreen<MainMenuView>(view.transform, "MainMenuView", false);
+            // The sections are embedded in the main menu's document; servers is the first one shown.
+            AddScreen<JoinServerView>(mainMenu.transform, "JoinServerView", true);
+            AddScreen<OptionsView>(mainMenu.transform, "OptionsView", false);
+            AddScreen<ForceConfigView>(mainMenu.transform, "ForceConfigView", false);
 
             AddChild<MetagameController>(root.transform);
             AddChild<AccountController>(root.transform);
+            AddChild<MainMenuController>(root.transform);
+            AddChild<OptionsController>(root.transform);
+            AddChild<ForceConfigController>(root.transform);
             root.SetActive(true);
         }
 
