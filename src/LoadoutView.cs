@@ -250,7 +250,7 @@ namespace Synotia.JediArena.Runtime
             foreach (var skinName in definitionLoader.GetAllSkinNames())
             {
                 var definition = definitionLoader.GetByName(skinName);
-                var tile = new Button { text = definition.Variant, userData = skinName, tooltip = skinName };
+                var tile = new Button { name = skinName, text = definition.Variant, userData = skinName, tooltip = skinName };
                 tile.AddToClassList(k_TileClass);
                 // The textured class is applied only when the icon texture was actually applied.
                 tile.EnableInClassList(k_TileTexturedClass, HudTextures.Apply(tile, definition.IconTextureKey));
@@ -269,7 +269,7 @@ namespace Synotia.JediArena.Runtime
             {
                 // The boxed index is read back in OnClickSwatch. The tooltip uses the SaberColor
                 // name for that index.
-                var swatch = new Button { userData = i, tooltip = ((SaberColor)i).ToString() };
+                var swatch = new Button { name = ((SaberColor)i).ToString(), userData = i, tooltip = ((SaberColor)i).ToString() };
                 swatch.AddToClassList(k_SwatchClass);
                 swatch.AddToClassList(s_SwatchColorClasses[i]);
                 swatch.RegisterCallback<ClickEvent>(OnClickSwatch);

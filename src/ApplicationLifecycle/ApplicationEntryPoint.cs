@@ -2,6 +2,7 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Synotia.JediArena.Runtime.DataManagement;
+using Synotia.JediArena.Runtime.PlayerSkinManagement;
 using Synotia.JediArena.Runtime.PrefabManagement;
 using Synotia.JediArena.Runtime.SettingsManagement;
 using Synotia.JediArena.Runtime.SoundManagement;
@@ -20,6 +21,9 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
 
         public static ApplicationEntryPoint Singleton { get; private set; }
 
+        /// <summary>The player's skin; LoadoutController.Awake reaches it, so it comes first.</summary>
+        public PlayerSkinManager PlayerSkinManager { get; private set; }
+
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Launch()
         {
@@ -32,6 +36,7 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
         {
             Singleton = this;
             RegisterServices();
+            PlayerSkinManager = AddChild<PlayerSkinManager>(transform);
             BuildMetagame();
         }
 

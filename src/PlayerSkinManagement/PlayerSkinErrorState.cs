@@ -8,7 +8,7 @@ namespace Synotia.JediArena.Runtime.PlayerSkinManagement
     /// Übergänge:
     /// - Zu PlayerSkinLoadingState nach Retry-Anfrage
     /// </summary>
-    internal class PlayerSkinErrorState : PlayerSkinState
+    internal class PlayerSkinErrorState : PlayerSkinState, IPlayerSkinChangeHandler
     {
         public override void Enter()
         {

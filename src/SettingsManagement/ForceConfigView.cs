@@ -260,6 +260,8 @@ namespace Synotia.JediArena.Runtime.SettingsManagement
             root.Add(pips);
             Button lower = CreateRankButton(k_LowerText, display.Power);
             Button raise = CreateRankButton(k_RaiseText, display.Power);
+            lower.name = display.FallbackName.Replace(" ", string.Empty) + k_LowerText;
+            raise.name = display.FallbackName.Replace(" ", string.Empty) + k_RaiseText;
             root.Add(lower);
             root.Add(raise);
             root.RegisterCallback<PointerEnterEvent>(OnRowPointerEnter);

@@ -12,6 +12,7 @@ namespace UnityEngine
     public static class Resources
     {
         static readonly Dictionary<(Type, string), Object> s_Loaded = new Dictionary<(Type, string), Object>();
+        static GameObject s_PrefabHolder;
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
@@ -34,9 +35,27 @@ namespace UnityEngine
             }
             else if (type == typeof(InputActionAsset) && File.Exists(basePath + ".inputactions"))
                 asset = InputActionAsset.FromJson(File.ReadAllText(basePath + ".inputactions"));
+            else if (type == typeof(GameObject) && File.Exists(basePath + ".prefab"))
+                asset = BlankPrefab(Path.GetFileName(path));
             if (asset != null)
                 s_Loaded[(type, path)] = asset;
             return asset;
+        }
+
+        /// <summary>
+        /// The model art is missing: a .prefab file gives a blank placeholder model, an empty object under an
+        /// inactive holder, so that it neither wakes nor shows while its clones do.
+        /// </summary>
+        static GameObject BlankPrefab(string name)
+        {
+            if (s_PrefabHolder == null)
+            {
+                s_PrefabHolder = new GameObject("Resources") { hideFlags = HideFlags.HideAndDontSave };
+                s_PrefabHolder.SetActive(false);
+            }
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(s_PrefabHolder.transform, false);
+            return prefab;
         }
 
         /// <summary>A .wav file gives a clip of its length; .mp3 and .ogg are kept without length.</summary>
