@@ -1,5 +1,6 @@
 namespace Synotia.JediArena.Runtime.Game.Characters.Server
 {
+    using Synotia.JediArena.Runtime.Game.Characters.Shared;
     using UnityEngine;
 
     /// <summary>

@@ -13,7 +13,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
 
         Jk2Gametype Gametype { get; }
 
-        void SendServerCommand(int clientNum, string? message, bool isCenterPrint);
+        void SendServerCommand(int clientNum, string? message, bool isCenterPrint = false);
 
         bool ClientSpawn(GameRulesClient client);
 

@@ -853,7 +853,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 return false;
 
             // ref g_mover.c:820 save so pusher scan continues on failure
-            var pushed = new PushedClient { ent = check, origin = ps.origin, deltayaw = ps.delta_angles[YAW] };
+            var pushed = new PushedClient { ent = check, origin = ps.origin, deltayaw = ps.delta_angles[k_YawIndex] };
             // This is recorded before the move, so the caller can restore origin and yaw.
             m_Pushed.Add(pushed);
 
@@ -866,7 +866,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
 
             ps.origin += move + offset;
             // The yaw delta follows the pusher's turn so the view rotates with it.
-            ps.delta_angles[YAW] -= PmoveMath.AngleToShort(amove.y);
+            ps.delta_angles[k_YawIndex] -= PmoveMath.AngleToShort(amove.y);
 
             // ref g_mover.c:841 G_DropClientAllTheWayToGround
             if (ps.groundEntityNum != pusher.number)
