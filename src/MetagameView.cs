@@ -12,12 +12,14 @@ namespace Synotia.JediArena.Runtime
         LogoutView m_LogoutView;
         MainMenuView m_MainMenuView;
         JoinServerView m_JoinServerView;
+        ClientConnectingView m_ClientConnectingView;
 
         internal LoginView LoginView => m_LoginView = Find(m_LoginView);
         internal RegisterView RegisterView => m_RegisterView = Find(m_RegisterView);
         internal LogoutView LogoutView => m_LogoutView = Find(m_LogoutView);
         internal MainMenuView MainMenuView => m_MainMenuView = Find(m_MainMenuView);
         internal JoinServerView JoinServerView => m_JoinServerView = Find(m_JoinServerView);
+        internal ClientConnectingView ClientConnectingView => m_ClientConnectingView = Find(m_ClientConnectingView);
 
         /// <summary>Shows one screen and switches the other direct children off.</summary>
         internal void ShowScreen(View screen)

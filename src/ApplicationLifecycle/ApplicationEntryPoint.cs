@@ -1,6 +1,10 @@
 using System.Reflection;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Synotia.JediArena.Runtime.ConnectionManagement;
+using Synotia.JediArena.Runtime.ConsoleManagement;
 using Synotia.JediArena.Runtime.DataManagement;
 using Synotia.JediArena.Runtime.PrefabManagement;
 using Synotia.JediArena.Runtime.SettingsManagement;
@@ -20,6 +24,8 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
 
         public static ApplicationEntryPoint Singleton { get; private set; }
 
+        internal ConnectionManager ConnectionManager { get; private set; }
+
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Launch()
         {
@@ -32,6 +38,15 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
         {
             Singleton = this;
             RegisterServices();
+            BuildNetwork();
+            // Started with -batchmode, the game is a dedicated server: no menus, a console on
+            // standard input.
+            if (Application.isBatchMode)
+            {
+                StartDedicatedServer();
+                return;
+            }
+
             BuildMetagame();
         }
 
@@ -68,6 +83,32 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
         }
 
         /// <summary>
+        /// The NetworkManager with its transport and the ConnectionManager.
+        /// </summary>
+        void BuildNetwork()
+        {
+            GameObject go = new GameObject(nameof(NetworkManager));
+            go.transform.SetParent(transform, false);
+            NetworkManager network = go.AddComponent<NetworkManager>();
+            go.AddComponent<UnityTransport>();
+            ServerConfiguration config = ServiceLocator.Get<ServerConfigurationLoader>().Configuration;
+            if (config.sv_tickrate > 0)
+                network.NetworkConfig.TickRate = (uint)config.sv_tickrate;
+            ConnectionManager = go.AddComponent<ConnectionManager>();
+        }
+
+        void StartDedicatedServer()
+        {
+            GameObject go = new GameObject(nameof(ServerCommandListener));
+            go.transform.SetParent(transform, false);
+            ServerCommandListener listener = go.AddComponent<ServerCommandListener>();
+            ServiceLocator.Register(listener);
+            listener.ListenToStandardInput();
+            ServerConfiguration config = ServiceLocator.Get<ServerConfigurationLoader>().Configuration;
+            ConnectionManager.StartServerIP(config.sv_ip, (ushort)config.sv_port);
+        }
+
+        /// <summary>
         /// Built inactive and switched on at the end, so every Awake sees the whole tree.
         /// MetagameModel comes before the models below it, MetagameView before the screens.
         /// </summary>
@@ -93,12 +134,14 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             AddScreen<JoinServerView>(mainMenu.transform, "JoinServerView", true);
             AddScreen<OptionsView>(mainMenu.transform, "OptionsView", false);
             AddScreen<ForceConfigView>(mainMenu.transform, "ForceConfigView", false);
+            AddScreen<ClientConnectingView>(view.transform, "ClientConnectingView", false);
 
             AddChild<MetagameController>(root.transform);
             AddChild<AccountController>(root.transform);
             AddChild<MainMenuController>(root.transform);
             AddChild<OptionsController>(root.transform);
             AddChild<ForceConfigController>(root.transform);
+            AddChild<ServerBrowserController>(root.transform);
             root.SetActive(true);
         }
 

@@ -45,11 +45,11 @@ namespace Synotia.JediArena.Runtime.ConnectionManagement
             }
             else
             {
-                // The reason is read as JSON for a ConnectStatus; any text that fails to parse
-                // falls back to GenericDisconnect.
+                // The reason is a ConnectStatus's name; any text that fails to parse falls back
+                // to GenericDisconnect.
                 try
                 {
-                    var connectStatus = JsonUtility.FromJson<ConnectStatus>(reason);
+                    var connectStatus = (ConnectStatus)System.Enum.Parse(typeof(ConnectStatus), reason);
                     Manager.EventManager.Broadcast(new ConnectionEvent() { status = connectStatus});
                 }
                 catch

@@ -16,14 +16,15 @@ namespace Player
 
         public static int Main(string[] args)
         {
+            // In batch mode there is no screen and no device: standard input belongs to the game.
             var lines = new BlockingCollection<string>();
-            var reader = new Thread(() =>
-            {
-                string line;
-                while ((line = Console.ReadLine()) != null)
-                    lines.Add(line);
-            }) { IsBackground = true };
-            reader.Start();
+            if (!Application.isBatchMode)
+                new Thread(() =>
+                {
+                    string line;
+                    while ((line = Console.ReadLine()) != null)
+                        lines.Add(line);
+                }) { IsBackground = true }.Start();
 
             Engine.Boot(Assembly.Load("Runtime"));
             var clock = Stopwatch.StartNew();

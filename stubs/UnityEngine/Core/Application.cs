@@ -12,6 +12,10 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static bool isPlaying => true;
         public static bool isFocused => true;
+        /// <summary>Started with -batchmode: no screen and no device; standard input is the game's own.</summary>
+        public static bool isBatchMode => Array.IndexOf(Environment.GetCommandLineArgs(), "-batchmode") >= 0;
+        /// <summary>The version the project settings give (ProjectSettings/Version.txt).</summary>
+        public static string version => File.ReadAllText(Path.Combine(Path.GetDirectoryName(dataPath), "ProjectSettings", "Version.txt")).Trim();
         public static int targetFrameRate { get; set; } = -1;
         public static event Action<bool> focusChanged;
         public static event Action quitting;
