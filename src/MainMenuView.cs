@@ -78,6 +78,7 @@ namespace Synotia.JediArena.Runtime
             m_SectionButtons[(int)MainMenuSection.Options].RegisterCallback<ClickEvent>(OnClickOptions);
             m_LogoutButton.RegisterCallback<ClickEvent>(OnClickLogout);
             m_QuitButton.RegisterCallback<ClickEvent>(OnClickQuit);
+            root.RegisterCallback<KeyDownEvent>(OnKeyDown);
 
             // Reapplies state set through SelectSection or SetPlayer while the view was disabled.
             SelectSection(m_Section);
@@ -98,6 +99,7 @@ namespace Synotia.JediArena.Runtime
             m_SectionButtons[(int)MainMenuSection.Options].UnregisterCallback<ClickEvent>(OnClickOptions);
             m_LogoutButton.UnregisterCallback<ClickEvent>(OnClickLogout);
             m_QuitButton.UnregisterCallback<ClickEvent>(OnClickQuit);
+            m_UIDocument.rootVisualElement?.UnregisterCallback<KeyDownEvent>(OnKeyDown);
         }
 
         /// <summary>
@@ -145,6 +147,15 @@ namespace Synotia.JediArena.Runtime
             // it changes only when SelectSection is called.
             if (section != m_Section)
                 Broadcast(new SelectMainMenuSectionEvent { section = section });
+        }
+
+        /// <summary>
+        /// Escape is the menu key here, as the player's is in a match: open options close on it.
+        /// </summary>
+        void OnKeyDown(KeyDownEvent evt)
+        {
+            if (evt.keyCode == KeyCode.Escape)
+                Broadcast(new MenuToggleEvent());
         }
 
         void OnClickLogout(ClickEvent evt)

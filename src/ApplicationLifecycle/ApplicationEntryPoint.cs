@@ -1,4 +1,5 @@
 using System.Reflection;
+using Unity.Multiplayer.Tools.NetStatsMonitor;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Synotia.JediArena.Runtime.DataManagement;
@@ -60,6 +61,10 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             ServiceLocator.Register(new ServerConfigurationLoader());
             // The settings are read from disk here; the applier takes over the engine's values
             // first, then applies what was stored.
+            // The network stats overlay that the game setting shows or hides; the applier finds it.
+            GameObject netStats = new GameObject(nameof(RuntimeNetStatsMonitor));
+            DontDestroyOnLoad(netStats);
+            netStats.AddComponent<RuntimeNetStatsMonitor>();
             ClientSettings settings = new ClientSettings();
             ServiceLocator.Register(settings);
             ClientSettingsApplier applier = new ClientSettingsApplier(settings, soundManager);

@@ -59,7 +59,7 @@ namespace Player
                     Console.Out.Write("--- screen ---\n" + Device.Screen() + "--- end of screen ---\n");
                     break;
                 case "click" when words.Length >= 2:
-                    Device.Click(words[1]);
+                    Device.Click(words[1], rest);
                     break;
                 case "type" when words.Length >= 2:
                     Device.Type(words[1], rest);

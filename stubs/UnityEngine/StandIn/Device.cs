@@ -118,10 +118,16 @@ namespace UnityEngine.StandIn
             return null;
         }
 
-        /// <summary>A left click on the first shown element with that name: the pointer moves over it, presses and releases.</summary>
-        public static bool Click(string name)
+        /// <summary>A left click on the first shown element with that name (with text: on the first shown element inside it showing that text): the pointer moves over it, presses and releases.</summary>
+        public static bool Click(string name, string text = null)
         {
             var e = FindShown(name);
+            if (e != null && !string.IsNullOrEmpty(text))
+            {
+                e = e.DescendantsAndSelf().FirstOrDefault(d => d is TextElement t && t.text == text && d.IsShown());
+                if (e == null)
+                    Debug.LogWarning($"[Player] nothing in '{name}' shows '{text}'");
+            }
             if (e == null)
                 return false;
             Hover(e);
@@ -167,15 +173,21 @@ namespace UnityEngine.StandIn
             }
         }
 
-        /// <summary>Sets a text field's value as typing would, with its change event.</summary>
+        /// <summary>Sets a text field's value as typing would, with its change event; a slider's value as typing the number into its input field would (clamped into its range).</summary>
         public static bool Type(string name, string text)
         {
-            if (!(FindShown(name) is TextField field))
+            var e = FindShown(name);
+            if (!(e is TextField || e is Slider || e is SliderInt))
                 return false;
-            if (!field.enabledInHierarchy)
+            if (!e.enabledInHierarchy)
                 return true;
-            field.Focus();
-            field.value = text;
+            e.Focus();
+            if (e is TextField field)
+                field.value = text;
+            else if (e is Slider slider && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float number))
+                slider.value = number;
+            else if (e is SliderInt sliderInt && int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int whole))
+                sliderInt.value = whole;
             return true;
         }
 
