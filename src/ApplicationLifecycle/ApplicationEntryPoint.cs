@@ -59,12 +59,12 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             ServiceLocator.Register(new SkinDefinitionLoader(modelCatalog));
             ServiceLocator.Register(new GametypeDefinitionLoader());
             ServiceLocator.Register(new ServerConfigurationLoader());
-            // The settings are read from disk here; the applier takes over the engine's values
-            // first, then applies what was stored.
             // The network stats overlay that the game setting shows or hides; the applier finds it.
             GameObject netStats = new GameObject(nameof(RuntimeNetStatsMonitor));
             DontDestroyOnLoad(netStats);
             netStats.AddComponent<RuntimeNetStatsMonitor>();
+            // The settings are read from disk here; the applier takes over the engine's values
+            // first, then applies what was stored.
             ClientSettings settings = new ClientSettings();
             ServiceLocator.Register(settings);
             ClientSettingsApplier applier = new ClientSettingsApplier(settings, soundManager);

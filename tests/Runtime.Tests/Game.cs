@@ -22,6 +22,14 @@ namespace Runtime.Tests
             Frames(1);
         }
 
+        /// <summary>Ends the game and starts it again on the same persistent data folder, as a second run of the player.</summary>
+        public static void Restart()
+        {
+            Engine.Reset();
+            Engine.Boot(typeof(ApplicationEntryPoint).Assembly);
+            Frames(1);
+        }
+
         public static void Frames(int count)
         {
             for (int i = 0; i < count; i++)
