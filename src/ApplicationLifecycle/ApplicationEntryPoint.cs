@@ -1,4 +1,5 @@
 using System.Reflection;
+using Unity.Multiplayer.Tools.NetStatsMonitor;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
@@ -73,6 +74,10 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             ServiceLocator.Register(new SkinDefinitionLoader(modelCatalog));
             ServiceLocator.Register(new GametypeDefinitionLoader());
             ServiceLocator.Register(new ServerConfigurationLoader());
+            // The network stats overlay that the game setting shows or hides; the applier finds it.
+            GameObject netStats = new GameObject(nameof(RuntimeNetStatsMonitor));
+            DontDestroyOnLoad(netStats);
+            netStats.AddComponent<RuntimeNetStatsMonitor>();
             // The settings are read from disk here; the applier takes over the engine's values
             // first, then applies what was stored.
             ClientSettings settings = new ClientSettings();
