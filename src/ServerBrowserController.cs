@@ -25,6 +25,8 @@ namespace Synotia.JediArena.Runtime
         }
 
         int m_Loaded;
+        /// <summary>Counts the refreshes, so an answer to an older list request is dropped.</summary>
+        int m_ListRequest;
         /// <summary>Why the last connection ended; shown instead of the next list refresh.</summary>
         string m_ConnectionMessage;
 
@@ -57,6 +59,7 @@ namespace Synotia.JediArena.Runtime
         void OnRefreshServerList(RefreshServerListEvent evt)
         {
             JoinServerView view = App.View.JoinServerView;
+            m_ListRequest++;
             if (m_ConnectionMessage != null)
             {
                 view.ShowError(m_ConnectionMessage);
@@ -82,6 +85,7 @@ namespace Synotia.JediArena.Runtime
                 return;
             }
 
+            int listRequest = m_ListRequest;
             UnityWebRequest request = UnityWebRequest.Get($"http://{master}/servers?start={m_Loaded}&count={k_BatchSize}");
             request.SendWebRequest().completed += _ =>
             {
@@ -97,7 +101,7 @@ namespace Synotia.JediArena.Runtime
                     }
                 }
                 request.Dispose();
-                if (!view.isActiveAndEnabled)
+                if (!view.isActiveAndEnabled || listRequest != m_ListRequest)
                     return;
                 if (page == null)
                 {

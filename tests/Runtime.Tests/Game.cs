@@ -36,6 +36,31 @@ namespace Runtime.Tests
                 Engine.Frame(k_FrameTime);
         }
 
+        /// <summary>Runs frames, in real time, until the condition holds (answers from a service arrive off the frame loop).</summary>
+        public static void Until(Func<bool> condition, double seconds = 10)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out; the screen:\n" + Screen);
+                Frames(1);
+                System.Threading.Thread.Sleep(5);
+            }
+        }
+
+        /// <summary>A device line, then one frame.</summary>
+        public static void Click(string name)
+        {
+            Device.Click(name);
+            Frames(1);
+        }
+
+        public static void Type(string name, string text)
+        {
+            Device.Type(name, text);
+            Frames(1);
+        }
+
         public static string Screen => Device.Screen();
     }
 }
