@@ -1,6 +1,11 @@
 using System.Reflection;
+using Unity.Multiplayer.Tools.NetStatsMonitor;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Synotia.JediArena.Runtime.ConnectionManagement;
+using Synotia.JediArena.Runtime.ConsoleManagement;
 using Synotia.JediArena.Runtime.DataManagement;
 using Synotia.JediArena.Runtime.PlayerSkinManagement;
 using Synotia.JediArena.Runtime.PrefabManagement;
@@ -21,6 +26,8 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
 
         public static ApplicationEntryPoint Singleton { get; private set; }
 
+        internal ConnectionManager ConnectionManager { get; private set; }
+
         /// <summary>The player's skin; LoadoutController.Awake reaches it, so it comes first.</summary>
         public PlayerSkinManager PlayerSkinManager { get; private set; }
 
@@ -37,6 +44,15 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             Singleton = this;
             RegisterServices();
             PlayerSkinManager = AddChild<PlayerSkinManager>(transform);
+            BuildNetwork();
+            // Started with -batchmode, the game is a dedicated server: no menus, a console on
+            // standard input.
+            if (Application.isBatchMode)
+            {
+                StartDedicatedServer();
+                return;
+            }
+
             BuildMetagame();
         }
 
@@ -63,6 +79,10 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             ServiceLocator.Register(new SkinDefinitionLoader(modelCatalog));
             ServiceLocator.Register(new GametypeDefinitionLoader());
             ServiceLocator.Register(new ServerConfigurationLoader());
+            // The network stats overlay that the game setting shows or hides; the applier finds it.
+            GameObject netStats = new GameObject(nameof(RuntimeNetStatsMonitor));
+            DontDestroyOnLoad(netStats);
+            netStats.AddComponent<RuntimeNetStatsMonitor>();
             // The settings are read from disk here; the applier takes over the engine's values
             // first, then applies what was stored.
             ClientSettings settings = new ClientSettings();
@@ -70,6 +90,32 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             ClientSettingsApplier applier = new ClientSettingsApplier(settings, soundManager);
             ServiceLocator.Register(applier);
             applier.ApplyAll();
+        }
+
+        /// <summary>
+        /// The NetworkManager with its transport and the ConnectionManager.
+        /// </summary>
+        void BuildNetwork()
+        {
+            GameObject go = new GameObject(nameof(NetworkManager));
+            go.transform.SetParent(transform, false);
+            NetworkManager network = go.AddComponent<NetworkManager>();
+            go.AddComponent<UnityTransport>();
+            ServerConfiguration config = ServiceLocator.Get<ServerConfigurationLoader>().Configuration;
+            if (config.sv_tickrate > 0)
+                network.NetworkConfig.TickRate = (uint)config.sv_tickrate;
+            ConnectionManager = go.AddComponent<ConnectionManager>();
+        }
+
+        void StartDedicatedServer()
+        {
+            GameObject go = new GameObject(nameof(ServerCommandListener));
+            go.transform.SetParent(transform, false);
+            ServerCommandListener listener = go.AddComponent<ServerCommandListener>();
+            ServiceLocator.Register(listener);
+            listener.ListenToStandardInput();
+            ServerConfiguration config = ServiceLocator.Get<ServerConfigurationLoader>().Configuration;
+            ConnectionManager.StartServerIP(config.sv_ip, (ushort)config.sv_port);
         }
 
         /// <summary>
@@ -98,12 +144,14 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             AddScreen<JoinServerView>(mainMenu.transform, "JoinServerView", true);
             AddScreen<OptionsView>(mainMenu.transform, "OptionsView", false);
             AddScreen<ForceConfigView>(mainMenu.transform, "ForceConfigView", false);
+            AddScreen<ClientConnectingView>(view.transform, "ClientConnectingView", false);
 
             AddChild<MetagameController>(root.transform);
             AddChild<AccountController>(root.transform);
             AddChild<MainMenuController>(root.transform);
             AddChild<OptionsController>(root.transform);
             AddChild<ForceConfigController>(root.transform);
+            AddChild<ServerBrowserController>(root.transform);
             root.SetActive(true);
         }
 
