@@ -13,8 +13,6 @@ namespace Synotia.JediArena.Runtime.Core
 
         const string k_PreviousText = "<";
         const string k_NextText = ">";
-        const string k_PreviousName = "previous-choice";
-        const string k_NextName = "next-choice";
 
         readonly Button m_Previous;
         readonly Button m_Next;
@@ -31,13 +29,13 @@ namespace Synotia.JediArena.Runtime.Core
         {
             AddToClassList(k_UssClassName);
 
-            m_Previous = new Button(StepBackward) { name = k_PreviousName, text = k_PreviousText };
+            m_Previous = new Button(StepBackward) { text = k_PreviousText };
             m_Previous.AddToClassList(k_ButtonUssClassName);
 
             m_Value = new Label();
             m_Value.AddToClassList(k_ValueUssClassName);
 
-            m_Next = new Button(StepForward) { name = k_NextName, text = k_NextText };
+            m_Next = new Button(StepForward) { text = k_NextText };
             m_Next.AddToClassList(k_ButtonUssClassName);
 
             hierarchy.Add(m_Previous);

@@ -23,6 +23,12 @@ namespace Runtime.Tests
             Game.Frames(1);
         }
 
+        static void Step(string text)
+        {
+            Device.Click("template-stepper", text);
+            Game.Frames(1);
+        }
+
         static string SavedForcePowers()
         {
             string file = Path.Combine(Application.persistentDataPath, "client_settings.json");
@@ -103,16 +109,18 @@ namespace Runtime.Tests
         public void TemplatesFollowTheSideAndLoseTeamPowersOutsideTeamGames()
         {
             OpenForceScreen();
-            Click("next-choice");
+            Step(">");
             Assert.Contains("Label \"duelist\"", Game.Screen);
-            Click("next-choice", "apply-button");
+            Step(">");
+            Click("apply-button");
             Assert.Contains("Label \"guardian\"", Game.Screen);
             // The guardian template asks for Team Heal 2 (the twelfth digit); a game without teams drops it.
             Assert.Equal("6-1-311112000320001120", SavedForcePowers());
 
-            Click("side-button", "next-choice");
+            Click("side-button");
+            Step(">");
             Assert.Contains("Label \"brute\"", Game.Screen);
-            Click("previous-choice");
+            Step("<");
             Assert.Contains("Label \"Custom\"", Game.Screen);
         }
     }

@@ -38,7 +38,7 @@ namespace Runtime.Tests
             Assert.Contains("Label #skin-label \"sentinel/blue\"", Game.Screen);
             Device.Click("warden/ash");
             Device.Click("SABER_GREEN");
-            Device.Click("next-choice");
+            Device.Click("saber-hilt-stepper", ">");
             Game.Frames(1);
             Assert.Contains("Label #skin-label \"warden/ash\"", Game.Screen);
             Assert.Contains("Label \"Luke\"", Game.Screen);
@@ -49,12 +49,21 @@ namespace Runtime.Tests
             Assert.Equal(3, (int)saved["saberColor"]);
             Assert.Equal(1, (int)saved["saberHilt"]);
 
-            // The screen is built anew from the profile when the section comes back.
+            // The screen is built anew from the profile when the section comes back, and on the next run.
             Device.Click("servers-button");
             Device.Click("player-button");
             Game.Frames(1);
             Assert.Contains("TextField #name-field [Name] value=\"Nox\"", Game.Screen);
             Assert.Contains("Label #skin-label \"warden/ash\"", Game.Screen);
+
+            Game.Restart();
+            Device.Click("offline-button");
+            Device.Click("player-button");
+            Game.Frames(1);
+            Assert.Contains("Label #player-label \"PLAYER  Nox\"", Game.Screen);
+            Assert.Contains("TextField #name-field [Name] value=\"Nox\"", Game.Screen);
+            Assert.Contains("Label #skin-label \"warden/ash\"", Game.Screen);
+            Assert.Contains("Label \"Luke\"", Game.Screen);
         }
 
         [Fact]
