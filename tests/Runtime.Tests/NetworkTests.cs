@@ -58,7 +58,13 @@ namespace Runtime.Tests
             Game.Until(() => server.Output.Contains("Server hoert auf 127.0.0.1:7777"), 30);
 
             Game.Click("offline-button");
-            Game.Until(() => Game.Screen.Contains("\"1 servers\""));
+            // The server's report may reach the master after the first list: refresh until it is there.
+            Game.Until(() =>
+            {
+                if (Game.Screen.Contains("No servers found"))
+                    Device.Click("refresh-button");
+                return Game.Screen.Contains("\"1 servers\"");
+            });
             Assert.Contains("Label \"Jedi Arena\"", Game.Screen);
             Device.Select("server-list", 0);
             Game.Click("join-button");
@@ -69,6 +75,7 @@ namespace Runtime.Tests
             Game.Until(() => Game.Screen.Contains("#list-state-label \"The server ended the session.\""));
 
             server.Type("sv_maxclients 0");
+            Game.Until(() => server.Output.Contains("sv_maxclients set to \"0\""));
             Game.Click("direct-button");
             Game.Until(() => Game.Screen.Contains("#list-state-label \"The server is full.\""));
         }
