@@ -160,8 +160,8 @@ namespace Synotia.JediArena.Runtime
             {
                 var color = (SaberColor)saberColor;
                 m_Blade.SetMaterials(
-                    effects.GetMaterial(SaberColors.GetGlowTexture(color), emissive: false),
-                    effects.GetMaterial(SaberColors.GetCoreTexture(color), emissive: false));
+                    effects.GetMaterial(SaberColors.GetGlowTexture(color), useAlphaBlend: false),
+                    effects.GetMaterial(SaberColors.GetCoreTexture(color), useAlphaBlend: false));
             }
         }
 

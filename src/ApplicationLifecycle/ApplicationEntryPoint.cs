@@ -2,6 +2,8 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Synotia.JediArena.Runtime.DataManagement;
+using Synotia.JediArena.Runtime.EffectManagement;
+using Synotia.JediArena.Runtime.Game.Effects;
 using Synotia.JediArena.Runtime.PrefabManagement;
 using Synotia.JediArena.Runtime.SettingsManagement;
 using Synotia.JediArena.Runtime.SoundManagement;
@@ -58,6 +60,9 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             ServiceLocator.Register(new SkinDefinitionLoader(modelCatalog));
             ServiceLocator.Register(new GametypeDefinitionLoader());
             ServiceLocator.Register(new ServerConfigurationLoader());
+            ServiceLocator.Register(new EffectDataLoader());
+            // Builds the effect system on its first effect.
+            ServiceLocator.Register(new EffectFactory());
             // The settings are read from disk here; the applier takes over the engine's values
             // first, then applies what was stored.
             ClientSettings settings = new ClientSettings();

@@ -1,7 +1,6 @@
 #nullable enable
 using System;
 using System.Collections.Generic;
-using Assets.Scripts.Runtime.Rendering;
 using Synotia.JediArena.Runtime.ApplicationLifecycle;
 using Synotia.JediArena.Runtime.DataManagement;
 using Synotia.JediArena.Runtime.EffectManagement;
@@ -139,20 +138,20 @@ namespace Synotia.JediArena.Runtime.Game.Effects
             float maxSize = size * 0.5f / k_QuakeUnitsToMeters;
             Vector3 rgb = Vector3.one;
 
-            // Velocity is on the third axis, which ToQuakeBox also fills from Unity's y. lifeMs is
+            // Velocity is on the third axis, which ToQuakeBox also fills from Unity's y. killTime is
             // at least 1, so a zero or negative lifetime still gives a particle, and 1.5 s gives
             // 1500 ms.
             m_System.FX_AddParticle(default,
-                FxMath.ToQuakePoint(position), velocity: new Vector3(0f, 0f, k_DistortionRiseSpeed),
-                acceleration: Vector3.zero,
-                startSize: maxSize * k_DistortionStartScale, endSize: maxSize, sizeParm: 0f,
-                startAlpha: k_DistortionStartAlpha, endAlpha: 0f, alphaParm: 0f,
-                startRGB: rgb, endRGB: rgb, rgbParm: 0f,
-                startFraction: 0f, endFraction: 0f, particleLength: 0f,
-                rotation: Vector3.zero, rotationDelta: Vector3.zero, bounceFactor: 0f,
-                bounceSoundId: 0, loadSoundId: 0,
-                lifeMs: Mathf.Max(1, (int)(lifetime * 1000f)),
-                shaderHandle: m_DistortionShader, flags: k_DistortionFlags);
+                FxMath.ToQuakePoint(position), vel: new Vector3(0f, 0f, k_DistortionRiseSpeed),
+                accel: Vector3.zero,
+                size1: maxSize * k_DistortionStartScale, size2: maxSize, sizeParm: 0f,
+                alpha1: k_DistortionStartAlpha, alpha2: 0f, alphaParm: 0f,
+                sRGB: rgb, eRGB: rgb, rgbParm: 0f,
+                rotation: 0f, rotationDelta: 0f,
+                min: Vector3.zero, max: Vector3.zero, elasticity: 0f,
+                deathID: 0, impactID: 0,
+                killTime: Mathf.Max(1, (int)(lifetime * 1000f)),
+                shader: m_DistortionShader, flags: k_DistortionFlags);
         }
 
         public void SpawnFootstepDecal(Vector3 position, Vector3 normal, string texturePath, float yawDegrees, bool isLeftFoot)
@@ -172,8 +171,8 @@ namespace Synotia.JediArena.Runtime.Game.Effects
                 yawDegrees,
                 1f, 1f, 1f,
                 k_FootstepAlpha,
-                withEndPoint: true,
-                size: k_FootstepRadius / k_QuakeUnitsToMeters);
+                alphaFade: true,
+                radius: k_FootstepRadius / k_QuakeUnitsToMeters);
         }
 
         /// <summary>

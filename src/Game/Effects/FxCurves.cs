@@ -1,6 +1,5 @@
 #nullable enable
 
-using Assets.Scripts.Runtime.World;
 using UnityEngine;
 
 namespace Synotia.JediArena.Runtime.Game.Effects

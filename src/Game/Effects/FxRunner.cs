@@ -4,6 +4,7 @@ using UnityEngine;
 
 namespace Synotia.JediArena.Runtime.Game.Effects
 {
+    using Camera = UnityEngine.Camera;
     [DisallowMultipleComponent]
     [DefaultExecutionOrder(k_ExecutionOrder)]
     internal sealed class FxRunner : MonoBehaviour

@@ -260,7 +260,7 @@ namespace Synotia.JediArena.Runtime.Game.Effects
 
                     // Zero-size bounds make this a point trace. endpoint becomes where the trace
                     // stopped.
-                    m_System.World.Trace(out FxTrace trace, baseOrigin, passThroughHull: false, Vector3.zero, Vector3.zero, endpoint);
+                    m_System.World.Trace(out FxTrace trace, baseOrigin, useBounds: false, Vector3.zero, Vector3.zero, endpoint);
                     endpoint = trace.endpos;
                     // The impact effect is oriented by the trace's plane normal at the stop point.
                     if ((fx.SpawnFlags & EFX_IMPACT) != 0)
@@ -462,7 +462,7 @@ namespace Synotia.JediArena.Runtime.Game.Effects
                         sRGB.y,
                         sRGB.z,
                         fx.AlphaStart.GetVal(random),
-                        start: true,
+                        alphaFade: true,
                         fx.SizeStart.GetVal(random));
                     break;
                 }
@@ -876,7 +876,7 @@ namespace Synotia.JediArena.Runtime.Game.Effects
         private FxPrimitiveTemplate ParsePrimitive(EffectPrimitive source)
         {
             FxPrimitiveTemplate fx = FxPrimitiveTemplate.FromDefinition(source);
-            if (fx.Type == FxPrimitiveType.Unknown || fx.Type == FxPrimitiveType.ScreenFlash)
+            if (fx.Type == FxPrimitiveType.None || fx.Type == FxPrimitiveType.ScreenFlash)
             {
                 return null;
             }

@@ -138,9 +138,9 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             var endRadius = Jk2Units.ToMeters(k_PuffEndRadiusUnits);
             var sprites = PresentationSprites.Instance;
             sprites.Add(firstKind, origin, drift, startRadius, endRadius, firstColor, 0f,
-                k_PuffLife, flipY: true);
+                k_PuffLife, isFading: true);
             sprites.Add(secondKind, origin, -drift, startRadius, endRadius, secondColor,
-                k_FlippedRotation, k_PuffLife, flipY: true);
+                k_FlippedRotation, k_PuffLife, isFading: true);
         }
 
         private void UpdateConfusion(in PlayerViewFrame frame)

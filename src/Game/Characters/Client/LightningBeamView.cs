@@ -192,7 +192,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             PresentationSprites.Instance.Add(SpriteKind.LightningFlash, origin, Vector3.zero,
                 radius, radius,
                 isDrain ? s_DrainFlashColor : s_LightningFlashColor, Random.Range(0f, 360f),
-                k_FlashLife, flipY: false);
+                k_FlashLife, isFading: false);
         }
 
         private void Create()

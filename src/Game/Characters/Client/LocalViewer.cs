@@ -4,6 +4,7 @@ using UnityEngine;
 
 namespace Synotia.JediArena.Runtime.Game.Characters.Client
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>How the host client's body is seen.</summary>
     internal static class LocalViewer
     {

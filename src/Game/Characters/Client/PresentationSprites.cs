@@ -4,6 +4,7 @@ using UnityEngine;
 
 namespace Synotia.JediArena.Runtime.Game.Characters.Client
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Billboard "CG_DrawSprite" renderer for the temporary entities that JK2 draws as sprites:
     /// force-push spirals, lightning flashes and saber impact glows. The scene's

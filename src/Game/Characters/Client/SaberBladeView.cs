@@ -8,6 +8,7 @@ using UnityEngine;
 
 namespace Synotia.JediArena.Runtime.Game.Characters.Client
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Client-side lightsaber presentation for a networked player model.
     /// </summary>

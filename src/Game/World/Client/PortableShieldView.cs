@@ -204,12 +204,12 @@ namespace Synotia.JediArena.Runtime.Game.World.Client
 
 			m_NormalMesh = new DynamicQuadMesh($"PortableShield_{m_EntityNumber}",
 				k_Layers,
-				effects.GetMaterial(texture, cull: false));
+				effects.GetMaterial(texture, useAlphaBlend: false));
 
 			//JA: shield_specialshader_cache in g_holdable.c
 			m_DamageMesh = new DynamicQuadMesh($"PortableShieldDamage_{m_EntityNumber}",
 				k_Layers,
-				effects.GetMaterial(texture + k_DamageSuffix, cull: false));
+				effects.GetMaterial(texture + k_DamageSuffix, useAlphaBlend: false));
 		}
 
 		/**

@@ -201,7 +201,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Client
             string sound = string.IsNullOrEmpty(bounceSound) ? null : bounceSound;
             // A Model kind with no model name falls through to the check below. Non-negative kinds
             // other than Model spawn nothing.
-            if ((FxDebrisKind)debrisKind == FxDebrisKind.Model && !string.IsNullOrEmpty(debrisModel))
+            if (debrisKind == Server.WorldDebris.k_Model && !string.IsNullOrEmpty(debrisModel))
             {
                 effects.SpawnChunks(origin, bounds, debrisModel, sound);
                 return;
