@@ -19,20 +19,20 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
         public readonly string altMissileModel;
         public readonly string missileSound;
 
-        public WeaponClientInfo(string flashSound, string altFlashSound,
-            string chargeSound, string altChargeSound, string muzzleEffect,
-            string missileEffect, string altMissileEffect, string missileModel,
-            string altMissileModel, string missileSound)
+        public WeaponClientInfo(string fireSound = null, string altFireSound = null,
+            string chargeSound = null, string altChargeSound = null, string muzzleEffect = null,
+            string stunEffect = null, string fleshEffect = null, string missileModel = null,
+            string missileAltModel = null, string missileSound = null)
         {
-            this.flashSound = flashSound;
-            this.altFlashSound = altFlashSound;
+            this.flashSound = fireSound;
+            this.altFlashSound = altFireSound;
             this.chargeSound = chargeSound;
             this.altChargeSound = altChargeSound;
             this.muzzleEffect = muzzleEffect;
-            this.missileEffect = missileEffect;
-            this.altMissileEffect = altMissileEffect;
+            this.missileEffect = stunEffect;
+            this.altMissileEffect = fleshEffect;
             this.missileModel = missileModel;
-            this.altMissileModel = altMissileModel;
+            this.altMissileModel = missileAltModel;
             this.missileSound = missileSound;
         }
     }

@@ -173,7 +173,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Client
 				PortableShield.GetBox(m_State.time2, m_EntityState.pos.trBase, out Vector3 position,
 					out Vector3 mins, out Vector3 maxs);
 
-				bodies.Bind(m_EntityNumber, -1, -1, position, mins, maxs, visible: true);
+				bodies.Bind(m_EntityNumber, -1, -1, position, mins, maxs, needsCollider: true);
 				m_HasBody = true;
 			}
 

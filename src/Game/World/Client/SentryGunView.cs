@@ -182,7 +182,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Client
 				// The body is bound once at the first trajectory base. Update passes later
 				// positions as offsets from this origin.
 				m_BodyOrigin = state.pos.trBase;
-				bodies.Bind(m_EntityNumber, -1, -1, m_BodyOrigin, s_Mins, s_Maxs, visible: true);
+				bodies.Bind(m_EntityNumber, -1, -1, m_BodyOrigin, s_Mins, s_Maxs, needsCollider: true);
 				m_HasBody = true;
 			}
 
