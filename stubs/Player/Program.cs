@@ -16,14 +16,15 @@ namespace Player
 
         public static int Main(string[] args)
         {
+            // In batch mode there is no screen and no device: standard input belongs to the game.
             var lines = new BlockingCollection<string>();
-            var reader = new Thread(() =>
-            {
-                string line;
-                while ((line = Console.ReadLine()) != null)
-                    lines.Add(line);
-            }) { IsBackground = true };
-            reader.Start();
+            if (!Application.isBatchMode)
+                new Thread(() =>
+                {
+                    string line;
+                    while ((line = Console.ReadLine()) != null)
+                        lines.Add(line);
+                }) { IsBackground = true }.Start();
 
             Engine.Boot(Assembly.Load("Runtime"));
             var clock = Stopwatch.StartNew();
@@ -59,7 +60,7 @@ namespace Player
                     Console.Out.Write("--- screen ---\n" + Device.Screen() + "--- end of screen ---\n");
                     break;
                 case "click" when words.Length >= 2:
-                    Device.Click(words[1]);
+                    Device.Click(words[1], rest);
                     break;
                 case "type" when words.Length >= 2:
                     Device.Type(words[1], rest);
