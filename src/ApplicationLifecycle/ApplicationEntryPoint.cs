@@ -7,6 +7,8 @@ using UnityEngine.UIElements;
 using Synotia.JediArena.Runtime.ConnectionManagement;
 using Synotia.JediArena.Runtime.ConsoleManagement;
 using Synotia.JediArena.Runtime.DataManagement;
+using Synotia.JediArena.Runtime.EffectManagement;
+using Synotia.JediArena.Runtime.Game.Effects;
 using Synotia.JediArena.Runtime.PrefabManagement;
 using Synotia.JediArena.Runtime.SettingsManagement;
 using Synotia.JediArena.Runtime.SoundManagement;
@@ -74,6 +76,9 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             ServiceLocator.Register(new SkinDefinitionLoader(modelCatalog));
             ServiceLocator.Register(new GametypeDefinitionLoader());
             ServiceLocator.Register(new ServerConfigurationLoader());
+            ServiceLocator.Register(new EffectDataLoader());
+            // Builds the effect system on its first effect.
+            ServiceLocator.Register(new EffectFactory());
             // The network stats overlay that the game setting shows or hides; the applier finds it.
             GameObject netStats = new GameObject(nameof(RuntimeNetStatsMonitor));
             DontDestroyOnLoad(netStats);
