@@ -59,6 +59,7 @@ namespace Synotia.JediArena.Runtime
                 Broadcast(new CloseForceConfigEvent());
 
             App.View.JoinServerView.gameObject.SetActive(section == MainMenuSection.Servers);
+            App.View.LoadoutView.gameObject.SetActive(section == MainMenuSection.Player);
             if (section == MainMenuSection.Options)
                 Broadcast(new OpenOptionsEvent());
             else if (section == MainMenuSection.Force)

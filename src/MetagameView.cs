@@ -12,6 +12,7 @@ namespace Synotia.JediArena.Runtime
         LogoutView m_LogoutView;
         MainMenuView m_MainMenuView;
         JoinServerView m_JoinServerView;
+        LoadoutView m_LoadoutView;
         ClientConnectingView m_ClientConnectingView;
 
         internal LoginView LoginView => m_LoginView = Find(m_LoginView);
@@ -19,6 +20,7 @@ namespace Synotia.JediArena.Runtime
         internal LogoutView LogoutView => m_LogoutView = Find(m_LogoutView);
         internal MainMenuView MainMenuView => m_MainMenuView = Find(m_MainMenuView);
         internal JoinServerView JoinServerView => m_JoinServerView = Find(m_JoinServerView);
+        internal LoadoutView LoadoutView => m_LoadoutView = Find(m_LoadoutView);
         internal ClientConnectingView ClientConnectingView => m_ClientConnectingView = Find(m_ClientConnectingView);
 
         /// <summary>Shows one screen and switches the other direct children off.</summary>

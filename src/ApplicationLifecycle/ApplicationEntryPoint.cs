@@ -7,6 +7,8 @@ using UnityEngine.UIElements;
 using Synotia.JediArena.Runtime.ConnectionManagement;
 using Synotia.JediArena.Runtime.ConsoleManagement;
 using Synotia.JediArena.Runtime.DataManagement;
+using Synotia.JediArena.Runtime.EffectManagement;
+using Synotia.JediArena.Runtime.Game.Effects;
 using Synotia.JediArena.Runtime.PlayerSkinManagement;
 using Synotia.JediArena.Runtime.PrefabManagement;
 using Synotia.JediArena.Runtime.SettingsManagement;
@@ -79,6 +81,9 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             ServiceLocator.Register(new SkinDefinitionLoader(modelCatalog));
             ServiceLocator.Register(new GametypeDefinitionLoader());
             ServiceLocator.Register(new ServerConfigurationLoader());
+            ServiceLocator.Register(new EffectDataLoader());
+            // Builds the effect system on its first effect.
+            ServiceLocator.Register(new EffectFactory());
             // The network stats overlay that the game setting shows or hides; the applier finds it.
             GameObject netStats = new GameObject(nameof(RuntimeNetStatsMonitor));
             DontDestroyOnLoad(netStats);
@@ -142,6 +147,7 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             MainMenuView mainMenu = AddScreen<MainMenuView>(view.transform, "MainMenuView", false);
             // The sections are embedded in the main menu's document; servers is the first one shown.
             AddScreen<JoinServerView>(mainMenu.transform, "JoinServerView", true);
+            AddScreen<LoadoutView>(mainMenu.transform, "LoadoutView", false);
             AddScreen<OptionsView>(mainMenu.transform, "OptionsView", false);
             AddScreen<ForceConfigView>(mainMenu.transform, "ForceConfigView", false);
             AddScreen<ClientConnectingView>(view.transform, "ClientConnectingView", false);
@@ -151,6 +157,7 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             AddChild<MainMenuController>(root.transform);
             AddChild<OptionsController>(root.transform);
             AddChild<ForceConfigController>(root.transform);
+            AddChild<LoadoutController>(root.transform);
             AddChild<ServerBrowserController>(root.transform);
             root.SetActive(true);
         }

@@ -19,7 +19,7 @@ namespace Runtime.Tests
         static Background PreviewBackground(string areaName) =>
             Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None).Select(d => d.rootVisualElement.Q(areaName)).First(e => e != null).style.backgroundImage.value;
 
-        [Fact(Skip = "The player screen joins the main menu once EffectFactory (used by SaberPreviewStage) is in the build.")]
+        [Fact]
         public void NameSkinAndSaberChosenOnThePlayerScreenAreSavedAndShownAgain()
         {
             Game.Start();

@@ -173,7 +173,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Client
 				PortableShield.GetBox(m_State.time2, m_EntityState.pos.trBase, out Vector3 position,
 					out Vector3 mins, out Vector3 maxs);
 
-				bodies.Bind(m_EntityNumber, -1, -1, position, mins, maxs, visible: true);
+				bodies.Bind(m_EntityNumber, -1, -1, position, mins, maxs, needsCollider: true);
 				m_HasBody = true;
 			}
 
@@ -204,12 +204,12 @@ namespace Synotia.JediArena.Runtime.Game.World.Client
 
 			m_NormalMesh = new DynamicQuadMesh($"PortableShield_{m_EntityNumber}",
 				k_Layers,
-				effects.GetMaterial(texture, cull: false));
+				effects.GetMaterial(texture, useAlphaBlend: false));
 
 			//JA: shield_specialshader_cache in g_holdable.c
 			m_DamageMesh = new DynamicQuadMesh($"PortableShieldDamage_{m_EntityNumber}",
 				k_Layers,
-				effects.GetMaterial(texture + k_DamageSuffix, cull: false));
+				effects.GetMaterial(texture + k_DamageSuffix, useAlphaBlend: false));
 		}
 
 		/**
