@@ -7,6 +7,7 @@ using UnityEngine.UIElements;
 using Synotia.JediArena.Runtime.ConnectionManagement;
 using Synotia.JediArena.Runtime.ConsoleManagement;
 using Synotia.JediArena.Runtime.DataManagement;
+using Synotia.JediArena.Runtime.Game.Characters.Shared;
 using Synotia.JediArena.Runtime.EffectManagement;
 using Synotia.JediArena.Runtime.Game.Effects;
 using Synotia.JediArena.Runtime.PlayerSkinManagement;
@@ -73,6 +74,7 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             ServiceLocator.Register(soundManager);
             ServiceLocator.Register(new PrefabManager());
             ServiceLocator.Register(new TextureManager());
+            ServiceLocator.Register(new CharacterTables(new CharacterDataLoader()));
             ServiceLocator.Register(new ItemDataLoader());
             ServiceLocator.Register(new MapDataLoader());
             // The skins are read per model of the catalog.
