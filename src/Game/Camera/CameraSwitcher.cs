@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using Synotia.JediArena.Runtime.SettingsManagement;
 using Unity.Cinemachine;
 using UnityEngine;
@@ -26,11 +25,6 @@ namespace Synotia.JediArena.Runtime.Game.Camera
         {
             CinemachineCore.Stage.Body, CinemachineCore.Stage.Aim, CinemachineCore.Stage.Noise, CinemachineCore.Stage.Finalize
         };
-
-        // The stand-in's Cinemachine runs no pipeline: each extension's stage callback is called
-        // here, as the camera brain would.
-        static readonly MethodInfo s_PostPipelineStage = typeof(CinemachineExtension).GetMethod(
-            "PostPipelineStageCallback", BindingFlags.Instance | BindingFlags.NonPublic);
 
         UnityEngine.Camera m_OutputCamera;
         AvatarActions m_Actions;
@@ -114,16 +108,8 @@ namespace Synotia.JediArena.Runtime.Game.Camera
                 ? target.position
                 : target.position + Vector3.up * m_ThirdPersonHeight
                     + rotation * new Vector3(m_ShoulderSide * k_ShoulderOffset, 0f, -m_ThirdPersonRange);
-            foreach (CinemachineExtension extension in GetComponents<CinemachineExtension>())
-            {
-                if (!extension.enabled) continue;
-                foreach (CinemachineCore.Stage stage in s_Stages)
-                {
-                    object[] args = { this, stage, state, Time.deltaTime };
-                    s_PostPipelineStage.Invoke(extension, args);
-                    state = (CameraState)args[2];
-                }
-            }
+            foreach (CinemachineCore.Stage stage in s_Stages)
+                InvokePostPipelineStageCallback(this, stage, ref state, Time.deltaTime);
             m_OutputCamera.transform.SetPositionAndRotation(state.RawPosition, rotation);
             m_OutputCamera.fieldOfView = state.Lens.FieldOfView;
         }

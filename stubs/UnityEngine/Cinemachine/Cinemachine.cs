@@ -1,4 +1,4 @@
-// Stand-in for the Cinemachine package: virtual cameras and their extensions as plain holders; no camera pipeline runs.
+// Stand-in for the Cinemachine package: virtual cameras and their extensions; a virtual camera runs its extensions' stage callbacks on its state.
 using UnityEngine;
 
 namespace Unity.Cinemachine
@@ -6,6 +6,14 @@ namespace Unity.Cinemachine
     public abstract class CinemachineVirtualCameraBase : MonoBehaviour
     {
         public Transform Follow { get; set; }
+
+        /// <summary>Runs the stage callback of each enabled extension on this camera's object, in component order.</summary>
+        protected void InvokePostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState newState, float deltaTime)
+        {
+            foreach (CinemachineExtension extension in GetComponents<CinemachineExtension>())
+                if (extension.enabled)
+                    extension.InvokeStage(vcam, stage, ref newState, deltaTime);
+        }
     }
 
     public static class CinemachineCore
@@ -30,5 +38,8 @@ namespace Unity.Cinemachine
         protected virtual void Awake() { }
 
         protected abstract void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime);
+
+        internal void InvokeStage(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime)
+            => PostPipelineStageCallback(vcam, stage, ref state, deltaTime);
     }
 }

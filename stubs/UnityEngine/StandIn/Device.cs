@@ -218,7 +218,9 @@ namespace UnityEngine.StandIn
             var doc = UIDocument.Shown().LastOrDefault();
             if (doc == null)
                 return;
-            var target = (doc.rootVisualElement.panel as Panel)?.focusController.focusedElement as VisualElement ?? doc.rootVisualElement;
+            // The focused element of any shown document, else the top document's root.
+            var focused = (doc.rootVisualElement.panel as Panel)?.focusController.focusedElement as VisualElement;
+            var target = focused != null && focused.panel != null && focused.IsShown() ? focused : doc.rootVisualElement;
             using (var evt = KeyboardEventBase<T>.GetPooled(character, code, EventModifiers.None))
             {
                 evt.target = target;

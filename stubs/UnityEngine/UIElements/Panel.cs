@@ -11,15 +11,18 @@ namespace UnityEngine.UIElements
         FocusController focusController { get; }
     }
 
-    /// <summary>One panel per top-level UIDocument; nested documents join their parent's tree.</summary>
+    /// <summary>One tree per top-level UIDocument (nested documents join their parent's tree); all share one focus, as documents on one panel settings do.</summary>
     sealed class Panel : IPanel
     {
+        static readonly FocusController s_Focus = new FocusController();
+
         public VisualElement visualTree { get; } = new VisualElement { name = "panel-root" };
-        public FocusController focusController { get; } = new FocusController();
+        public FocusController focusController => s_Focus;
 
         static Panel()
         {
             Engine.PostLateUpdate += LayOutAll;
+            Engine.Resetting += () => s_Focus.SetFocus(null);
         }
 
         /// <summary>The layout pass after LateUpdate, for the panels of the shown documents.</summary>
