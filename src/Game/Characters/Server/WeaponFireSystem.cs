@@ -781,7 +781,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         {
             return traceEnt.client is ICombatEntity target
                    && target.ps.fd.forcePowerLevel[(int)ForcePower.FP_SABERDEFEND] >= 3
-                   && m_Host.SaberCanBlock(target, tr.endpos, 0, mod, thrownMissile: true);
+                   && m_Host.SaberCanBlock(target, tr.endpos, 0, mod, projectile: true, attackStr: 0);
         }
 
         private void DisruptorShotEvent(EntityEvent entityEvent, ICombatEntity ent, Vector3 endpos, bool fullCharge, int otherEntityNum)
