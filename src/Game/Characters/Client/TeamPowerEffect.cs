@@ -7,6 +7,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
     {
         Regenerate,
         Heal,
-        Drained
+        Drained,
+        Invulnerability
     }
 }
