@@ -7,7 +7,6 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
     {
         Regenerate,
         Heal,
-        Drained,
-        Invulnerability
+        Drained
     }
 }
