@@ -15,7 +15,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         /// <summary>
         /// How parameter is read depends on entityEvent.
         /// </summary>
-        void TempEntityEvent(EntityEvent entityEvent, Vector3 origin, Vector3 direction, int parameter);
+        void TempEntityEvent(EntityEvent entityEvent, Vector3 origin, Vector3 direction, int parameter = 0);
         void PlaySoundAtPosition(Vector3 origin, string? soundPath);
     }
 }

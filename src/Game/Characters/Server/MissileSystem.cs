@@ -360,7 +360,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
 
         public MissileEntity CreateMissile(
             Vector3 org, Vector3 dir, float vel, int life,
-            ICombatEntity owner, bool altFire) {
+            ICombatEntity owner, bool altFire = false) {
             MissileEntity missile = Spawn();
             // The missile expires after `life` ms unless its think is replaced.
             missile.nextthink = Time + life;
@@ -1121,7 +1121,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server {
             ent.currentOrigin = origin;
         }
 
-        public void AddEvent(MissileEntity ent, EntityEvent entityEvent, Vector3 direction, int otherEntityNum) {
+        public void AddEvent(MissileEntity ent, EntityEvent entityEvent, Vector3 direction, int otherEntityNum = k_EntityNumNone) {
             m_Events.WeaponEvent(new WeaponEvent {
                 entityEvent = (ushort)entityEvent,
                 origin = ent.currentOrigin,
