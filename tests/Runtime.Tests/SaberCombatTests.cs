@@ -187,5 +187,16 @@ namespace Runtime.Tests
             Assert.Equal(1, m_World.Removed);
             Assert.InRange(farthest, 6f, 7.5f);
         }
+
+        [Fact]
+        public void TheSharedSaberRollCoversBothEnds()
+        {
+            var seen = new System.Collections.Generic.HashSet<int>();
+            for (int i = 0; i < 200; i++)
+                seen.Add(SaberBgHelpers.Q_irand(0, 1));
+            Assert.Equal(new[] { 0, 1 }, new System.Collections.Generic.SortedSet<int>(seen));
+            for (int i = 0; i < 200; i++)
+                Assert.InRange(SaberBgHelpers.Q_irand(3, 5), 3, 5);
+        }
     }
 }

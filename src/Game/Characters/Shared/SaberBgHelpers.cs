@@ -27,7 +27,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         {
             // Each call advances the shared state, so peers stay in step only if they call it in
             // the same order.
-            return NextRand() % value2 + value1;
+            return NextRand() % (value2 - value1 + 1) + value1;
         }
 
         // Setzt den Zufallszustand beim Start zurueck, auch wenn Domain-Reload aus ist.
