@@ -23,7 +23,7 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
     /// applications with their model, view and controller objects, in the order BaseApplication
     /// needs (it takes the first of each kind among the children), and the views' documents.
     /// </summary>
-    public class ApplicationEntryPoint : MonoBehaviour
+    public partial class ApplicationEntryPoint : MonoBehaviour
     {
         const string k_UiFolder = "UI/";
 
@@ -52,12 +52,20 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             // standard input.
             if (Application.isBatchMode)
             {
+                BuildMatch(null);
                 StartDedicatedServer();
                 return;
             }
 
-            BuildMetagame();
+            BuildMatch(BuildMetagame());
         }
+
+        /// <summary>
+        /// The match's network objects and prefabs on every side, before the network starts (the
+        /// server spawns them, clients find theirs by the same path); on a client also the game and
+        /// chat applications, shown once the metagame enters a match. Null on the dedicated server.
+        /// </summary>
+        partial void BuildMatch(MetagameApplication metagame);
 
         /// <summary>The application ends: the services drop their caches.</summary>
         void OnDestroy()
@@ -129,12 +137,12 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
         /// Built inactive and switched on at the end, so every Awake sees the whole tree.
         /// MetagameModel comes before the models below it, MetagameView before the screens.
         /// </summary>
-        void BuildMetagame()
+        MetagameApplication BuildMetagame()
         {
             GameObject root = new GameObject(nameof(MetagameApplication));
             root.SetActive(false);
             root.transform.SetParent(transform, false);
-            root.AddComponent<MetagameApplication>();
+            MetagameApplication application = root.AddComponent<MetagameApplication>();
 
             MetagameModel model = AddChild<MetagameModel>(root.transform);
             ClientConnectingModel connecting = AddChild<ClientConnectingModel>(model.transform);
@@ -162,6 +170,7 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             AddChild<LoadoutController>(root.transform);
             AddChild<ServerBrowserController>(root.transform);
             root.SetActive(true);
+            return application;
         }
 
         static T AddChild<T>(Transform parent) where T : Component

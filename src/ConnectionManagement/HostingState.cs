@@ -22,10 +22,14 @@ namespace Synotia.JediArena.Runtime.ConnectionManagement
         const float k_HeartbeatSeconds = 30f;
 
         readonly Dictionary<ulong, string> m_PlayerNames = new Dictionary<ulong, string>();
+        readonly Dictionary<ulong, string> m_PlayerSkins = new Dictionary<ulong, string>();
         float m_NextHeartbeat;
 
         /// <summary>The connected players by client id, with the name each sent.</summary>
         internal IReadOnlyDictionary<ulong, string> PlayerNames => m_PlayerNames;
+
+        /// <summary>The skin each connected player sent.</summary>
+        internal IReadOnlyDictionary<ulong, string> PlayerSkins => m_PlayerSkins;
 
         static ServerConfiguration Configuration => ServiceLocator.Get<ServerConfigurationLoader>()?.Configuration ?? new ServerConfiguration();
 
@@ -39,6 +43,7 @@ namespace Synotia.JediArena.Runtime.ConnectionManagement
             foreach (ulong clientId in new List<ulong>(m_PlayerNames.Keys))
                 Manager.NetworkManager.DisconnectClient(clientId, ConnectStatus.ServerEndedSession.ToString());
             m_PlayerNames.Clear();
+            m_PlayerSkins.Clear();
             ReportToMaster(k_RemovePath);
         }
 
@@ -65,7 +70,10 @@ namespace Synotia.JediArena.Runtime.ConnectionManagement
             response.CreatePlayerObject = response.Approved && Manager.NetworkManager.NetworkConfig.PlayerPrefab != null;
             response.Reason = response.Approved ? string.Empty : status.ToString();
             if (response.Approved)
+            {
                 m_PlayerNames[request.ClientNetworkId] = payload.playerName;
+                m_PlayerSkins[request.ClientNetworkId] = payload.skinName;
+            }
             Debug.Log($"[HostingState] Client {request.ClientNetworkId} ({payload?.playerName}): {status}");
         }
 
@@ -89,6 +97,7 @@ namespace Synotia.JediArena.Runtime.ConnectionManagement
             if (m_PlayerNames.TryGetValue(clientId, out string playerName))
                 Debug.Log($"[HostingState] Client {clientId} ({playerName}) hat den Server verlassen.");
             m_PlayerNames.Remove(clientId);
+            m_PlayerSkins.Remove(clientId);
             ReportToMaster(k_HeartbeatPath);
         }
 

@@ -14,11 +14,13 @@ namespace Synotia.JediArena.Runtime.ConsoleManagement
     /// <summary>
     /// The dedicated server's console: runs the commands typed on its standard input and those
     /// sent by rcon, and returns each reply. A server setting (a field of ServerConfiguration)
-    /// given alone shows its value, followed by a value sets it.
+    /// given alone shows its value, followed by a value sets it. The match's commands (map,
+    /// map_restart, nextmap) are those a passed vote runs too.
     /// </summary>
-    public class ServerCommandListener : MonoBehaviour
+    public partial class ServerCommandListener : MonoBehaviour
     {
         const string k_UnknownCommandFormat = "Unknown command: '{0}'.";
+        const string k_NoMatchMessage = "No match is running.";
         static readonly char[] s_Separators = { ' ' };
 
         readonly ConcurrentQueue<string> m_Lines = new ConcurrentQueue<string>();
@@ -65,10 +67,30 @@ namespace Synotia.JediArena.Runtime.ConsoleManagement
                     connection.RequestShutdown();
                     Application.Quit();
                     return "Server shutting down.";
+                case "map":
+                case "map_restart":
+                case "nextmap":
+                    string reply = k_NoMatchMessage;
+                    ExecuteMatchCommand(verb, argument, ref reply);
+                    return reply;
+                case "g_dowarmup":
+                case "timelimit":
+                case "fraglimit":
+                    // The running match's rules take the new value too, as when a vote passes.
+                    string setting = Setting(parts[0], argument);
+                    if (argument.Length > 0)
+                        ApplyRulesSettings();
+                    return setting ?? string.Format(k_UnknownCommandFormat, parts[0]);
                 default:
                     return Setting(parts[0], argument) ?? string.Format(k_UnknownCommandFormat, parts[0]);
             }
         }
+
+        /// <summary>Runs a match command and sets its reply; without a match the reply stays.</summary>
+        partial void ExecuteMatchCommand(string verb, string argument, ref string reply);
+
+        /// <summary>Hands the rules' settings of the configuration to the running match.</summary>
+        partial void ApplyRulesSettings();
 
         static string Status(ConnectionManager connection)
         {

@@ -110,8 +110,8 @@ namespace Synotia.JediArena.Runtime.Game.Networked
         /// <summary>A map reset is a round reset: drop every missile.</summary>
         private void OnMapLoadProgressForMissiles(MapLoadPhase phase)
         {
-            // Only the Shutdown phase ends a round.
-            if (phase == MapLoadPhase.Shutdown && m_ServerWorld != null)
+            // Only the start of a map load ends a round.
+            if (phase == MapLoadPhase.Started && m_ServerWorld != null)
                 m_ServerWorld.ClearMissiles();
         }
 
@@ -170,6 +170,18 @@ namespace Synotia.JediArena.Runtime.Game.Networked
         private void RemoveMissileRpc(ushort entityNumber)
         {
             OnMissileRemoved?.Invoke(entityNumber);
+        }
+
+        [Rpc(SendTo.NotServer, InvokePermission = RpcInvokePermission.Server)]
+        private void MissileStateRpc(MissileState state)
+        {
+            OnMissileStateChanged?.Invoke(state);
+        }
+
+        [Rpc(SendTo.NotServer, InvokePermission = RpcInvokePermission.Server)]
+        private void WeaponEventRpc(WeaponEvent weaponEvent)
+        {
+            OnWeaponEvent?.Invoke(weaponEvent);
         }
 
         // ---------------------------------- world entities ----------------------------------
@@ -243,7 +255,7 @@ namespace Synotia.JediArena.Runtime.Game.Networked
         {
             switch (phase)
             {
-                case MapLoadPhase.Shutdown:
+                case MapLoadPhase.Started:
                     /* New round: the prior map's entities must leave both
                      * sides before anything spawns. */
                     ClearServerWorldEntities();
@@ -451,6 +463,14 @@ namespace Synotia.JediArena.Runtime.Game.Networked
             m_WorldPresenter?.Remove(entityNumber);
         }
 
+        [Rpc(SendTo.NotServer, InvokePermission = RpcInvokePermission.Server)]
+        private void WorldEntityStateRpc(WorldEntityState state)
+        {
+            // Dropped like snapshots while no presenter exists; the presenter itself drops states
+            // that arrive before its map.
+            m_WorldPresenter?.ApplyState(state);
+        }
+
         /// <summary>
         ///     Plays a match-wide sound locally on every client.
         /// </summary>
@@ -547,6 +567,12 @@ namespace Synotia.JediArena.Runtime.Game.Networked
                 return;
             for (int i = 0; i < states.Length; i++)
                 m_WorldPresenter.Holdables.ApplyHoldableState(states[i]);
+        }
+
+        [Rpc(SendTo.NotServer, InvokePermission = RpcInvokePermission.Server)]
+        private void HoldableEntityStateRpc(HoldableEntityState state)
+        {
+            m_WorldPresenter?.Holdables.ApplyHoldableState(state);
         }
     }
 }

@@ -272,8 +272,9 @@ namespace Synotia.JediArena.Runtime.Game.Networked
 
         internal override void OnMapLoadPhase(MapLoadPhase phase)
         {
-            // The next state follows only after the fade out, not on load completion.
-            if (phase == MapLoadPhase.FadedOut) {
+            // The next state follows once the old map is gone and the new one starts loading, not
+            // on load completion.
+            if (phase == MapLoadPhase.Started) {
                 Manager.ChangeState(Manager.LoadingState);
             }
         }

@@ -196,7 +196,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
 
             body.isToggled = !body.isToggled;
             var time = body.isToggled ? anim | Jk2Constants.ANIM_TOGGLEBIT : anim;
-            body.view.Advance(time, time, duration, 1f, 1f, resetFirstFrame: 0);
+            body.view.Advance(time, time, duration, 1f, 1f, lockFrame: 0);
         }
 
         static void ApplyWeapon(Body body, int weapon)

@@ -250,7 +250,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
                     Play(PlayerEventSounds.GetTeamPowerSound(parameter), SoundChannel.Auto);
                     m_Shells.StartTeamPower(parameter == PlayerEventSounds.k_TeamPowerHeal
                         ? TeamPowerEffect.Heal
-                        : TeamPowerEffect.Regen, NowMs);
+                        : TeamPowerEffect.Regenerate, NowMs);
                     break;
                 }
 

@@ -266,7 +266,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             {
                 Color color = m_TeamPowerType switch
                 {
-                    TeamPowerEffect.Invulnerability => Color.blue,
+                    TeamPowerEffect.Regenerate => Color.blue,
                     TeamPowerEffect.Heal => Color.green,
                     _ => Color.red,
                 };
