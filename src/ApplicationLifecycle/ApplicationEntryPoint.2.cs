@@ -22,6 +22,7 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
         const string k_PlayerPrefabName = "Player";
         const string k_PlayerLayerName = "Player";
         const string k_CameraRigName = "CameraRig";
+        const string k_VisualRootName = "VisualRoot";
 
         GameApplication m_Game;
         ChatManager m_Chat;
@@ -56,6 +57,9 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             GameObject player = new GameObject(k_PlayerPrefabName) { layer = LayerMask.NameToLayer(k_PlayerLayerName) };
             player.transform.SetParent(holder.transform, false);
             player.AddComponent<NetworkObject>();
+            // The model view finds the node its model hangs under by name.
+            GameObject visualRoot = new GameObject(k_VisualRootName);
+            visualRoot.transform.SetParent(player.transform, false);
             // Brings the character state, the model view, the body box and the entity number.
             player.AddComponent<NetworkedPlayerCharacter>();
             ClientPlayerCharacter client = player.AddComponent<ClientPlayerCharacter>();

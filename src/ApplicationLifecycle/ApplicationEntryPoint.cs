@@ -80,6 +80,7 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
         {
             SoundManager soundManager = new SoundManager();
             ServiceLocator.Register(soundManager);
+            ServiceLocator.Register(new SoundPlayer(soundManager));
             ServiceLocator.Register(new PrefabManager());
             ServiceLocator.Register(new TextureManager());
             ServiceLocator.Register(new CharacterTables(new CharacterDataLoader()));
