@@ -72,6 +72,7 @@ namespace Synotia.JediArena.Runtime
             ScoreboardView.OnRefreshTick += RefreshScoreboard;
             AddListener<ScoreboardShowEvent>(OnScoreboardShow);
             AddListener<ScoreboardHideEvent>(OnScoreboardHide);
+            AddListener<KillFeedReceivedEvent>(OnKillFeedReceived);
 
             // HudOverlayController is added as a sibling component on this same object.
             gameObject.AddComponent<HudOverlayController>();
@@ -110,6 +111,7 @@ namespace Synotia.JediArena.Runtime
             ScoreboardView.OnRefreshTick -= RefreshScoreboard;
             RemoveListener<ScoreboardShowEvent>(OnScoreboardShow);
             RemoveListener<ScoreboardHideEvent>(OnScoreboardHide);
+            RemoveListener<KillFeedReceivedEvent>(OnKillFeedReceived);
         }
 
         private void Update()
@@ -338,6 +340,14 @@ namespace Synotia.JediArena.Runtime
             if (View.IsBound)
             {
                 m_Hud.OnPrint(message, isCenterPrint);
+            }
+        }
+
+        private void OnKillFeedReceived(KillFeedReceivedEvent evt)
+        {
+            if (View.IsBound)
+            {
+                View.KillFeed.Add(ObituaryText.Format(evt.killerName, evt.victimName, evt.meansOfDeath));
             }
         }
 

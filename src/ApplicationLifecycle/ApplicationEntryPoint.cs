@@ -57,7 +57,10 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
                 return;
             }
 
-            BuildMatch(BuildMetagame());
+            // Built first on its own line: a call of a partial method without a body is dropped
+            // with its arguments.
+            MetagameApplication metagame = BuildMetagame();
+            BuildMatch(metagame);
         }
 
         /// <summary>

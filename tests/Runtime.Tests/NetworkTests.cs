@@ -19,7 +19,7 @@ namespace Runtime.Tests
         const int k_MasterPort = 7351;
 
         /// <summary>The player started with -batchmode; its console is standard input.</summary>
-        sealed class DedicatedServer : IDisposable
+        internal sealed class DedicatedServer : IDisposable
         {
             readonly Process m_Process;
             readonly StringBuilder m_Output = new StringBuilder();
