@@ -14,7 +14,8 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
     /// <summary>
     /// The match's part of the start: the scene network objects (the game state with its round
     /// flow and the combat world on the game model, the command and chat bridges), the player
-    /// prefab, and on a client the game and chat applications, shown while in a match.
+    /// prefab, and on a client the game and chat applications, shown while in a match, and the
+    /// console.
     /// </summary>
     public partial class ApplicationEntryPoint
     {
@@ -40,6 +41,7 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
                 return;
 
             m_Chat = BuildChat();
+            BuildConsole();
             metagame.EventManager.AddListener<MatchEnteredEvent>(OnMatchEntered);
             ConnectionManager.EventManager.AddListener<ConnectionEvent>(OnConnectionEvent);
         }
@@ -131,6 +133,22 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             AddChild<ChatController>(root.transform);
             root.SetActive(true);
             return chat;
+        }
+
+        /// <summary>
+        /// The client's console, up in the menus and in a match alike: its view shows and hides its
+        /// own panel; the command bridge brings the server's replies to it.
+        /// </summary>
+        void BuildConsole()
+        {
+            GameObject root = new GameObject(nameof(ConsoleManager));
+            root.SetActive(false);
+            root.transform.SetParent(transform, false);
+            root.AddComponent<ConsoleManager>();
+            AddChild<ConsoleModel>(root.transform);
+            AddScreen<ConsoleView>(root.transform, "ConsoleView", true);
+            AddChild<ConsoleController>(root.transform);
+            root.SetActive(true);
         }
 
         /// <summary>On the server a joining player's character takes the name and skin its client sent.</summary>

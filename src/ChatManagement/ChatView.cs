@@ -17,8 +17,8 @@ namespace Synotia.JediArena.Runtime.ChatManagement
         const string k_HiddenClass = "ja-hidden";
         /// <summary>Older lines scroll out.</summary>
         const int k_MaxLines = 8;
-        /// <summary>Above the HUD and the scoreboard (10), so the open input line takes the keys.</summary>
-        const float k_SortingOrder = 20f;
+        /// <summary>While open above the HUD and the scoreboard (10), so the input line takes the keys.</summary>
+        const float k_OpenSortingOrder = 20f;
 
         /// <summary>Kept while unbound and shown on the next enable.</summary>
         readonly List<string> m_Lines = new List<string>();
@@ -31,7 +31,6 @@ namespace Synotia.JediArena.Runtime.ChatManagement
         void Awake()
         {
             m_UIDocument = GetComponent<UIDocument>();
-            m_UIDocument.sortingOrder = k_SortingOrder;
         }
 
         void OnEnable()
@@ -72,6 +71,7 @@ namespace Synotia.JediArena.Runtime.ChatManagement
             if (m_Input == null)
                 return;
             IsOpen = isOpen;
+            m_UIDocument.sortingOrder = isOpen ? k_OpenSortingOrder : 0f;
             m_Input.value = string.Empty;
             m_Input.EnableInClassList(k_HiddenClass, !isOpen);
             if (isOpen)
