@@ -8,6 +8,8 @@ using Synotia.JediArena.Runtime.ApplicationLifecycle;
 using Synotia.JediArena.Runtime.ConnectionManagement;
 using Synotia.JediArena.Runtime.DataManagement;
 using UnityEngine;
+using Synotia.JediArena.Runtime.Game.Characters.Server;
+using Synotia.JediArena.Runtime.Game.Networked;
 
 namespace Synotia.JediArena.Runtime.ConsoleManagement
 {
@@ -17,7 +19,7 @@ namespace Synotia.JediArena.Runtime.ConsoleManagement
     /// given alone shows its value, followed by a value sets it. The match's commands (map,
     /// map_restart, nextmap) are those a passed vote runs too.
     /// </summary>
-    public partial class ServerCommandListener : MonoBehaviour
+    public class ServerCommandListener : MonoBehaviour
     {
         const string k_UnknownCommandFormat = "Unknown command: '{0}'.";
         const string k_NoMatchMessage = "No match is running.";
@@ -86,12 +88,6 @@ namespace Synotia.JediArena.Runtime.ConsoleManagement
             }
         }
 
-        /// <summary>Runs a match command and sets its reply; without a match the reply stays.</summary>
-        partial void ExecuteMatchCommand(string verb, string argument, ref string reply);
-
-        /// <summary>Hands the rules' settings of the configuration to the running match.</summary>
-        partial void ApplyRulesSettings();
-
         static string Status(ConnectionManager connection)
         {
             ServerConfiguration config = ServiceLocator.Get<ServerConfigurationLoader>()?.Configuration;
@@ -142,6 +138,49 @@ namespace Synotia.JediArena.Runtime.ConsoleManagement
                 return $"\"{value}\" is not a valid value for {field.Name}.";
             }
             return $"{field.Name} set to \"{field.GetValue(config)}\"";
+        }
+    
+
+        /// <summary>Runs a match command and sets its reply; without a match the reply stays.</summary>
+        void ExecuteMatchCommand(string verb, string argument, ref string reply)
+        {
+            NetworkedGameState gameState = NetworkedGameState.Singleton;
+            if (gameState == null || !gameState.IsServer)
+                return;
+            switch (verb)
+            {
+                case "map_restart":
+                    gameState.RestartMap();
+                    reply = "Restarting the map.";
+                    break;
+                case "nextmap":
+                    string nextMapName = gameState.NextMapInRotation;
+                    gameState.ChangeMap(nextMapName);
+                    reply = $"Changing the map to {nextMapName}.";
+                    break;
+                case "map":
+                    if (ServiceLocator.Get<MapDataLoader>()?.GetByMapId(argument) == null)
+                    {
+                        reply = $"Can't find map '{argument}'.";
+                        break;
+                    }
+                    gameState.ChangeMap(argument);
+                    reply = $"Changing the map to {argument}.";
+                    break;
+            }
+        }
+
+        /// <summary>Hands the rules' settings of the configuration to the running match.</summary>
+        void ApplyRulesSettings()
+        {
+            ServerCombatWorld world = RoundFlowStateMachine.ServerWorld;
+            ServerConfiguration config = ServiceLocator.Get<ServerConfigurationLoader>()?.Configuration;
+            if (world == null || config == null)
+                return;
+            GameRulesCvars cvars = world.Rules.Cvars;
+            cvars.g_doWarmup = config.g_doWarmup != 0;
+            cvars.timelimit = config.timelimit;
+            cvars.fraglimit = config.fraglimit;
         }
     }
 }
