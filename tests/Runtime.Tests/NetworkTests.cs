@@ -50,7 +50,7 @@ namespace Runtime.Tests
         }
 
         [Fact]
-        public void TheServerIsListedJoinedRefusesWhenFullAndSendsAKickedPlayerBackWithTheReason()
+        public void TheServerIsListedJoinedTakesRconRefusesWhenFullAndSendsAKickedPlayerBackWithTheReason()
         {
             using var master = new MasterServer.MasterServer(k_MasterPort);
             using var server = new DedicatedServer();
@@ -70,6 +70,20 @@ namespace Runtime.Tests
             Game.Click("join-button");
             Game.Until(() => !Game.Screen.Contains("#main-menu") && server.Output.Contains("Client 1 (Padawan): Success"));
             Assert.Equal("127.0.0.1", ServiceLocator.Get<ClientSettings>().LastServerAddress);
+
+            // rcon from the client's console (Shift+`) runs on the server's console, behind its password.
+            server.Type("rconPassword secret");
+            Game.Until(() => server.Output.Contains("rconPassword set to \"secret\""));
+            Device.Key("leftShift", true);
+            Device.Key("backquote", null);
+            Device.Key("leftShift", false);
+            Game.Until(() => Game.Screen.Contains("#console-input"));
+            Game.Type("console-input", "rcon wrong status");
+            Device.Key("enter", null);
+            Game.Until(() => Game.Screen.Contains("\"Bad rconpassword.\""));
+            Game.Type("console-input", "rcon secret status");
+            Device.Key("enter", null);
+            Game.Until(() => Game.Screen.Contains("  1 Padawan"));
 
             server.Type("kick Padawan");
             Game.Until(() => Game.Screen.Contains("#list-state-label \"The server ended the session.\""));
