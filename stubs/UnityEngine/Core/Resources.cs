@@ -1,7 +1,10 @@
 // Stand-in for the Unity engine: Resources.Load, reading Assets/Resources/<path>.<ext>; a missing asset gives null.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.IO;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using UnityEngine.Audio;
 using UnityEngine.InputSystem;
@@ -36,7 +39,18 @@ namespace UnityEngine
             else if (type == typeof(InputActionAsset) && File.Exists(basePath + ".inputactions"))
                 asset = InputActionAsset.FromJson(File.ReadAllText(basePath + ".inputactions"));
             else if (type == typeof(GameObject) && File.Exists(basePath + ".prefab"))
-                asset = BlankPrefab(Path.GetFileName(path));
+                asset = BlankPrefab(Path.GetFileName(path), File.ReadAllLines(basePath + ".prefab"));
+            else if (typeof(ScriptableObject).IsAssignableFrom(type) && File.Exists(basePath + ".asset"))
+            {
+                // A JSON object of the asset's serialized fields by name.
+                asset = (ScriptableObject)Activator.CreateInstance(type, true);
+                foreach (var property in JObject.Parse(File.ReadAllText(basePath + ".asset")).Properties())
+                {
+                    FieldInfo field = type.GetField(property.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    field?.SetValue(asset, property.Value.ToObject(field.FieldType));
+                }
+                asset.name = Path.GetFileName(path);
+            }
             if (asset != null)
                 s_Loaded[(type, path)] = asset;
             return asset;
@@ -44,9 +58,10 @@ namespace UnityEngine
 
         /// <summary>
         /// The model art is missing: a .prefab file gives a blank placeholder model, an empty object under an
-        /// inactive holder, so that it neither wakes nor shows while its clones do.
+        /// inactive holder, so that it neither wakes nor shows while its clones do. Its lines
+        /// `bone NAME x y z pitch yaw roll` add the named bones (empty children, position in metres, angles in degrees).
         /// </summary>
-        static GameObject BlankPrefab(string name)
+        static GameObject BlankPrefab(string name, string[] lines)
         {
             if (s_PrefabHolder == null)
             {
@@ -55,6 +70,16 @@ namespace UnityEngine
             }
             var prefab = new GameObject(name);
             prefab.transform.SetParent(s_PrefabHolder.transform, false);
+            foreach (var line in lines)
+            {
+                var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length != 8 || words[0] != "bone")
+                    continue;
+                var v = words.Skip(2).Select(w => float.Parse(w, CultureInfo.InvariantCulture)).ToArray();
+                var bone = new GameObject(words[1]).transform;
+                bone.SetParent(prefab.transform, false);
+                bone.SetLocalPositionAndRotation(new Vector3(v[0], v[1], v[2]), Quaternion.Euler(v[3], v[4], v[5]));
+            }
             return prefab;
         }
 
