@@ -331,7 +331,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
 
         private void BowcasterAltFire(ICombatEntity ent)
         {
-            MissileEntity missile = m_Missiles.CreateMissile(m_Muzzle, m_Forward, k_BowcasterVelocity, k_MissileLife, ent, false);
+            MissileEntity missile = m_Missiles.CreateMissile(m_Muzzle, m_Forward, k_BowcasterVelocity, k_MissileLife, ent);
             missile.classname = "bowcaster_proj";
             missile.weapon = k_WeaponBowcaster;
             SetBox(missile, k_BowcasterSize);
@@ -391,7 +391,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
 
         private void RepeaterMainFire(ICombatEntity ent, Vector3 dir)
         {
-            MissileEntity missile = m_Missiles.CreateMissile(m_Muzzle, dir, k_RepeaterVelocity, k_MissileLife, ent, false);
+            MissileEntity missile = m_Missiles.CreateMissile(m_Muzzle, dir, k_RepeaterVelocity, k_MissileLife, ent);
             missile.classname = "repeater_proj";
             missile.weapon = k_WeaponRepeater;
             InitBlasterBolt(missile, k_RepeaterDamage, MeansOfDeath.MOD_REPEATER);
@@ -425,7 +425,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
 
         private void DEMP2_MainFire(ICombatEntity ent)
         {
-            MissileEntity missile = m_Missiles.CreateMissile(m_Muzzle, m_Forward, k_Demp2Velocity, k_MissileLife, ent, false);
+            MissileEntity missile = m_Missiles.CreateMissile(m_Muzzle, m_Forward, k_Demp2Velocity, k_MissileLife, ent);
             missile.classname = "demp2_proj";
             missile.weapon = k_WeaponDemp2;
             SetBox(missile, k_Demp2Size);
@@ -459,7 +459,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
                     angles.y += m_Missiles.Crandom() * k_FlechetteSpread;
                 }
 
-                MissileEntity missile = m_Missiles.CreateMissile(m_Muzzle, AngleForward(angles), k_FlechetteVel, k_MissileLife, ent, false);
+                MissileEntity missile = m_Missiles.CreateMissile(m_Muzzle, AngleForward(angles), k_FlechetteVel, k_MissileLife, ent);
                 missile.classname = "flech_proj";
                 missile.weapon = k_WeaponFlechette;
                 SetBox(missile, k_FlechetteSize);
@@ -801,7 +801,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
 
         private void SaberBlockEvent(in PmoveTrace tr)
         {
-            m_Events.TempEntityEvent(EntityEvent.EV_SABER_BLOCK, tr.endpos, EffectDirection(tr.planeNormal), 0);
+            m_Events.TempEntityEvent(EntityEvent.EV_SABER_BLOCK, tr.endpos, EffectDirection(tr.planeNormal));
         }
 
         private void FireRocket(ICombatEntity ent, bool altFire)
@@ -1023,7 +1023,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
             origin.y += k_ThermalExplosionLift;
             m_Missiles.SetOrigin(ent, origin);
             ent.eType = EntityType.ET_GENERAL;
-            m_Missiles.AddEvent(ent, EntityEvent.EV_MISSILE_MISS, Vector3.up, k_EntityNumNone);
+            m_Missiles.AddEvent(ent, EntityEvent.EV_MISSILE_MISS, Vector3.up);
             m_Missiles.RadiusDamage(ent.currentOrigin, ent.parent, ent.splashDamage, ent.splashRadius, null, ent, ent.splashMethodOfDeath);
             m_Missiles.FreeEntity(ent);
         }
