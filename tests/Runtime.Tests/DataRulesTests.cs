@@ -26,6 +26,9 @@ namespace Runtime.Tests
             MapDefinition map = ServiceLocator.Get<MapDataLoader>().GetByMapId("ARENA");
             Assert.NotEmpty(map.spawnPoints);
             Assert.NotEmpty(map.redTeamSpawnPoints);
+            // A spawn point's yaw is a view yaw (0 looks along +z, 90 along +x): each faces the arena's middle.
+            foreach (SpawnPointData spot in map.spawnPoints)
+                Assert.True(Mathf.Sin(spot.yaw * Mathf.Deg2Rad) * -spot.x + Mathf.Cos(spot.yaw * Mathf.Deg2Rad) * -spot.z > 0f, $"spawn point yaw {spot.yaw}");
             Assert.Null(ServiceLocator.Get<MapDataLoader>().GetByMapId("nowhere"));
             GametypeDefinitionLoader gametypes = ServiceLocator.Get<GametypeDefinitionLoader>();
             Assert.Contains("ctf", gametypes.GetAllGametypeIds());
@@ -62,6 +65,22 @@ namespace Runtime.Tests
             Assert.Equal(new Color32(7, 7, 7, 255), TgaDecoder.Decode(Tga(3, 8, false, 7, 7, 7, 7)).GetPixels32()[1]);
             Assert.Throws<FormatException>(() => TgaDecoder.Decode(Tga(1, 8, false, 0, 0, 0, 0)));
             Assert.Throws<FormatException>(() => TgaDecoder.Decode(new byte[5]));
+        }
+
+        [Fact]
+        public void WeaponKeysSelectTheWeaponsThePlayerHoldsWithAmmo()
+        {
+            Game.Start();
+            WeaponDataTable weapons = ServiceLocator.Get<CharacterTables>().Weapons;
+            var ps = new PlayerState();
+            ps.stats[(int)StatIndex.STAT_WEAPONS] = 1 << (int)Jk2Weapon.WP_SABER | 1 << (int)Jk2Weapon.WP_BRYAR_PISTOL;
+            ps.ammo[weapons[Jk2Weapon.WP_BRYAR_PISTOL].ammoIndex] = 100;
+
+            Assert.True(Synotia.JediArena.Runtime.Game.Characters.Client.WeaponSelection.WeaponSelectable(ps, weapons, (int)Jk2Weapon.WP_SABER));
+            Assert.True(Synotia.JediArena.Runtime.Game.Characters.Client.WeaponSelection.WeaponSelectable(ps, weapons, (int)Jk2Weapon.WP_BRYAR_PISTOL));
+            Assert.False(Synotia.JediArena.Runtime.Game.Characters.Client.WeaponSelection.WeaponSelectable(ps, weapons, (int)Jk2Weapon.WP_BLASTER));
+            ps.ammo[weapons[Jk2Weapon.WP_BRYAR_PISTOL].ammoIndex] = 0;
+            Assert.False(Synotia.JediArena.Runtime.Game.Characters.Client.WeaponSelection.WeaponSelectable(ps, weapons, (int)Jk2Weapon.WP_BRYAR_PISTOL));
         }
 
         [Fact]

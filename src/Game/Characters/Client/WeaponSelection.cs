@@ -51,7 +51,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
 
             // HOLDABLE is a bitmask with bit i set for each held slot. Shift binds tighter than &,
             // so this tests stats & (1 << i).
-            return (ps.stats[(int)StatIndex.STAT_HOLDABLE_ITEMS] & 1 << i) != 0;
+            return (ps.stats[(int)StatIndex.STAT_WEAPONS] & 1 << i) != 0;
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             }
             else
             {
-                num = (ps.stats[(int)StatIndex.STAT_HOLDABLE_ITEMS] & 1 << 2) != 0 ? 2 : 1;
+                num = (ps.stats[(int)StatIndex.STAT_WEAPONS] & 1 << 2) != 0 ? 2 : 1;
             }
 
             // Keys 14 and 15 land past slot 14 and are rejected here.
