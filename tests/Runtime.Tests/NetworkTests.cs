@@ -50,7 +50,7 @@ namespace Runtime.Tests
         }
 
         [Fact]
-        public void TheServerIsListedJoinedTakesRconRefusesWhenFullAndSendsAKickedPlayerBackWithTheReason()
+        public void TheServerIsListedJoinedTakesRconIsLeftRefusesWhenFullAndSendsAKickedPlayerBackWithTheReason()
         {
             using var master = new MasterServer.MasterServer(k_MasterPort);
             using var server = new DedicatedServer();
@@ -84,6 +84,14 @@ namespace Runtime.Tests
             Game.Type("console-input", "rcon secret status");
             Device.Key("enter", null);
             Game.Until(() => Game.Screen.Contains("  1 Padawan"));
+
+            // Leaving from the game menu, then back in.
+            Device.Key("escape", null);
+            Game.Until(() => Game.Screen.Contains("#disconnect-button"));
+            Game.Click("disconnect-button");
+            Game.Until(() => Game.Screen.Contains("#list-state-label \"You left the server.\""));
+            Game.Click("direct-button");
+            Game.Until(() => !Game.Screen.Contains("#main-menu"));
 
             server.Type("kick Padawan");
             Game.Until(() => Game.Screen.Contains("#list-state-label \"The server ended the session.\""));
