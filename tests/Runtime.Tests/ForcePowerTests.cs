@@ -80,7 +80,7 @@ namespace Runtime.Tests
             readonly List<ICombatEntity> m_Entities = new List<ICombatEntity>();
             public ForcePowerSystem Force;
 
-            public (Player caster, Player target) Start(string casterPowers)
+            public (FakePlayer caster, FakePlayer target) Start(string casterPowers)
             {
                 string json = File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "Data/JK2_ForcePowers.json"));
                 Force = new ForcePowerSystem(this, new ForcePowerTable(JsonConvert.DeserializeObject<ForcePowerDefinitionFile>(json)), this, new ForceRules());
@@ -89,9 +89,9 @@ namespace Runtime.Tests
                 return (caster, target);
             }
 
-            Player Join(string powers, Vector3 origin, float yaw)
+            FakePlayer Join(string powers, Vector3 origin, float yaw)
             {
-                var player = new Player(m_Entities.Count);
+                var player = new FakePlayer(m_Entities.Count);
                 player.ps.origin = origin;
                 player.ps.viewangles = new Vector3(0f, yaw, 0f);
                 player.ps.stats[0] = player.ps.stats[8] = 100;
@@ -102,12 +102,12 @@ namespace Runtime.Tests
                 return player;
             }
 
-            public void Frames(int count, int ms, Player caster, int buttons)
+            public void Frames(int count, int ms, FakePlayer caster, int buttons)
             {
                 for (int i = 0; i < count; i++)
                 {
                     Time += ms;
-                    foreach (Player player in m_Entities)
+                    foreach (FakePlayer player in m_Entities)
                     {
                         var command = new PlayerCommand { serverTime = Time, buttons = player == caster ? buttons : 0 };
                         Force.ForcePowersUpdate(player, in command);
@@ -141,40 +141,5 @@ namespace Runtime.Tests
             public void MoveToSpectator(ICombatEntity entity) { }
         }
 
-        sealed class Player : IServerPlayer
-        {
-            public Player(int number) => EntityNumber = number;
-            public int EntityNumber { get; private set; }
-            public PlayerState ps { get; } = new PlayerState();
-            public PlayerCommand LastCommand => default;
-            public int Health => ps.stats[0];
-            public Jk2Team Team => Jk2Team.TEAM_FREE;
-            public bool IsInUse => true;
-            public Vector3 EyePosition => ps.origin + Vector3.up * 0.9f;
-            public string PlayerName => "p" + EntityNumber;
-            public string RequestedForcePowers => null;
-            public bool IsMovementLocked => false;
-            public bool IsLocalClient => false;
-            public int Score => 0;
-            public void DropClient(string reason) { }
-            public bool TryDequeueCommand(out PlayerCommand command) { command = default; return false; }
-            public void PublishState() { }
-            public void AssignEntityNumber(int entityNumber) => EntityNumber = entityNumber;
-            public void AcceptCommand(in PlayerCommand command) { }
-            public void SyncBody(Vector3 mins, Vector3 maxs, bool isSolid) { }
-            public void AdvancePose(int deltaMs) { }
-            public bool TryGetBlade(out Vector3 basePoint, out Vector3 direction) { basePoint = direction = default; return false; }
-            public void SendEntityEvent(EntityEvent entityEvent, int parameter, bool includeOwner) { }
-            public void SendSound(string soundPath) { }
-            public void SendTrackedSound(int channel, string soundPath) { }
-            public void SendMuteTrackedSound(int channel) { }
-            public void SendPrint(string message, bool isCenterPrint) { }
-            public void SendHitConfirmation(int damage) { }
-            public void AddScore(int delta) { }
-            public void AddDeath() { }
-            public void ResetScore() { }
-            public void PublishUserinfo(in ClientUserinfo userinfo) { }
-            public void RespawnAtNextSpawnPoint() { }
-        }
     }
 }

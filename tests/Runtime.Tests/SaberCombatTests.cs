@@ -56,55 +56,21 @@ namespace Runtime.Tests
             }
         }
 
-        sealed class Player : IServerPlayer
+        static FakePlayer SaberPlayer(int number, float z, float yaw)
         {
-            public Player(int number, float z, float yaw)
-            {
-                EntityNumber = number;
-                ps.origin = new Vector3(0f, 0f, z);
-                ps.viewangles = new Vector3(0f, yaw, 0f);
-                ps.stats[0] = 100;
-                ps.weapon = (int)Jk2Weapon.WP_SABER;
-                ps.fd.saberAnimLevel = 1;
-            }
-
-            public int EntityNumber { get; private set; }
-            public PlayerState ps { get; } = new PlayerState();
-            public PlayerCommand LastCommand => default;
-            public int Health => ps.stats[0];
-            public Jk2Team Team => Jk2Team.TEAM_FREE;
-            public bool IsInUse => true;
-            public Vector3 EyePosition => ps.origin + Vector3.up * 0.9f;
-            public string PlayerName => "p" + EntityNumber;
-            public string RequestedForcePowers => null;
-            public bool IsMovementLocked => false;
-            public bool IsLocalClient => false;
-            public int Score => 0;
-            public void DropClient(string reason) { }
-            public bool TryDequeueCommand(out PlayerCommand command) { command = default; return false; }
-            public void PublishState() { }
-            public void AssignEntityNumber(int entityNumber) => EntityNumber = entityNumber;
-            public void AcceptCommand(in PlayerCommand command) { }
-            public void SyncBody(Vector3 mins, Vector3 maxs, bool isSolid) { }
-            public void AdvancePose(int deltaMs) { }
-            public bool TryGetBlade(out Vector3 basePoint, out Vector3 direction) { basePoint = direction = default; return false; }
-            public void SendEntityEvent(EntityEvent entityEvent, int parameter, bool includeOwner) { }
-            public void SendSound(string soundPath) { }
-            public void SendTrackedSound(int channel, string soundPath) { }
-            public void SendMuteTrackedSound(int channel) { }
-            public void SendPrint(string message, bool isCenterPrint) { }
-            public void SendHitConfirmation(int damage) { }
-            public void AddScore(int delta) { }
-            public void AddDeath() { }
-            public void ResetScore() { }
-            public void PublishUserinfo(in ClientUserinfo userinfo) { }
-            public void RespawnAtNextSpawnPoint() { }
+            var player = new FakePlayer(number);
+            player.ps.origin = new Vector3(0f, 0f, z);
+            player.ps.viewangles = new Vector3(0f, yaw, 0f);
+            player.ps.stats[0] = 100;
+            player.ps.weapon = (int)Jk2Weapon.WP_SABER;
+            player.ps.fd.saberAnimLevel = 1;
+            return player;
         }
 
         World m_World;
         SaberCombatSystem m_Sabers;
-        Player m_Attacker;
-        Player m_Target;
+        FakePlayer m_Attacker;
+        FakePlayer m_Target;
 
         /// <summary>The attacker at the origin faces +z; the target stands 0.9 m in front of it with the given yaw.</summary>
         void Setup(float targetYaw)
@@ -113,8 +79,8 @@ namespace Runtime.Tests
             CharacterTables tables = ServiceLocator.Get<CharacterTables>();
             m_World = new World();
             m_Sabers = new SaberCombatSystem(m_World, tables.SaberMoves, tables.Animations, new SaberRules(), m_World, m_World, new System.Random(1));
-            m_Attacker = new Player(0, 0f, 0f);
-            m_Target = new Player(1, 0.9f, targetYaw);
+            m_Attacker = SaberPlayer(0, 0f, 0f);
+            m_Target = SaberPlayer(1, 0.9f, targetYaw);
             m_World.Players.Add(m_Attacker);
             m_World.Players.Add(m_Target);
             m_Sabers.ClientSpawn(m_Attacker);
