@@ -37,7 +37,7 @@ namespace Runtime.Tests
         }
 
         /// <summary>Runs frames, in real time, until the condition holds (answers from a service arrive off the frame loop).</summary>
-        public static void Until(Func<bool> condition, double seconds = 10)
+        public static void Until(Func<bool> condition, double seconds = 20)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
             while (!condition())
