@@ -44,11 +44,7 @@ namespace UnityEngine
             {
                 // A JSON object of the asset's serialized fields by name.
                 asset = (ScriptableObject)Activator.CreateInstance(type, true);
-                foreach (var property in JObject.Parse(File.ReadAllText(basePath + ".asset")).Properties())
-                {
-                    FieldInfo field = type.GetField(property.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    field?.SetValue(asset, property.Value.ToObject(field.FieldType));
-                }
+                Fill(asset, JObject.Parse(File.ReadAllText(basePath + ".asset")));
                 asset.name = Path.GetFileName(path);
             }
             if (asset != null)
@@ -56,10 +52,23 @@ namespace UnityEngine
             return asset;
         }
 
+        /// <summary>Sets the object's serialized fields from a JSON object of their values by name.</summary>
+        static void Fill(object target, JObject fields)
+        {
+            foreach (var property in fields.Properties())
+            {
+                FieldInfo field = target.GetType().GetField(property.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                field?.SetValue(target, property.Value.ToObject(field.FieldType));
+            }
+        }
+
         /// <summary>
         /// The model art is missing: a .prefab file gives a blank placeholder model, an empty object under an
         /// inactive holder, so that it neither wakes nor shows while its clones do. Its lines
-        /// `bone NAME x y z pitch yaw roll` add the named bones (empty children, position in metres, angles in degrees).
+        /// `bone NAME x y z pitch yaw roll` add the named bones (empty children, position in metres, angles in degrees);
+        /// `surface NAME x y z sx sy sz` a box surface (a cube's mesh and renderer with a box collider, centre and size
+        /// in metres); `component TYPE {fields}` a component of that full type name on the last surface, its
+        /// serialized fields from the JSON object.
         /// </summary>
         static GameObject BlankPrefab(string name, string[] lines)
         {
@@ -70,12 +79,30 @@ namespace UnityEngine
             }
             var prefab = new GameObject(name);
             prefab.transform.SetParent(s_PrefabHolder.transform, false);
+            GameObject surface = prefab;
             foreach (var line in lines)
             {
-                var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                if (words.Length != 8 || words[0] != "bone")
+                var words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 3 && words[0] == "component")
+                {
+                    Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(words[1])).First(t => t != null);
+                    Fill(surface.AddComponent(type), JObject.Parse(words[2]));
+                    continue;
+                }
+                words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length != 8 || words[0] != "bone" && words[0] != "surface")
                     continue;
                 var v = words.Skip(2).Select(w => float.Parse(w, CultureInfo.InvariantCulture)).ToArray();
+                if (words[0] == "surface")
+                {
+                    surface = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                    surface.name = words[1];
+                    surface.transform.SetParent(prefab.transform, false);
+                    surface.transform.localPosition = new Vector3(v[0], v[1], v[2]);
+                    surface.transform.localScale = new Vector3(v[3], v[4], v[5]);
+                    surface.AddComponent<BoxCollider>();
+                    continue;
+                }
                 var bone = new GameObject(words[1]).transform;
                 bone.SetParent(prefab.transform, false);
                 bone.SetLocalPositionAndRotation(new Vector3(v[0], v[1], v[2]), Quaternion.Euler(v[3], v[4], v[5]));
