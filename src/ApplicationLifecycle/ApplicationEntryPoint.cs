@@ -257,6 +257,7 @@ namespace Synotia.JediArena.Runtime.ApplicationLifecycle
             rig.transform.SetParent(player.transform, false);
             Assign(client, "m_CameraSwitcher", rig.AddComponent<CameraSwitcher>());
             Assign(client, "m_AimCameraController", rig.AddComponent<AimCameraController>());
+            Assign(client, "m_ZoomLens", rig.AddComponent<ZoomLensExtension>());
             return player;
         }
 

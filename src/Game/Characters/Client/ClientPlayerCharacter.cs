@@ -695,6 +695,28 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
                               m_Predicted.groundEntityNum != k_EntityNumNone,
                               m_Predicted.legsAnim, m_Predicted.torsoAnim, m_Predicted.weapon, m_Predicted.saberMove,
                               frameMs);
+            ApplyZoom(frameMs);
+        }
+
+        /// <summary>
+        /// The predicted zoom narrows the camera's lens, and the mouse turns slower by as much.
+        /// </summary>
+        void ApplyZoom(int frameMs)
+        {
+            const float cgFov = ZoomFieldOfView.k_ReferenceFov;
+            float fov = m_Zoom.CalcFov(cgFov, m_Predicted.zoomMode, m_Predicted.zoomLocked, m_ZoomFovOnRelease,
+                                       m_Predicted.zoomTime, m_Predicted.commandTime, frameMs);
+            // The zoom out goes back from where the zoom was.
+            if (m_Predicted.zoomMode != 0) m_ZoomFovOnRelease = fov;
+            if (fov == cgFov) m_ZoomLens.ClearZoom();
+            else m_ZoomLens.SetZoom(fov, cgFov);
+            float sensitivity = m_Zoom.ZoomSensitivity(cgFov, m_Predicted.zoomMode);
+            m_AimCameraController.SetMouseLook(m_Settings.MouseSensitivity * sensitivity, m_Settings.InvertPitch);
+
+            int zoom = m_Predicted.zoomMode == 0 ? 0 : m_Predicted.zoomMode * 2 + (m_Predicted.zoomLocked ? 1 : 0);
+            if (zoom != m_LoggedZoom)
+                Debug.Log($"[ClientPlayerCharacter] Zoom mode {m_Predicted.zoomMode}{(zoom % 2 == 1 ? " locked" : "")}: field of view {fov:F1} of {cgFov}, camera {m_CameraSwitcher.OutputCamera.fieldOfView:F1}, mouse x{sensitivity:F2}");
+            m_LoggedZoom = zoom;
         }
 
         void OnCameraModeChanged(bool isFirstPerson)
@@ -950,6 +972,14 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
         [SerializeField]
         [Tooltip("Schaltet zwischen First- und Third-Person-Kamera; sein GameObject traegt alle Kameras.")]
         CameraSwitcher m_CameraSwitcher;
+
+        [SerializeField]
+        [Tooltip("Verengt das Sichtfeld der Kamera beim Zoomen.")]
+        ZoomLensExtension m_ZoomLens;
+
+        readonly ZoomFieldOfView m_Zoom = new ZoomFieldOfView();
+        float m_ZoomFovOnRelease = ZoomFieldOfView.k_ReferenceFov;
+        int m_LoggedZoom;
 
         readonly PlayerAngles m_Angles = new PlayerAngles();
         NetworkedPlayerCharacter m_Networked;
