@@ -270,7 +270,8 @@ namespace Synotia.JediArena.Runtime
             if (isMenuActive)
             {
                 View.Show();
-                View.SetTeamGame((int)m_GameState.ActiveJk2Gametype >= 5);
+                ClientPlayerCharacter player = App.Model.PlayerCharacter;
+                View.SetTeamGame((int)m_GameState.ActiveJk2Gametype >= 5, player != null && player.CharacterState.IsSpectator);
                 RefreshForceRules(out int maxForceRank, out bool isFreeSaber, out int forceTeam);
                 RefreshVote();
                 RefreshCallVoteChoices();

@@ -59,6 +59,7 @@ namespace Synotia.JediArena.Runtime
         private int m_ForceTeam;
         private bool m_IsFreeSaber;
         private bool m_IsTeamGame;
+        private bool m_IsSpectator;
         private bool m_IsVoting;
         private string m_VoteText = string.Empty;
         private string m_ForceNotice = string.Empty;
@@ -179,11 +180,12 @@ namespace Synotia.JediArena.Runtime
         // ------------------------- Zustand -> View -------------------------
 
         /// <summary>
-        ///     Der Teamwechsel-Button erscheint nur in einem Teamspiel.
+        ///     Der Teamwechsel-Button erscheint in einem Teamspiel, und einem Zuschauer zum Beitreten.
         /// </summary>
-        internal void SetTeamGame(bool isTeamGame)
+        internal void SetTeamGame(bool isTeamGame, bool isSpectator)
         {
             m_IsTeamGame = isTeamGame;
+            m_IsSpectator = isSpectator;
             ApplyTeamGame();
         }
 
@@ -240,7 +242,7 @@ namespace Synotia.JediArena.Runtime
             {
                 return;
             }
-            m_SwitchTeamButton.EnableInClassList(k_HiddenClass, !m_IsTeamGame);
+            m_SwitchTeamButton.EnableInClassList(k_HiddenClass, !m_IsTeamGame && !m_IsSpectator);
         }
 
         private void ApplyForceAvailability()
