@@ -218,6 +218,7 @@ namespace Synotia.JediArena.Runtime
                 Jk2Gametype.GT_FFA => "Free For All",
                 Jk2Gametype.GT_HOLOCRON => "Holocron FFA",
                 Jk2Gametype.GT_JEDIMASTER => "Jedi Master",
+                Jk2Gametype.GT_TOURNAMENT => "Duel",
                 Jk2Gametype.GT_TEAM => "Team FFA",
                 Jk2Gametype.GT_SAGA => "N/A",
                 Jk2Gametype.GT_CTF => "Capture the Flag",
