@@ -92,6 +92,7 @@ namespace Synotia.JediArena.Runtime
         {
             // With no ClientSettings registered, the name change is lost without a log.
             ServiceLocator.Get<Synotia.JediArena.Runtime.SettingsManagement.ClientSettings>()?.SetPlayerName(evt.playerName);
+            App.View.MainMenuView.SetPlayerName(App.Model.PlayerData.PlayerName);
         }
 
         void OnChangeSaberColor(ChangeSaberColorEvent evt)

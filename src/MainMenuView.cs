@@ -135,6 +135,9 @@ namespace Synotia.JediArena.Runtime
                 : k_OfflineText;
         }
 
+        /// <summary>A rename keeps the account line.</summary>
+        public void SetPlayerName(string playerName) => SetPlayer(playerName, m_AccountName);
+
         void OnClickServers(ClickEvent evt) => RequestSection(MainMenuSection.Servers);
         void OnClickPlayer(ClickEvent evt) => RequestSection(MainMenuSection.Player);
         void OnClickForce(ClickEvent evt) => RequestSection(MainMenuSection.Force);
