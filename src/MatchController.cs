@@ -40,6 +40,8 @@ namespace Synotia.JediArena.Runtime
         private float m_PerformanceTimer;
         private int m_FrameCount;
         private bool m_WasIntermission;
+        /// <summary>The victim of the local player's kill whose message waits for the next Update.</summary>
+        private string m_KilledName;
 
         private MatchView View => App.View.Match;
         private ScoreboardView ScoreboardView => App.View.Scoreboard;
@@ -66,6 +68,7 @@ namespace Synotia.JediArena.Runtime
             gameState.OnMatchEnded += OnMatchEnded;
             gameState.OnGametypeBroadcast += OnServerPrint;
             gameState.OnLevelChanged += OnLevelChanged;
+            gameState.OnServerInfoChanged += RefreshTeamScores;
 
             App.Model.OnPlayerCharacterChanged += OnPlayerCharacterChanged;
             View.OnViewEnabled += OnMatchViewEnabled;
@@ -104,6 +107,7 @@ namespace Synotia.JediArena.Runtime
                 gameState.OnMatchEnded -= OnMatchEnded;
                 gameState.OnGametypeBroadcast -= OnServerPrint;
                 gameState.OnLevelChanged -= OnLevelChanged;
+                gameState.OnServerInfoChanged -= RefreshTeamScores;
             }
 
             App.Model.OnPlayerCharacterChanged -= OnPlayerCharacterChanged;
@@ -116,6 +120,11 @@ namespace Synotia.JediArena.Runtime
 
         private void Update()
         {
+            if (m_KilledName != null)
+            {
+                ShowKillMessage();
+            }
+
             // Unscaled time keeps the reading correct while the time scale is slowed or paused.
             m_FrameCount++;
             m_PerformanceTimer += Time.unscaledDeltaTime;
@@ -348,7 +357,30 @@ namespace Synotia.JediArena.Runtime
             if (View.IsBound)
             {
                 View.KillFeed.Add(ObituaryText.Format(evt.killerName, evt.victimName, evt.meansOfDeath));
+                if (m_Hud?.IsBound == true && evt.killerName == m_Hud.CharacterState.CharacterName)
+                {
+                    m_KilledName = evt.victimName;
+                }
             }
+        }
+
+        /// <summary>
+        /// The killer's "You killed" line with the scoreboard's place and score. The obituary
+        /// arrives ahead of the score that counts the kill, so Update shows it once the frame's
+        /// messages are in.
+        /// </summary>
+        private void ShowKillMessage()
+        {
+            string victimName = m_KilledName;
+            m_KilledName = null;
+            if (!View.IsBound || m_Hud?.IsBound != true)
+            {
+                return;
+            }
+
+            m_Scoreboard.Collect(m_Hud.CharacterState);
+            View.CenterPrint.Show(PlayerHudText.FormatKillMessage(victimName,
+                m_Scoreboard.HasLocalRank, m_Scoreboard.LocalRank, m_Scoreboard.IsLocalTied, m_Scoreboard.LocalScore));
         }
 
         private void OnServerPrint(string message)
