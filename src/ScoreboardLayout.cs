@@ -31,7 +31,8 @@ namespace Synotia.JediArena.Runtime
         /// <summary>
         /// 12 rows, or 19 compact rows once there are more scores than that. Free games fill
         /// free rows first and give spectators what is left; team games give the leading team
-        /// at least 10 rows when both teams do not fit, and the trailing team the rest.
+        /// at least 10 rows when both teams do not fit, the trailing team the rest, and spectators
+        /// what the teams leave.
         /// </summary>
         internal static ScoreboardRowBudget Compute(bool isTeamGame, int numScores, int leadingTeamCount,
             int trailingTeamCount, int freeCount, int spectatorCount)
@@ -68,8 +69,10 @@ namespace Synotia.JediArena.Runtime
             // more than the trailing team has. The Min calls below cut both values down to the
             // real counts.
             trailingRows = maxClients - leadingRows;
-            return new ScoreboardRowBudget(isCompact, Min(leadingTeamCount, leadingRows),
-                Min(trailingTeamCount, trailingRows), 0, 0);
+            leadingRows = Min(leadingTeamCount, leadingRows);
+            trailingRows = Min(trailingTeamCount, trailingRows);
+            return new ScoreboardRowBudget(isCompact, leadingRows, trailingRows, 0,
+                Min(spectatorCount, maxClients - leadingRows - trailingRows));
         }
 
         static int Min(int left, int right)
