@@ -91,7 +91,7 @@ namespace Runtime.Tests
             Game.Click("disconnect-button");
             Game.Until(() => Game.Screen.Contains("#list-state-label \"You left the server.\""));
             Game.Click("direct-button");
-            Game.Until(() => !Game.Screen.Contains("#main-menu"));
+            Game.Until(() => !Game.Screen.Contains("#main-menu") && server.Output.Contains("Client 2 (Padawan): Success"));
 
             server.Type("kick Padawan");
             Game.Until(() => Game.Screen.Contains("#list-state-label \"The server ended the session.\""));
