@@ -1287,6 +1287,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
                 return;
             m_Host.SendServerCommand(-1, client.netname + " called a vote");
             m_Level.voteTime = Time;
+            client.voteCount++;
             // The caller counts as the first yes and is marked as voted. Every other client's mark
             // is cleared.
             m_Level.voteYes = 1;
