@@ -76,6 +76,7 @@ namespace Synotia.JediArena.Runtime.ConsoleManagement
                     ExecuteMatchCommand(verb, argument, ref reply);
                     return reply;
                 case "g_dowarmup":
+                case "g_warmup":
                 case "timelimit":
                 case "fraglimit":
                     // The running match's rules take the new value too, as when a vote passes.
@@ -147,6 +148,14 @@ namespace Synotia.JediArena.Runtime.ConsoleManagement
             NetworkedGameState gameState = NetworkedGameState.Singleton;
             if (gameState == null || !gameState.IsServer)
                 return;
+            if (verb == "map" && ServiceLocator.Get<MapDataLoader>()?.GetByMapId(argument) == null)
+            {
+                reply = $"Can't find map '{argument}'.";
+                return;
+            }
+            // Only a running match acts on the commands; before it the reply stays.
+            if (!gameState.IsMatchRunning)
+                return;
             switch (verb)
             {
                 case "map_restart":
@@ -159,11 +168,6 @@ namespace Synotia.JediArena.Runtime.ConsoleManagement
                     reply = $"Changing the map to {nextMapName}.";
                     break;
                 case "map":
-                    if (ServiceLocator.Get<MapDataLoader>()?.GetByMapId(argument) == null)
-                    {
-                        reply = $"Can't find map '{argument}'.";
-                        break;
-                    }
                     gameState.ChangeMap(argument);
                     reply = $"Changing the map to {argument}.";
                     break;
@@ -179,6 +183,7 @@ namespace Synotia.JediArena.Runtime.ConsoleManagement
                 return;
             GameRulesCvars cvars = world.Rules.Cvars;
             cvars.g_doWarmup = config.g_doWarmup != 0;
+            cvars.g_warmup = config.g_warmup;
             cvars.timelimit = config.timelimit;
             cvars.fraglimit = config.fraglimit;
         }

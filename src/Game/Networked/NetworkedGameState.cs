@@ -354,6 +354,8 @@ namespace Synotia.JediArena.Runtime.Game.Networked
             m_RoundFlow?.RequestMapRestart(false);
         }
 
+        internal bool IsMatchRunning => m_RoundFlow != null && m_RoundFlow.IsMatchRunning;
+
         /// <summary>The map that follows the current one in the rotation.</summary>
         internal string NextMapInRotation => m_RoundFlow != null ? m_RoundFlow.GetNextMapFromRotation() : string.Empty;
 

@@ -51,6 +51,9 @@ namespace Synotia.JediArena.Runtime.Game.Networked
 
         internal bool MinPlayersReached => ConnectedPlayers(null) >= RequiredPlayers;
 
+        /// <summary>Only the running state acts on map and restart requests.</summary>
+        internal bool IsMatchRunning => m_CurrentState == RunningState;
+
         /// <summary>True when at least the required number of connected players reported ready.</summary>
         internal bool AreEnoughClientsReady()
         {
