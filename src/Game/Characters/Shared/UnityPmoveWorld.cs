@@ -310,9 +310,8 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         }
 
         /// <summary>
-        /// Returns true, with allsolid set, only when start and end lie inside the same body box. A
-        /// start inside a body with an end outside only sets startsolid and leaves the raycast to
-        /// run.
+        /// Returns true when start lies inside a body box: the trace stops at its start and names
+        /// that body, with allsolid set only when end lies inside the same box.
         /// </summary>
         private bool ClipPointToBodies(
             ref PmoveTrace trace,
@@ -346,12 +345,9 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
                     continue;
                 }
 
-                trace.startsolid = true;
-                if (ContainsPoint(body, end))
-                {
-                    MarkAllSolid(ref trace, start, collider);
-                    return true;
-                }
+                MarkAllSolid(ref trace, start, collider);
+                trace.allsolid = ContainsPoint(body, end);
+                return true;
             }
 
             return false;
