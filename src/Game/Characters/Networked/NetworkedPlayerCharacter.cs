@@ -128,6 +128,20 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Networked
             OnHitConfirmed?.Invoke(damage);
         }
 
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        void SubmitCommandRpc(PlayerCommand command)
+        {
+            // A full queue drops the new command, so a flooding client cannot grow it past 64.
+            if (m_CommandQueue.Count < k_MaxQueuedCommands)
+                m_CommandQueue.Enqueue(command);
+        }
+
+        [Rpc(SendTo.Owner, InvokePermission = RpcInvokePermission.Server)]
+        void OwnerSnapshotRpc(PlayerStateSnapshot snapshot)
+        {
+            OnOwnerSnapshot?.Invoke(snapshot.state);
+        }
+
         public string PlayerName => m_CharacterState.CharacterName;
         public bool IsMovementLocked => m_IsMovementLocked;
 
