@@ -65,6 +65,13 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         private const float k_ThrownHalfHeightUnits = 4f;
         private const float k_CatchDistanceUnits = 32f;
         private const int k_RethrowDelayMs = 500;
+        /// <summary>
+        /// A dead saber bounces off the world this often, each time at half its speed, then lies
+        /// still.
+        /// </summary>
+        private const int k_DeadSaberBounces = 3;
+        private const float k_DeadSaberBounceScale = 0.5f;
+        private const float k_DeadSaberLiftUnits = 1f;
         private const int k_DebugLineColor = 0;
         private const int k_DebugLineTimeMs = 100;
         private const int k_MaxClients = Jk2Constants.MAX_CLIENTS;
@@ -99,6 +106,11 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         /// The buttons SaberLockThink saw last, for the press edge that advances a lock.
         /// </summary>
         private readonly int[] m_LockButtons = new int[k_MaxClients];
+        /// <summary>
+        /// Per client: the thrown saber its owner's death left behind, which falls and lies until
+        /// the owner spawns again or leaves.
+        /// </summary>
+        private readonly DeadSaber[] m_DeadSabers = new DeadSaber[k_MaxClients];
 
         public SaberCombatSystem(ICombatWorld world, SaberMoveTable moves, AnimationTable animations, SaberRules rules, ISaberCombatHost host, ISaberBladeSource blades, System.Random random)
         {
@@ -131,6 +143,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         public void SaberInitBladeData(IServerPlayer ent)
         {
             int clientNum = ent.EntityNumber;
+            ExpireDeadSaber(clientNum);
             ThrownSaber saber = m_Sabers[clientNum];
             if (saber == null)
             {
@@ -171,6 +184,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
             }
 
             m_Sabers[clientNum] = null;
+            ExpireDeadSaber(clientNum);
             ResetClient(clientNum);
         }
 
@@ -309,6 +323,14 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
                 if (saber != null && saber.inuse)
                 {
                     RunThrownSaber(saber);
+                }
+            }
+
+            foreach (DeadSaber dead in m_DeadSabers)
+            {
+                if (dead != null && dead.inuse)
+                {
+                    RunDeadSaber(dead);
                 }
             }
         }
@@ -797,9 +819,15 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         private void RunThrownSaber(ThrownSaber saber)
         {
             ICombatEntity owner = m_World.GetEntity(saber.ownerNum);
-            // An owner that died, dropped the saber or left frees it.
+            // An owner that died, dropped the saber or left frees it; a dead owner's saber falls on
+            // as the dead saber.
             if (owner == null || owner.Health <= 0 || !owner.ps.saberInFlight || owner.ps.weapon != (int)Jk2Weapon.WP_SABER)
             {
+                if (owner != null && owner.Health <= 0)
+                {
+                    DropDeadSaber(saber);
+                }
+
                 saber.think = SaberThink.FreeEntity;
             }
 
@@ -913,6 +941,95 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
             saber.pos.trTime = Time;
             saber.pos.trBase = origin;
             saber.pos.trDelta = (owner.EyePosition - origin).normalized * Jk2Units.ToMeters(saber.speed);
+        }
+
+        /// <summary>
+        /// The dead saber takes over the thrown saber's place, flight and spin, and falls from
+        /// there.
+        /// </summary>
+        private void DropDeadSaber(ThrownSaber saber)
+        {
+            DeadSaber dead = new DeadSaber(saber.EntityNumber)
+            {
+                currentOrigin = saber.currentOrigin,
+                currentAngles = saber.currentAngles,
+                mins = saber.mins,
+                maxs = saber.maxs,
+                clipmask = ContentFlags.MASK_SOLID,
+                bounceCount = k_DeadSaberBounces
+            };
+            dead.pos.trType = SaberTrajectoryType.TR_GRAVITY;
+            dead.pos.trTime = Time;
+            dead.pos.trBase = saber.currentOrigin;
+            dead.pos.trDelta = saber.pos.EvaluateDelta(Time);
+            dead.apos.trType = SaberTrajectoryType.TR_GRAVITY;
+            dead.apos.trTime = Time;
+            dead.apos.trBase = saber.currentAngles;
+            dead.apos.trDelta = saber.apos.trDelta;
+            m_DeadSabers[saber.ownerNum] = dead;
+            dead.Link();
+            m_Host.UpdateSaberEntity(dead);
+        }
+
+        /// <summary>
+        /// Falls and bounces until its bounces are spent, then lies still; once expired it goes.
+        /// </summary>
+        private void RunDeadSaber(DeadSaber dead)
+        {
+            if (dead.isExpired)
+            {
+                m_Host.RemoveSaberEntity(dead);
+                dead.Unlink();
+                dead.inuse = false;
+                return;
+            }
+
+            if (dead.pos.trType != SaberTrajectoryType.TR_STATIONARY)
+            {
+                PmoveTrace tr = m_World.Trace(dead.currentOrigin, dead.mins, dead.maxs, dead.pos.Evaluate(Time), Jk2Constants.ENTITYNUM_NONE, dead.clipmask);
+                if (!tr.allsolid)
+                {
+                    dead.currentOrigin = tr.endpos;
+                }
+
+                if (tr.fraction < 1f || tr.startsolid)
+                {
+                    BounceDeadSaber(dead, tr);
+                }
+
+                dead.currentAngles = dead.apos.EvaluateAngles(Time);
+                dead.Link();
+            }
+
+            m_Host.UpdateSaberEntity(dead);
+        }
+
+        private void BounceDeadSaber(DeadSaber dead, in PmoveTrace tr)
+        {
+            if (dead.bounceCount <= 0)
+            {
+                dead.pos.trType = SaberTrajectoryType.TR_STATIONARY;
+                dead.pos.trBase = dead.currentOrigin;
+                dead.apos.trBase = dead.apos.EvaluateAngles(Time);
+                dead.apos.trType = SaberTrajectoryType.TR_STATIONARY;
+                return;
+            }
+
+            dead.bounceCount--;
+            Vector3 velocity = dead.pos.EvaluateDelta(Time);
+            dead.pos.trDelta = (velocity - 2f * Vector3.Dot(velocity, tr.planeNormal) * tr.planeNormal) * k_DeadSaberBounceScale;
+            // Lifted off the surface, so the next trace does not start in it.
+            dead.currentOrigin += tr.planeNormal * Jk2Units.ToMeters(k_DeadSaberLiftUnits);
+            dead.pos.trBase = dead.currentOrigin;
+            dead.pos.trTime = Time;
+        }
+
+        private void ExpireDeadSaber(int clientNum)
+        {
+            if (m_DeadSabers[clientNum] != null)
+            {
+                m_DeadSabers[clientNum].isExpired = true;
+            }
         }
 
         /// <summary>
