@@ -11,7 +11,7 @@ namespace Runtime.Tests
     public class SaberCombatTests
     {
         /// <summary>A world of player boxes only, which also serves as the saber host and hands out blades set by the test.</summary>
-        sealed class World : ICombatWorld, ISaberCombatHost, ISaberBladeSource
+        internal class World : ICombatWorld, ISaberCombatHost, ISaberBladeSource
         {
             public readonly List<ICombatEntity> Players = new List<ICombatEntity>();
             public readonly Dictionary<ICombatEntity, Vector3> Blades = new Dictionary<ICombatEntity, Vector3>();
@@ -22,7 +22,7 @@ namespace Runtime.Tests
             public IReadOnlyList<ICombatEntity> Entities => Players;
             public ICombatEntity GetEntity(int n) => n >= 0 && n < Players.Count ? Players[n] : null;
 
-            public PmoveTrace Trace(Vector3 start, Vector3 mins, Vector3 maxs, Vector3 end, int pass, int mask)
+            public virtual PmoveTrace Trace(Vector3 start, Vector3 mins, Vector3 maxs, Vector3 end, int pass, int mask)
             {
                 PmoveTrace best = new PmoveTrace { fraction = 1f, endpos = end, entityNum = 1023 };
                 foreach (ICombatEntity p in Players)
@@ -44,7 +44,8 @@ namespace Runtime.Tests
             public bool InPVS(Vector3 point1, Vector3 point2) => true;
             public void TempEntityEvent(EntityEvent entityEvent, Vector3 origin, Vector3 direction, int eventParm) { }
             public void PlaySoundAtPosition(Vector3 origin, string soundPath) { }
-            public void UpdateSaberEntity(SaberEntity saber) { }
+            public SaberEntity Updated;
+            public void UpdateSaberEntity(SaberEntity saber) => Updated = saber;
             public void RemoveSaberEntity(SaberEntity saber) => Removed++;
             public bool DamageWorldEntity(int n, ICombatEntity attacker, Vector3 direction, Vector3 point, int damage, MeansOfDeath mod) => false;
             public void TestLine(Vector3 start, Vector3 end, int color, int time) { }
