@@ -566,6 +566,9 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 {
                     continue;
                 }
+                // A targeted item waits hidden (FinishSpawningItem), and TouchItem skips hidden
+                // items; the given one is shown for the touch and unlinked again below.
+                t.eFlags &= ~EntityFlags.EF_NODRAW;
                 TouchItem(t, activator);
                 // The given item is unlinked and its pending think cancelled.
                 t.nextthink = 0;
