@@ -1,4 +1,5 @@
 using System;
+using Synotia.JediArena.Runtime.ApplicationLifecycle;
 using Synotia.JediArena.Runtime.Game.Characters.Client;
 using Synotia.JediArena.Runtime.Game.Characters.Networked;
 using Synotia.JediArena.Runtime.Game.Characters.Shared;
@@ -78,6 +79,7 @@ namespace Synotia.JediArena.Runtime
             m_CharacterState.OnTeamChanged += OnTeamChanged;
             m_Player.OnHudStateChanged += OnHudStateChanged;
             m_Player.OnFollowTargetChanged += OnFollowTargetChanged;
+            m_Player.OnInventorySelected += OnInventorySelected;
             m_Networked.OnHitConfirmed += OnHitConfirmed;
             m_Networked.OnGametypeMessage += OnGametypeMessage;
             m_Networked.OnPrint += OnPrint;
@@ -108,6 +110,7 @@ namespace Synotia.JediArena.Runtime
             {
                 m_Player.OnHudStateChanged -= OnHudStateChanged;
                 m_Player.OnFollowTargetChanged -= OnFollowTargetChanged;
+                m_Player.OnInventorySelected -= OnInventorySelected;
             }
 
             if (m_Networked != null)
@@ -198,6 +201,11 @@ namespace Synotia.JediArena.Runtime
             ApplyHudState(hudState);
         }
 
+        private void OnInventorySelected()
+        {
+            m_View.InventorySelect.Show(m_Player.HudState.holdableItems, m_Player.InventorySelect);
+        }
+
         private void OnHitConfirmed(int damage)
         {
             m_View.Status.ShowHitConfirm(damage);
@@ -255,6 +263,14 @@ namespace Synotia.JediArena.Runtime
             if (!initial && old.forcePowerSelected != hudState.forcePowerSelected)
             {
                 ShowForceSelect(hudState);
+            }
+
+            // A pickup or use changes the held items; the selected item's index names its holdable.
+            if (initial || old.holdableItems != hudState.holdableItems || old.holdableItem != hudState.holdableItem)
+            {
+                WeaponDataTable holdables = ServiceLocator.Get<CharacterTables>()?.Weapons;
+                m_View.InventorySelect.Show(hudState.holdableItems,
+                    holdables != null ? holdables.GetHoldableTag(hudState.holdableItem) : 0);
             }
 
             if (initial || old.isDueling != hudState.isDueling || old.duelIndex != hudState.duelIndex)

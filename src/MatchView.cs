@@ -27,6 +27,7 @@ namespace Synotia.JediArena.Runtime
         internal HudVitalsElement Vitals { get; private set; }
         internal HudForceElement Force { get; private set; }
         internal ForceSelectElement ForceSelect { get; private set; }
+        internal InventorySelectElement InventorySelect { get; private set; }
         internal ActiveForcePowersElement ActivePowers { get; private set; }
         internal CrosshairElement Crosshair { get; private set; }
         internal CenterPrintElement CenterPrint { get; private set; }
@@ -63,6 +64,7 @@ namespace Synotia.JediArena.Runtime
             Vitals = new HudVitalsElement(header);
             Force = new HudForceElement(header);
             ForceSelect = new ForceSelectElement(header);
+            InventorySelect = new InventorySelectElement(header);
             ActivePowers = new ActiveForcePowersElement(header);
             Crosshair = new CrosshairElement(header);
             CenterPrint = new CenterPrintElement(header);
