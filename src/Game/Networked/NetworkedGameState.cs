@@ -6,6 +6,7 @@ using Synotia.JediArena.Runtime.DataManagement;
 using Synotia.JediArena.Runtime.Game.Characters.Client;
 using Synotia.JediArena.Runtime.Game.Characters.Server;
 using Synotia.JediArena.Runtime.Game.Characters.Shared;
+using Synotia.JediArena.Runtime.GametypeManagement;
 using Synotia.JediArena.Runtime.Management.MapManagement;
 using Unity.Collections;
 using Unity.Netcode;
@@ -76,7 +77,10 @@ namespace Synotia.JediArena.Runtime.Game.Networked
 
         public int RoundLimit => Configuration.roundlimit;
         /// <summary>The configured gametype (set by g_gametype or its vote) waits for the next map load or restart.</summary>
-        public bool HasLatchedGametype => ResolveGametype(Configuration.g_gametype) != ActiveJk2Gametype;
+        public bool HasLatchedGametype => FindGametypeDefinition(Configuration.g_gametype) is GametypeDefinition latched
+            && latched != Gametype?.Definition;
+        /// <summary>The server's handler of the active gametype; null on a client.</summary>
+        public IGametype Gametype { get; private set; }
         public Jk2Gametype ActiveJk2Gametype => (Jk2Gametype)m_Gametype.Value;
         public MatchLevelSnapshot Level => m_Level.Value;
         /// <summary>The server world's clock in milliseconds, the time base of the level snapshot.</summary>
@@ -99,7 +103,9 @@ namespace Synotia.JediArena.Runtime.Game.Networked
             {
                 m_RoundFlow = GetComponent<RoundFlowStateMachine>();
                 ServerConfiguration config = Configuration;
-                m_Gametype.Value = (int)ResolveGametype(config.g_gametype);
+                // An unknown g_gametype plays free for all.
+                Gametype = CreateGametype(config.g_gametype) ?? CreateGametype(FreeForAllGametype.k_GametypeId);
+                m_Gametype.Value = Gametype != null ? Gametype.Definition.jk2Gametype : (int)Jk2Gametype.GT_FFA;
                 m_MapRotation.Value = new FixedString128Bytes(
                     MapRotationList.Join(config.sv_mapRotation, FixedString128Bytes.UTF8MaxLengthInBytes));
                 // Without a start map the rotation's first map is played. The name's change event
@@ -295,17 +301,15 @@ namespace Synotia.JediArena.Runtime.Game.Networked
         /// </summary>
         public bool ApplyLatchedGametype()
         {
-            Jk2Gametype latched = ResolveGametype(Configuration.g_gametype);
-            if (latched == ActiveJk2Gametype)
+            IGametype latched = CreateGametype(Configuration.g_gametype);
+            if (latched == null || latched.Definition == Gametype?.Definition)
                 return false;
 
-            m_Gametype.Value = (int)latched;
-            GametypeDefinition definition = FindGametypeDefinition(latched);
+            Gametype = latched;
+            m_Gametype.Value = latched.Definition.jk2Gametype;
             // A vote latches the number; the setting goes back to the gametype's id.
-            if (definition != null)
-                Configuration.g_gametype = definition.id;
-            GametypeBroadcastRpc(string.Format(k_GametypeBroadcastFormat,
-                definition != null ? definition.gametypeName : latched.ToString()));
+            Configuration.g_gametype = latched.Definition.id;
+            GametypeBroadcastRpc(string.Format(k_GametypeBroadcastFormat, latched.Definition.gametypeName));
             return true;
         }
 
@@ -315,26 +319,32 @@ namespace Synotia.JediArena.Runtime.Game.Networked
             OnGametypeBroadcast?.Invoke(message);
         }
 
-        /// <summary>A gametype id ("ffa") or number ("7"); anything else keeps the active gametype.</summary>
-        Jk2Gametype ResolveGametype(string value)
+        /// <summary>
+        /// The handler of a gametype id ("ffa") or number ("7"), initialised with its definition and
+        /// the server configuration; null for anything else, which keeps the active gametype.
+        /// </summary>
+        static IGametype CreateGametype(string value)
         {
-            GametypeDefinition definition = ServiceLocator.Get<GametypeDefinitionLoader>()?.GetByGametypeId(value);
-            if (definition != null)
-                return (Jk2Gametype)definition.jk2Gametype;
-            if (int.TryParse(value, out int number) && number >= 0 && number < (int)Jk2Gametype.GT_MAX_GAME_TYPE)
-                return (Jk2Gametype)number;
-            return ActiveJk2Gametype;
+            GametypeDefinition definition = FindGametypeDefinition(value);
+            if (definition == null)
+                return null;
+            IGametype gametype = GametypeFactory.Create(definition.id);
+            gametype.Initialize(definition, Configuration);
+            return gametype;
         }
 
-        static GametypeDefinition FindGametypeDefinition(Jk2Gametype gametype)
+        static GametypeDefinition FindGametypeDefinition(string value)
         {
             GametypeDefinitionLoader loader = ServiceLocator.Get<GametypeDefinitionLoader>();
-            if (loader == null)
+            if (loader == null || string.IsNullOrEmpty(value))
                 return null;
+            GametypeDefinition byId = loader.GetByGametypeId(value);
+            if (byId != null || !int.TryParse(value, out int number))
+                return byId;
             foreach (string id in loader.GetAllGametypeIds())
             {
                 GametypeDefinition definition = loader.GetByGametypeId(id);
-                if (definition.jk2Gametype == (int)gametype)
+                if (definition.jk2Gametype == number)
                     return definition;
             }
             return null;
