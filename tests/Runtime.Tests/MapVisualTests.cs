@@ -339,7 +339,12 @@ namespace Runtime.Tests
             // Held, the alt attack zooms in; let go, the zoom locks.
             Device.MouseButton("right", true);
             Game.Until(() => player.PredictedState.zoomMode == 1);
-            Game.Frames(60);
+            // Held for a second of real time: a player's clock running ahead of the server's gets its commands clamped.
+            for (int i = 0; i < 60; i++)
+            {
+                Game.Frames(1);
+                System.Threading.Thread.Sleep(17);
+            }
             Device.MouseButton("right", false);
             Game.Until(() => player.PredictedState.zoomLocked);
             Game.Frames(2);
