@@ -93,6 +93,8 @@ namespace Synotia.JediArena.Runtime
             RefreshHidden();
         }
 
+        internal bool AreNamesEnabled => m_AreNamesEnabled;
+
         internal void SetNamesEnabled(bool isEnabled)
         {
             m_AreNamesEnabled = isEnabled;

@@ -95,7 +95,8 @@ namespace Synotia.JediArena.Runtime
         {
             int entityNum = m_Tracker.GetNameClient(now);
 
-            if (entityNum == CrosshairTargetTracker.k_NoClient)
+            // With names off nothing counts as shown, so the name comes back as soon as they are on.
+            if (entityNum == CrosshairTargetTracker.k_NoClient || !m_View.Crosshair.AreNamesEnabled)
             {
                 ClearName();
                 return;

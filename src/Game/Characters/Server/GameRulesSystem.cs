@@ -1833,9 +1833,13 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
                 m_Clients[index].ps.stats[7] = 0;
                 m_Clients[index].ps.eFlags &= ~16384;
                 // A new session first sends everyone to spectators, so the team counts used by
-                // InitSessionData below build up from empty.
+                // InitSessionData below build up from empty, and sets their force powers up again
+                // at the spawn, under the new gametype's rules.
                 if (isNewSession)
+                {
                     m_Clients[index].sessionTeam = Jk2Team.TEAM_SPECTATOR;
+                    m_Clients[index].ps.fd.forceDoInit = 1;
+                }
             }
             for (var index = 0; index < m_Clients.Length; index++)
             {
