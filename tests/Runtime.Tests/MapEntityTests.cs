@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Threading;
+using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -26,6 +27,8 @@ namespace Runtime.Tests
                 Device.Key("4", null);
                 return Game.Screen.Contains("#ammo-label \"50\"");
             });
+            // The disruptor in hand and the bowcaster on the floor are drawn from their (placeholder) models.
+            Until(() => GameObject.Find("Weapon_WP_DISRUPTOR") != null && GameObject.Find("weapon_bowcaster_73") != null);
 
             // Holdables: the latest pickup is selected between the others; the inventory key steps on.
             Teleport(-6.5f, 8.4f, 270f);
