@@ -65,7 +65,7 @@ namespace Runtime.Tests
 
         /// <summary>A dedicated server with cheats, this process's player in its match, and when one is named the
         /// gametype played (g_gametype, then map_restart reloads the map's entities for it).</summary>
-        static NetworkTests.DedicatedServer Join(string gametype = null)
+        internal static NetworkTests.DedicatedServer Join(string gametype = null)
         {
             var server = new NetworkTests.DedicatedServer();
             try
@@ -93,7 +93,7 @@ namespace Runtime.Tests
         }
 
         /// <summary>setviewpos to a point of the arena's floor (x, z in metres) facing the yaw.</summary>
-        static void Teleport(float x, float z, float yaw)
+        internal static void Teleport(float x, float z, float yaw)
         {
             Console(string.Format(CultureInfo.InvariantCulture, "setviewpos {0:F0} {1:F0} {2:F0} {3:F0}",
                 -x / 0.0254f, -z / 0.0254f, 0.65f / 0.0254f, yaw));
@@ -103,7 +103,7 @@ namespace Runtime.Tests
         /// Frames paced at real time or slower until the condition holds: the player's clock follows its frames,
         /// the server's real time, and the server does not run commands that come from ahead of it.
         /// </summary>
-        static void Until(Func<bool> condition)
+        internal static void Until(Func<bool> condition)
         {
             Game.Until(() =>
             {
@@ -112,7 +112,7 @@ namespace Runtime.Tests
             });
         }
 
-        static void Console(string command)
+        internal static void Console(string command)
         {
             Device.Key("leftShift", true);
             Device.Key("backquote", null);

@@ -70,6 +70,36 @@ namespace Runtime.Tests
             Assert.Contains("1st place with 0.", Game.Screen);
         }
 
+        static void ToggleCrosshairNames()
+        {
+            Menu();
+            Game.Click("options-button");
+            Game.Click("game-tab");
+            Device.Click("crosshair-names-stepper", ">");
+            Game.Click("back-button");
+            Game.Click("resume-button");
+        }
+
+        [Fact]
+        public void TheNameUnderTheCrosshairGoesWithTheSettingAndComesBackAtOnce()
+        {
+            using var server = MapEntityTests.Join();
+            // A second player, without -batchmode a client, joins and stands 3 m north of the centre.
+            using var other = new NetworkTests.DedicatedServer("");
+            foreach (string line in new[] { "click offline-button", "wait 2", "click direct-button", "wait 3", "key leftShift down",
+                "key backquote", "key leftShift up", "type console-input setviewpos 0 -118 26 270", "key enter" })
+                other.Type(line);
+            // This player stands 3 m south of it, facing north.
+            MapEntityTests.Teleport(0f, -3f, 270f);
+            MapEntityTests.Until(() => Shows("#crosshair-name-label \"Padawan\""));
+
+            ToggleCrosshairNames();
+            Assert.False(Shows("#crosshair-name-label"));
+            ToggleCrosshairNames();
+            Game.Frames(1);
+            Assert.True(Shows("#crosshair-name-label \"Padawan\""), Game.Screen);
+        }
+
         [Fact]
         public void TeamGamesGiveSpectatorsTheRowsTheTeamsLeave()
         {

@@ -72,6 +72,28 @@ namespace Runtime.Tests
             Assert.True(NetworkedGameState.Singleton.waitingForPlayers.Value);
         }
 
+        [Fact]
+        public void AServerSwitchedToHolocronGivesForceSpeedOnlyWithItsHolocron()
+        {
+            // Join starts the match in ffa, then switches to holocron: a new session sets each player's powers up again.
+            using var server = MapEntityTests.Join("holocron");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            MapEntityTests.Until(() =>
+            {
+                UnityEngine.StandIn.Device.Key("f3", null);
+                return clock.Elapsed.TotalSeconds > 1;
+            });
+            Assert.Contains("#force-label \"100\"", Game.Screen);
+
+            MapEntityTests.Teleport(-2.5f, 0f, 0f);
+            MapEntityTests.Until(() => Game.Screen.Contains("Obtained Speed"));
+            MapEntityTests.Until(() =>
+            {
+                UnityEngine.StandIn.Device.Key("f3", null);
+                return !Game.Screen.Contains("#force-label \"100\"");
+            });
+        }
+
         static void Body(int entityNumber, Vector3 origin)
         {
             var body = new GameObject("body") { layer = LayerMask.NameToLayer("Player") };

@@ -18,15 +18,15 @@ namespace Runtime.Tests
     {
         const int k_MasterPort = 7351;
 
-        /// <summary>The player started with -batchmode; its console is standard input.</summary>
+        /// <summary>The player started with -batchmode; its console is standard input. Without the flag, a second client that takes device lines.</summary>
         internal sealed class DedicatedServer : IDisposable
         {
             readonly Process m_Process;
             readonly StringBuilder m_Output = new StringBuilder();
 
-            public DedicatedServer()
+            public DedicatedServer(string arguments = "-batchmode")
             {
-                var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" -batchmode")
+                var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" {arguments}")
                 {
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
