@@ -114,6 +114,7 @@ namespace Synotia.JediArena.Runtime.DataManagement {
 
             string baseName = StripObjectNameDecoration(objectName);
             string bestShader = null;
+            bool ambiguous = false;
 
             for (int i = 0; i < map.Shaders.Count; i++) {
                 string shader = map.Shaders[i];
@@ -139,12 +140,12 @@ namespace Synotia.JediArena.Runtime.DataManagement {
                 // shaders that share the truncated prefix are ambiguous, so no match
                 // is returned.
                 if (bestShader != null) {
-                    return null;
+                    ambiguous = true;
                 }
                 bestShader = shader;
             }
 
-            return bestShader;
+            return ambiguous ? null : bestShader;
         }
 
         private static string StripObjectNameDecoration(string objectName) {
