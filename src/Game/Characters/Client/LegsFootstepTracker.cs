@@ -110,6 +110,12 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
             m_ElapsedMs += deltaMs;
             var oldFrame = m_Frame;
             m_Frame = FrameAt(in animation, m_ElapsedMs, speedScale);
+            if (animation.frameLerp < 0) {
+                // A backward animation is checked on its forward position within the cycle.
+                var mirror = 2 * animation.firstFrame + animation.numFrames - 1;
+                return IsFootstepFrame(legsAnim, animation.firstFrame, mirror - oldFrame,
+                    mirror - m_Frame);
+            }
             return IsFootstepFrame(legsAnim, animation.firstFrame, oldFrame, m_Frame);
         }
 
