@@ -143,7 +143,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Client
 
             // CycleExplosives always returns a slot from 11 to 13, and that slot must still pass
             // the check below.
-            if (num >= 11)
+            if (num >= 11 && num <= 13)
             {
                 num = CycleExplosives(ps, weapons, num);
             }
