@@ -645,6 +645,8 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
                     break;
                 case CombatHitLocation.HL_FOOT_LT:
                 case CombatHitLocation.HL_LEG_LT:
+                    limb = DismemberLimb.G2_MODELPART_LLEG;
+                    break;
                 case CombatHitLocation.HL_WAIST:
                     limb = DismemberLimb.G2_MODELPART_WAIST;
                     break;
