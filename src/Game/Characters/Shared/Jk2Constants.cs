@@ -84,7 +84,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
         public const int MAX_VOTE_COUNT = 3;
 
         public const int AFLAG_IDLE = 0;
-        public const int AFLAG_ACTIVE = 10;
+        public const int AFLAG_ACTIVE = 1;
         public const int AFLAG_WAIT = 10;
         public const int AFLAG_FINISH = 2;
     }
