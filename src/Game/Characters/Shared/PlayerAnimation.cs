@@ -101,7 +101,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 
         public static bool FlippingAnim(int anim)
         {
-            Jk2Anim stripped = (Jk2Anim)anim;
+            Jk2Anim stripped = StripToggleBit(anim);
             switch (stripped)
             {
                 case Jk2Anim.BOTH_FLIP_F:
@@ -137,7 +137,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Shared
 
         public static bool SpinningSaberAnim(int anim)
         {
-            Jk2Anim stripped = (Jk2Anim)anim;
+            Jk2Anim stripped = StripToggleBit(anim);
             switch (stripped)
             {
                 case Jk2Anim.BOTH_T1_BR_TL:
