@@ -693,6 +693,7 @@ namespace Synotia.JediArena.Runtime.Game.Effects
             m_Renderer = null;
             m_World = null;
             m_WorldEffects = null;
+            m_DistortionShader = 0;
             m_HasInitializationFailed = false;
             ClearMaterialCache();
         }
