@@ -220,9 +220,8 @@ namespace Synotia.JediArena.Runtime.Game.Effects
             {
                 if (le.BounceSound != 0)
                 {
-                    // PosBase is read here, before ReflectVelocity replaces it with the impact
-                    // point.
-                    m_System.World.PlaySound(le.PosBase, le.BounceSound);
+                    // The sound plays at the impact point.
+                    m_System.World.PlaySound(prophase_trace.endpos, le.BounceSound);
                 }
 
                 // calculate new velocity
