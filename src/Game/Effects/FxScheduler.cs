@@ -230,7 +230,7 @@ namespace Synotia.JediArena.Runtime.Game.Effects
                     float seconds = lateTime * 0.001f;
                     float gravityTerm = seconds * seconds * 0.5f;
                     velocity += seconds * acceleration;
-                    baseOrigin += (seconds * velocity) + (gravityTerm * velocity);
+                    baseOrigin += (seconds * velocity) + (gravityTerm * acceleration);
                 }
             }
 
