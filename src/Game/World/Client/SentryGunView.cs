@@ -301,7 +301,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Client
 			if (m_State.bolt2 != 1023
 				&& PlayerPresentation.TryGetOrigin(m_State.bolt2, out Vector3 target)) {
 				//JA: VectorSubtract(cent->lerpOrigin, origin, diff); in cg_ents.c
-				Vector3 difference = target - origin;
+				Vector3 difference = Quaternion.Inverse(m_Model.transform.rotation) * (target - origin);
 				float horizontal = Mathf.Sqrt(difference.x * difference.x + difference.z * difference.z);
 
 				// A target almost straight above or below gives no usable heading, so the idle
@@ -347,7 +347,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Client
 
 			// Without the muzzle tag the flash falls back to the model root.
 			Transform tag = m_Muzzle != null ? m_Muzzle : m_Model.transform;
-			Vector3 direction = Quaternion.Euler(m_Pitch, m_Yaw, 0.0f) * Vector3.forward;
+			Vector3 direction = m_Model.transform.rotation * Quaternion.Euler(m_Pitch, m_Yaw, 0.0f) * Vector3.forward;
 
 			effects.PlayEffect(k_MuzzleEffect, tag.position, direction);
 		}
