@@ -385,6 +385,14 @@ namespace Synotia.JediArena.Runtime.Game.World.Client
                 m_Bodies.SetPose(entity.number, origin - entity.bodyOrigin, angles);
             }
 
+            if (entity.loopSource != null)
+            {
+                entity.loopSource.transform.parent.position =
+                    entity.hasBody && m_Bodies.TryGetBounds(entity.number, out Bounds loopBounds)
+                        ? loopBounds.center
+                        : origin;
+            }
+
             if (entity.itemView != null && entity.itemView.activeSelf)
             {
                 // The bob frequency varies slightly per entity: entity 100 gives 0.005 + 0.001 =
