@@ -380,7 +380,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             // negative wait skips the check and takes the one-shot path in MultiTrigger.
             if (ent.random >= ent.wait && ent.wait >= 0f)
             {
-                ent.random = ent.wait - k_DefaultMoverSpeed;
+                ent.random = ent.wait - (k_FrameTime / k_MillisecondsPerSecond);
                 Printf("trigger_multiple has random >= wait");
             }
 
@@ -713,11 +713,11 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             self.spawnData.SpawnFloat("wait", "1", out self.wait);
             self.use = EntityUse.func_timer_use;
             self.think = EntityThink.func_timer_think;
-            // The defaults (random 1, wait 1) trip this check, so random ends up below 1 unless
-            // the map sets wait higher.
+            // The defaults (random 1, wait 1) trip this check, so random ends up one frame (0.1 s)
+            // below wait.
             if (self.random >= self.wait)
             {
-                self.random = self.wait - k_DefaultMoverSpeed;
+                self.random = self.wait - (k_FrameTime / k_MillisecondsPerSecond);
                 Printf($"func_timer at {self.s_origin} has random >= wait");
             }
 
