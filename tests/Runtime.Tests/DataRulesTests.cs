@@ -3,6 +3,7 @@ using Synotia.JediArena.Runtime.ApplicationLifecycle;
 using Synotia.JediArena.Runtime.DataManagement;
 using Synotia.JediArena.Runtime.Game.Characters.Server;
 using Synotia.JediArena.Runtime.Game.Characters.Shared;
+using Synotia.JediArena.Runtime.Game.World.Shared;
 using Synotia.JediArena.Runtime.GametypeManagement;
 using Synotia.JediArena.Runtime.TextureManagement;
 using UnityEngine;
@@ -81,6 +82,24 @@ namespace Runtime.Tests
             Assert.False(Synotia.JediArena.Runtime.Game.Characters.Client.WeaponSelection.WeaponSelectable(ps, weapons, (int)Jk2Weapon.WP_BLASTER));
             ps.ammo[weapons[Jk2Weapon.WP_BRYAR_PISTOL].ammoIndex] = 0;
             Assert.False(Synotia.JediArena.Runtime.Game.Characters.Client.WeaponSelection.WeaponSelectable(ps, weapons, (int)Jk2Weapon.WP_BRYAR_PISTOL));
+        }
+
+        [Fact]
+        public void APlayerHoldingTheYsalamiriTakesNoOtherPowerupButABoonHolderTakesTheYsalamiri()
+        {
+            Game.Start();
+            var items = new ItemTable(ServiceLocator.Get<ItemDataLoader>().Items);
+            WeaponDataTable weapons = ServiceLocator.Get<CharacterTables>().Weapons;
+            var boon = new ItemEntityState(items.FindItem("item_force_boon"), 0, 0, 0, 0);
+            var ysalamiri = new ItemEntityState(items.FindItem("item_ysalamiri"), 0, 0, 0, 0);
+            var ps = new PlayerState();
+            ps.powerups[(int)Powerup.PW_FORCE_BOON] = 30000;
+            Assert.True(WorldBgMisc.CanItemBeGrabbed(Jk2Gametype.GT_FFA, items, weapons, in ysalamiri, ps));
+
+            ps.powerups[(int)Powerup.PW_FORCE_BOON] = 0;
+            ps.powerups[(int)Powerup.PW_YSALAMIRI] = 30000;
+            Assert.False(WorldBgMisc.CanItemBeGrabbed(Jk2Gametype.GT_FFA, items, weapons, in boon, ps));
+            Assert.True(WorldBgMisc.CanItemBeGrabbed(Jk2Gametype.GT_FFA, items, weapons, in ysalamiri, ps));
         }
 
         [Fact]

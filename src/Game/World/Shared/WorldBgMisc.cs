@@ -83,8 +83,8 @@ namespace Synotia.JediArena.Runtime.Game.World.Shared
 
                 case ItemType.IT_POWERUP:
                     // überlappende Powerups sind nicht unterstützt
-                    return ps.powerups[(int)Powerup.PW_FORCE_BOON] == 0
-                           || item.giTag == (int)Powerup.PW_FORCE_BOON;
+                    return ps.powerups[(int)Powerup.PW_YSALAMIRI] == 0
+                           || item.giTag == (int)Powerup.PW_YSALAMIRI;
 
                 case ItemType.IT_TEAM:
                     return CanFlagBeGrabbed(gametype, in item, in ent, ps);
