@@ -58,7 +58,7 @@ namespace Synotia.JediArena.Runtime.Management.MapManagement
             if (m_CurrentSkyboxMaterial != null)
             {
                 RenderSettings.skybox = null;
-                UnityEngine.Object.Destroy(m_CurrentSkyboxMaterial);
+                DestroySkyboxMaterial(m_CurrentSkyboxMaterial);
                 m_CurrentSkyboxMaterial = null;
             }
 
@@ -175,7 +175,7 @@ namespace Synotia.JediArena.Runtime.Management.MapManagement
             // The previous material is replaced only after the new one has at least one face.
             if (m_CurrentSkyboxMaterial != null)
             {
-                UnityEngine.Object.Destroy(m_CurrentSkyboxMaterial);
+                DestroySkyboxMaterial(m_CurrentSkyboxMaterial);
             }
 
             m_CurrentSkyboxMaterial = skyboxMat;
@@ -183,6 +183,21 @@ namespace Synotia.JediArena.Runtime.Management.MapManagement
             // This refreshes the environment lighting derived from the new skybox.
             DynamicGI.UpdateEnvironment();
             Debug.Log($"[MapSkyboxApplier] Skybox created from '{basePath}' with {foundFaces}/6 faces.");
+        }
+
+        /// <summary>
+        /// Destroys a skybox material created by this class together with its rotated up and down
+        /// face copies, which this class owns.
+        /// </summary>
+        private static void DestroySkyboxMaterial(Material material)
+        {
+            Texture up = material.GetTexture("_UpTex");
+            Texture down = material.GetTexture("_DownTex");
+            UnityEngine.Object.Destroy(material);
+            if (up != null)
+                UnityEngine.Object.Destroy(up);
+            if (down != null && down != up)
+                UnityEngine.Object.Destroy(down);
         }
 
         /// <summary>

@@ -74,6 +74,7 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => m_Properties.m_Values[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => m_Properties.Get<Texture>(nameID);
+        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetTextureScale(int nameID, Vector2 value) => m_TextureScales[nameID] = value;
         public Vector2 GetTextureScale(int nameID) => m_TextureScales.TryGetValue(nameID, out var s) ? s : Vector2.one;
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
