@@ -40,6 +40,7 @@ namespace Synotia.JediArena.Runtime
         private float m_PerformanceTimer;
         private int m_FrameCount;
         private bool m_WasIntermission;
+        private bool m_PlayerCharacterStale;
         /// <summary>The victim of the local player's kill whose message waits for the next Update.</summary>
         private string m_KilledName;
 
@@ -164,7 +165,7 @@ namespace Synotia.JediArena.Runtime
                 m_TeamGame = new TeamGamePresenter(View, GameState, world);
             }
 
-            if (m_Hud.IsBound)
+            if (m_Hud.IsBound && !m_PlayerCharacterStale)
             {
                 m_Hud.Refresh();
             }
@@ -172,6 +173,8 @@ namespace Synotia.JediArena.Runtime
             {
                 m_Hud.Bind(App.Model.PlayerCharacter);
             }
+
+            m_PlayerCharacterStale = false;
 
             // Change callbacks do nothing while the view is unbound, so every enable pushes the
             // current values in full.
@@ -192,10 +195,11 @@ namespace Synotia.JediArena.Runtime
 
         private void OnPlayerCharacterChanged(ClientPlayerCharacter player)
         {
-            // Before the first enable there is no HUD to bind; OnMatchViewEnabled binds the
-            // current character then.
+            // Before the first enable there is no HUD to bind, and while the view is disabled the
+            // HUD is not rebound; the next OnMatchViewEnabled binds the current character then.
             if (m_Hud == null || !View.IsBound)
             {
+                m_PlayerCharacterStale = true;
                 return;
             }
 
