@@ -199,10 +199,13 @@ namespace Synotia.JediArena.Runtime
             {
                 // The texture is detached from the camera before it is released.
                 m_Camera.targetTexture = null;
+                m_Camera.enabled = false;
                 m_Texture.Release();
                 Object.Destroy(m_Texture);
                 m_Texture = null;
             }
+
+            Object.Destroy(m_Root);
         }
 
         static Quaternion HiltRotation(float spinDegrees)
