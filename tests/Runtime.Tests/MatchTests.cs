@@ -15,7 +15,7 @@ using UnityEngine.StandIn;
 
 namespace Runtime.Tests
 {
-    /// <summary>The match: the map's world, and (MatchTests.2.cs) the round flow on a dedicated server.</summary>
+    /// <summary>The match: the map's world, and the round flow on a dedicated server.</summary>
     public class MatchTests
     {
         static readonly int s_BrushMask = LayerMask.GetMask("BrushCollision");
