@@ -1,3 +1,4 @@
+using Synotia.JediArena.Runtime.Game.Characters.Shared;
 using UnityEngine;
 
 namespace Synotia.JediArena.Runtime.Game.Characters.Server
@@ -35,7 +36,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         public int invulnerableTimer;
 
         public int respawnTime;
-        public int enemy = 1023;
+        public int enemy = Jk2Constants.ENTITYNUM_NONE;
         public int damage_armor;
         public int damage_blood;
         public int damage_knockback;

@@ -1,3 +1,4 @@
+using Synotia.JediArena.Runtime.Game.Characters.Shared;
 using Synotia.JediArena.Runtime.Game.World.Shared;
 using UnityEngine;
 using MeansOfDeath = Synotia.JediArena.Runtime.Game.Characters.Shared.MeansOfDeath;
@@ -29,7 +30,7 @@ namespace Synotia.JediArena.Runtime.Game.Characters.Server
         public int clipmask;
         public bool ownerNotShared;
 
-        public int ownerNum = 1023;
+        public int ownerNum = Jk2Constants.ENTITYNUM_NONE;
         public ICombatEntity parent;
         public ICombatEntity activator;
         public ICombatEntity enemy;

@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using Synotia.JediArena.Runtime.ApplicationLifecycle;
 using Synotia.JediArena.Runtime.Game.Characters.Client;
+using Synotia.JediArena.Runtime.Game.Characters.Shared;
 using Synotia.JediArena.Runtime.Game.Effects;
 using Synotia.JediArena.Runtime.Game.World.Shared;
 using Synotia.JediArena.Runtime.PrefabManagement;
@@ -298,7 +299,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Client
 
 			// A bolt2 of 1023, or a carrier with no known origin, keeps the idle sweep and a level
 			// pitch.
-			if (m_State.bolt2 != 1023
+			if (m_State.bolt2 != Jk2Constants.ENTITYNUM_NONE
 				&& PlayerPresentation.TryGetOrigin(m_State.bolt2, out Vector3 target)) {
 				//JA: VectorSubtract(cent->lerpOrigin, origin, diff); in cg_ents.c
 				Vector3 difference = Quaternion.Inverse(m_Model.transform.rotation) * (target - origin);

@@ -870,7 +870,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
 
             // ref g_mover.c:841 G_DropClientAllTheWayToGround
             if (ps.groundEntityNum != pusher.number)
-                ps.groundEntityNum = 1023;
+                ps.groundEntityNum = Jk2Constants.ENTITYNUM_NONE;
 
             // ref g_mover.c:843 + g_utils.cpp:1026 unlink has no effect here
             if (!TestClientPosition(check))
@@ -884,7 +884,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             ps.origin = pushed.origin;
             if (!TestClientPosition(check))
             {
-                ps.groundEntityNum = 1023;
+                ps.groundEntityNum = Jk2Constants.ENTITYNUM_NONE;
                 // If the old spot is clear, the record is dropped and the push counts as passed.
                 // False means the client is stuck at both spots, and the record stays.
                 m_Pushed.RemoveAt(m_Pushed.Count - 1);

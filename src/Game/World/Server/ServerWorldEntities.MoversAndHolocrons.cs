@@ -512,7 +512,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server {
         public void ForceThrowDoors(ICombatEntity self, Vector3 forward, float radius, bool pull, int aimedEntityNum) {
             // 1023 means nothing was aimed at. An aimed entity that isn't a usable door ends the
             // call without a scan.
-            if (aimedEntityNum != 1023) {
+            if (aimedEntityNum != Jk2Constants.ENTITYNUM_NONE) {
                 // An entity was aimed at: push/pull it if it's a door within the cone.
                 WorldEntity aimed = GetEntity(aimedEntityNum);
                 if (aimed != null) {

@@ -719,7 +719,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
         private void PasShutDown(WorldEntity ent)
         {
             Sound(ent, k_SentryShutdownSound);
-            ent.bolt2 = 1023;
+            ent.bolt2 = Jk2Constants.ENTITYNUM_NONE;
             ent.fireflag = 2;
             ent.think = EntityThink.sentryExpire;
             // The turret explodes through sentryExpire after k_TurretDeathDelay.
@@ -793,7 +793,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 ent.count = 40;
 
             ent.bolt1 = 1;
-            ent.bolt2 = 1023;
+            ent.bolt2 = Jk2Constants.ENTITYNUM_NONE;
             // damage 0 marks the first think in PasThink.
             ent.damage = 0;
             ent.mins = s_SentryMins;

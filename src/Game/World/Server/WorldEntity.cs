@@ -1,3 +1,4 @@
+using Synotia.JediArena.Runtime.Game.Characters.Shared;
 using UnityEngine;
 using Synotia.JediArena.Runtime.DataManagement;
 using Synotia.JediArena.Runtime.Game.Characters.Server;
@@ -176,6 +177,6 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
         /// <summary>
         /// 1023 is the "no entity" number, the same value EntityRef.Number reports for None.
         /// </summary>
-        public int groundEntityNum = 1023;
+        public int groundEntityNum = Jk2Constants.ENTITYNUM_NONE;
     }
 }
