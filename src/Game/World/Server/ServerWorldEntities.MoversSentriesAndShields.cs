@@ -8,7 +8,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
 {
     public sealed partial class ServerWorldEntities : IGametypeWorldEntities, IServerWorldEntities
     {
-        // ── Group 012: mover mechanics ───────────────────────────────────────
+        // ── Mover mechanics ───────────────────────────────────────
 
         private bool MoverPush(
             WorldEntity pusher,
@@ -421,7 +421,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             return dist - WorldMath.Units(lipUnits);
         }
 
-        // ── Group 013: object physics ────────────────────────────────────────
+        // ── Object physics ────────────────────────────────────────
 
         private void RunObject(WorldEntity ent)
         {
@@ -546,7 +546,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             ent.pos.trDelta = Vector3.zero;
         }
 
-        // ── Group 014: turret mechanics ──────────────────────────────────────
+        // ── Turret mechanics ──────────────────────────────────────
 
         public void ItemUseSentry(ICombatEntity ent)
         {
@@ -971,7 +971,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             }
         }
 
-        // ── Group 015: shield ────────────────────────────────────────────────
+        // ── Shield ────────────────────────────────────────────────
 
         public void ItemUseShield(ICombatEntity ent)
         {
