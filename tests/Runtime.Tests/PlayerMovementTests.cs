@@ -1,12 +1,13 @@
 using System.Collections.Generic;
 using Synotia.JediArena.Runtime.ApplicationLifecycle;
+using Synotia.JediArena.Runtime.Game.Characters.Client;
 using Synotia.JediArena.Runtime.Game.Characters.Shared;
 using UnityEngine;
 using Xunit;
 
 namespace Runtime.Tests
 {
-    /// <summary>The movement step through PmoveRunner over brush boxes, as the server and the predicting client run it.</summary>
+    /// <summary>The movement step through PmoveRunner over brush boxes, as the server and the predicting client run it, and the legs' turn that the client draws.</summary>
     public class PlayerMovementTests
     {
         const int k_Msec = 8;
@@ -132,6 +133,25 @@ namespace Runtime.Tests
             Run(80, forward: 127);
             Assert.True(m_Ps.origin.z < 1f);
             Assert.Equal(s_StandY, m_Ps.origin.y, 2);
+        }
+
+        [Fact]
+        public void AStandingPlayersLegsKeepTheirYawUntilTheViewTurnsPastTheTolerance()
+        {
+            var angles = new PlayerAngles();
+            angles.Reset(Vector3.zero);
+            var input = new PlayerAnglesInput
+            {
+                viewAngles = new Vector3(0f, 20f, 0f), isOnGround = true, frametime = 50f, weapon = (int)Jk2Weapon.WP_BRYAR_PISTOL,
+                legsAnim = (int)Jk2Anim.BOTH_STAND1, torsoAnim = (int)Jk2Anim.BOTH_STAND1,
+            };
+            angles.Update(in input);
+            Assert.Equal(0f, angles.LegsAngles.y);
+
+            // 60 degrees is past the legs' 40: they swing 50 ms * 2 * 0.3 = 30 degrees toward the view.
+            input.viewAngles.y = 60f;
+            angles.Update(in input);
+            Assert.Equal(30f, angles.LegsAngles.y, 1);
         }
 
         [Fact]

@@ -78,9 +78,9 @@ public sealed class PlayerAngles
 
         var legsAngles = Vector3.zero;
         var torsoAngles = Vector3.zero;
-        // Both swings are forced on every frame, except when walking backward in the weapon-ready
-        // torso pose. In that pose they start only once the angle leaves its swing tolerance.
-        if (input.legsAnim != (int)Jk2Anim.BOTH_WALKBACK1 ||
+        // Both swings are forced on every frame, except when standing in the weapon-ready torso
+        // pose. In that pose they start only once the angle leaves its swing tolerance.
+        if (input.legsAnim != (int)Jk2Anim.BOTH_STAND1 ||
             input.torsoAnim != PlayerMovement.WeaponReadyAnim(input.weapon))
         {
             m_IsTorsoPitching = true;
