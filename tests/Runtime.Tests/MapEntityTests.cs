@@ -18,14 +18,21 @@ namespace Runtime.Tests
             using var server = Join();
             Assert.Contains("101 von 107 Map-Entities gespawnt; ohne Spawn-Funktion im Port: keine", server.Output);
 
-            // Armor adds to the 25 of the spawn; the disruptor comes with 50 shots, and its key selects it.
+            // Armor adds to the 25 of the spawn. The DEMP2 and then the disruptor each come with 50 shots of
+            // their own ammo, and each one's key selects it.
             Teleport(-8.5f, 6.8f, 270f);
             Until(() => Game.Screen.Contains("#armor-label \"50\""));
+            Teleport(-0.9f, -8.4f, 90f);
+            Until(() =>
+            {
+                Device.Key("7", null);
+                return Game.Screen.Contains("#ammo-label \"50\"");
+            });
             Teleport(-6.3f, -8.4f, 90f);
             Until(() =>
             {
                 Device.Key("4", null);
-                return Game.Screen.Contains("#ammo-label \"50\"");
+                return GameObject.Find("Weapon_WP_DISRUPTOR") != null && Game.Screen.Contains("#ammo-label \"50\"");
             });
             // The disruptor in hand and the bowcaster on the floor are drawn from their (placeholder) models.
             Until(() => GameObject.Find("Weapon_WP_DISRUPTOR") != null && GameObject.Find("weapon_bowcaster_73") != null);

@@ -99,7 +99,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
                 quantity = ItemQuantity(ent);
                 if ((ent.flags & 4096) == 0 && m_World.Gametype != Jk2Gametype.GT_TEAM)
                 {
-                    int current = other.ps.ammo[item.giTag];
+                    int current = other.ps.ammo[ammoIndex];
                     // Example with quantity 100: holding 20 gives 80 on this line and 60 on the
                     // next; holding 60 gives 50 here and then 1. Dropped weapons (flag 4096) and
                     // team games skip this and give the full quantity.
