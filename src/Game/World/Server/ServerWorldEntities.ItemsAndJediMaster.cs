@@ -28,7 +28,7 @@ namespace Synotia.JediArena.Runtime.Game.World.Server
             // clients gives 30*8/12 = 20 and 16 clients gives 30*20/24 = 25. The bands do not
             // meet: 12 clients scales by 0.5, 13 by 20/21.
             if (clients > 32)
-                respawn *= k_SentryAimTolerance;
+                respawn *= 0.25f;
             else if (clients > 12)
                 respawn *= 20.0f / (clients + 8);
             else if (clients > 4)
